@@ -1,0 +1,2 @@
+// Stand-in for the BepInEx plugin loader.
+namespace BepInEx { }

@@ -1,0 +1,2 @@
+// Stand-in for the host game's own classes.
+public class ZNet { }

@@ -327,7 +327,7 @@ internal static class ExperimentalStaticEligibility
         return parts.Count > 0 ? true : Reject(parts, "no-visible-geometry", out reason);
     }
 
-    private static bool VisibleBranch(Transform child, Transform root)
+    internal static bool VisibleBranch(Transform child, Transform root)
     {
         for (var t = child; t != null && t != root; t = t.parent)
         {

@@ -513,6 +513,15 @@ namespace ValheimInstanceCombiner
             processing = false;
         }
 
+        /// <summary>
+        /// Every cell with records that a restore by hand would accept; cells already returned and
+        /// only waiting for the world save are left out.
+        /// </summary>
+        private List<Vector2Int> GetCellsNeedingRestore()
+        {
+            return records.Keys.Where(IsManuallyRestorableCell).ToList();
+        }
+
         private bool IsManuallyRestorableCell(Vector2Int cell)
         {
             // Cells already waiting for a world-save or vanilla restore, or marked restore-pending

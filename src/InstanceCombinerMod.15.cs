@@ -206,7 +206,7 @@ namespace ValheimInstanceCombiner { public partial class InstanceCombinerMod : B
                 int priorityX = -1024, priorityZ = -1024;
                 Vector3 priorityPosition = Player.m_localPlayer != null ? Player.m_localPlayer.transform.position : root.transform.position;
                 if (singlePlayerFastFocus.TryGetValue(cell, out Vector3 focus)) priorityPosition = focus;
-                else if (Player.m_localPlayer == null && singlePlayerFastFocus.Count > 0) priorityPosition = singlePlayerFastFocus.Values.OrderBy(value => DistanceToMapCell(cell, value)).First();
+                else if (Player.m_localPlayer == null && singlePlayerFastFocus.Count > 0) priorityPosition = singlePlayerFastFocus.Values.OrderBy(value => CellDistanceSquared(cell, value)).First();
                 if (Player.m_localPlayer != null || singlePlayerFastFocus.Count > 0) {
                     Vector3 local = priorityPosition - root.transform.position;
                     // These indices are not clamped. A focus outside the cell gives, for example,

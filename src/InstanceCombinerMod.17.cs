@@ -513,6 +513,39 @@ namespace ValheimInstanceCombiner
             return true;
         }
 
+        /// <summary>
+        /// A merged box collider mesh read back from a cache is recognised by its layout: one
+        /// submesh, 8 corners and 36 indices per box, each box using only its own corners. Every
+        /// triangle of such a mesh that faces into its box is turned round, so mirrored boxes
+        /// written before their winding was kept point outward again. Null, unreadable and other
+        /// meshes are left alone.
+        /// </summary>
+        private static void RepairCachedBoxWinding(Mesh mesh)
+        {
+            if (mesh == null || !mesh.isReadable || mesh.subMeshCount != 1) return;
+            Vector3[] vertices = mesh.vertices;
+            int[] triangles = mesh.triangles;
+            int boxes = vertices.Length / 8;
+            if (boxes == 0 || vertices.Length != boxes * 8 || triangles.Length != boxes * 36) return;
+            for (int i = 0; i < triangles.Length; i++)
+                if (triangles[i] / 8 != i / 36) return;
+            bool changed = false;
+            for (int box = 0; box < boxes; box++)
+            {
+                Vector3 center = Vector3.zero;
+                for (int corner = 0; corner < 8; corner++) center += vertices[box * 8 + corner];
+                center /= 8f;
+                for (int t = box * 36; t < box * 36 + 36; t += 3)
+                {
+                    Vector3 a = vertices[triangles[t]], b = vertices[triangles[t + 1]], c = vertices[triangles[t + 2]];
+                    if (Vector3.Dot(Vector3.Cross(b - a, c - a), (a + b + c) / 3f - center) >= 0f) continue;
+                    int swap = triangles[t + 1]; triangles[t + 1] = triangles[t + 2]; triangles[t + 2] = swap;
+                    changed = true;
+                }
+            }
+            if (changed) mesh.triangles = triangles;
+        }
+
         private void BuildSinglePlayerFastPrecipitationRenderers(Vector2Int cell, GameObject root, IEnumerable<GpuDrawGroup> groups)
         {
             if (root == null || !singlePlayerFullGpuCells.Contains(cell))

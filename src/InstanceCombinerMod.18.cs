@@ -647,6 +647,43 @@ namespace ValheimInstanceCombiner
             stableZdoIndexCache = null;
         }
 
+        /// <summary>
+        /// Publishes an index that was just built from the whole world as the shared identity
+        /// index, owned by the current ZDOMan and world.
+        /// </summary>
+        private void CacheRestoreIdentityIndex(Dictionary<string, List<ZDO>> index)
+        {
+            stableZdoIndexOwner = ZDOMan.instance;
+            stableZdoIndexWorldUid = ZNet.instance != null ? ZNet.instance.GetWorldUID() : 0L;
+            stableZdoIndexCache = index;
+        }
+
+        /// <summary>
+        /// Same ownership test as GetStableZdoIndex, without rebuilding.
+        /// </summary>
+        private bool HasCurrentRestoreIdentityIndex()
+        {
+            return stableZdoIndexCache != null && stableZdoIndexOwner == ZDOMan.instance &&
+                stableZdoIndexWorldUid == (ZNet.instance != null ? ZNet.instance.GetWorldUID() : 0L);
+        }
+
+        /// <summary>
+        /// Adds an object under the id it carries now, so the shared index finds an id written
+        /// after the index was built. A stale index is left alone; its next user rebuilds it.
+        /// </summary>
+        private void RegisterRestoreStableIdentity(ZDO zdo)
+        {
+            if (zdo == null || !HasCurrentRestoreIdentityIndex()) return;
+            string customId = zdo.GetString(CustomIdKey, "");
+            if (string.IsNullOrEmpty(customId)) return;
+            if (!stableZdoIndexCache.TryGetValue(customId, out var list))
+            {
+                list = new List<ZDO>();
+                stableZdoIndexCache[customId] = list;
+            }
+            if (!list.Contains(zdo)) list.Add(zdo);
+        }
+
         private void PrepareSinglePlayerStableIndexDuringWorldLoad()
         {
             // Only builds the identity index; nothing in the world is changed.

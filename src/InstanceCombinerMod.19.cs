@@ -280,6 +280,11 @@ namespace ValheimInstanceCombiner
                 MessageHud.instance.ShowMessage(MessageHud.MessageType.Center, message, 0, null, false, true);
         }
 
+        void LogMessage(BepInEx.Logging.LogLevel level, string message)
+        {
+            Logger.Log(level, message);
+        }
+
         static unsafe void WriteMeshArray<T>(BinaryWriter writer, T[] values) where T : unmanaged
         {
             writer.Write(values.Length);

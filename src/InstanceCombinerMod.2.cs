@@ -168,7 +168,7 @@ namespace ValheimInstanceCombiner
                 if (!ReferenceEquals(session, ZNet.instance) || !IsMultiplayerGuest()) yield break;
                 if (!ready) { ShowMessage("Bake cancelled: restored objects are still loading"); yield break; }
                 if (Player.m_localPlayer == null || GetCell(Player.m_localPlayer.transform.position) != cell) { ShowMessage("Bake cancelled: player left the selected cell"); yield break; }
-                SendServerAdminCommand(AdminCommand.ServerPromote);
+                SendServerAdminCommand(1);
             }
             finally { if (ReferenceEquals(session, ZNet.instance)) pendingClientRebakes.Remove(cell); }
         }

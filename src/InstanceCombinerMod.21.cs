@@ -347,9 +347,9 @@ namespace ValheimInstanceCombiner
             int materialCount = 0;
             int physicsGenerationAtSubmit = localBakeWorkGeneration;
             RemoteClusterHandle bakeResult = null;
-            // The generation is derived from the cell and the cache id. A different cache id for
-            // the same cell gives a build that IsRemoteBuildCurrent is checked against.
-            int buildGeneration = remote.cell.GetHashCode() ^ remote.cacheId.GetHashCode();
+            // Each build takes the cell's next generation, so IsRemoteBuildCurrent holds for it
+            // until a newer build, a removal or a reset for the cell.
+            int buildGeneration = NextRemoteBuildGeneration(remote.cell);
             string sourceHash = Convert.ToBase64String(
                 sha.ComputeHash(Encoding.UTF8.GetBytes(remote.cacheId)));
             string generatedHash = CalculateInputHash(new List<string>

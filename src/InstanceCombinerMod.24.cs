@@ -227,6 +227,66 @@ namespace ValheimInstanceCombiner
             UnityEngine.Object.Destroy(root);
         }
 
+        /// <summary>
+        /// Records a mesh made for a root's colliders or shadow proxies, so it is destroyed with
+        /// that root and not before.
+        /// </summary>
+        private void OwnRemoteColliderMesh(GameObject root, Mesh mesh)
+        {
+            if (root == null || mesh == null) return;
+            if (!remoteOwnedColliderMeshes.TryGetValue(root, out var meshes))
+                remoteOwnedColliderMeshes[root] = meshes = new HashSet<Mesh>();
+            meshes.Add(mesh);
+        }
+
+        private void ReleaseRemoteColliderMeshes(GameObject root)
+        {
+            // The entry is found by reference, so a root that Unity already reports as destroyed
+            // still has its meshes released.
+            if (ReferenceEquals(root, null) || !remoteOwnedColliderMeshes.TryGetValue(root, out var meshes)) return;
+            remoteOwnedColliderMeshes.Remove(root);
+            foreach (Mesh mesh in meshes)
+                if (mesh != null) UnityEngine.Object.Destroy(mesh);
+        }
+
+        /// <summary>
+        /// True while the cell's live root is the replacement that was verified for exactly this
+        /// cache id.
+        /// </summary>
+        private bool HasCurrentRemoteReplacement(Vector2Int cell, string cacheId)
+        {
+            return verifiedRemoteReplacements.Contains(cell) && clusters.TryGetValue(cell, out GameObject root) && root != null &&
+                   validatedReplacementRoots.Contains(root) && validatedReplacementCacheIds.TryGetValue(root, out string provenCacheId) &&
+                   provenCacheId == cacheId;
+        }
+
+        /// <summary>
+        /// A guest hides or unloads a remote cell's originals only while a drawn replacement stands
+        /// in for them and no vanilla restore is taking the cell back.
+        /// </summary>
+        private bool CanHideRemoteOriginal(Vector2Int cell)
+        {
+            return !multiplayerPendingVanillaRestore.Contains(cell) && gpuCacheReadyCells.Contains(cell) &&
+                   clusters.TryGetValue(cell, out GameObject root) && root != null;
+        }
+
+        /// <summary>
+        /// A new cache id for the cell makes the verified replacement, its retry time and its
+        /// expected solids belong to the old revision; the old root stays drawn until replaced.
+        /// </summary>
+        private void InvalidateRemoteReplacementRevision(Vector2Int cell)
+        {
+            InvalidateWearDataReadiness();
+            verifiedRemoteReplacements.Remove(cell);
+            replacementRetryAt.Remove(cell);
+            expectedReplacementSolids.Remove(cell);
+        }
+
+        private void ClearRemoteReplacementRetry(Vector2Int cell)
+        {
+            replacementRetryAt.Remove(cell);
+        }
+
         private void NotifyMultiplayerCellRemoved(Vector2Int cell, bool broadcastManifest = true)
         {
             if (ZNet.instance == null || !ZNet.instance.IsServer() || multiplayerRpc == null) return;
@@ -414,6 +474,116 @@ namespace ValheimInstanceCombiner
                 }
             }
             return value;
+        }
+
+        /// <summary>
+        /// True while a baked cell around the point cannot give its support shapes yet: they are
+        /// not built or still incomplete, or a guest still waits for a declared cell's records.
+        /// Cells being returned to vanilla are left to the restore guards.
+        /// </summary>
+        private bool PlantSupportPending(Vector3 point)
+        {
+            Vector2Int center = GetCell(point);
+            for (int x = -1; x <= 1; x++)
+                for (int z = -1; z <= 1; z++)
+                {
+                    Vector2Int cell = center + new Vector2Int(x, z);
+                    if (pendingWorldSaveRestores.Contains(cell) || multiplayerPendingVanillaRestore.Contains(cell)) continue;
+                    if (records.TryGetValue(cell, out var rows) && rows.Count > 0)
+                    {
+                        PlantSupportCell support = GetPlantSupportCell(cell);
+                        if (support == null || support.incomplete) return true;
+                    }
+                    else if (multiplayerRemoteCells.ContainsKey(cell)) return true;
+                }
+            return false;
+        }
+
+        /// <summary>
+        /// Gives every support shape near the point a proxy, in the baked cells around it, and
+        /// returns how many proxies were made. A temporary request serves body collision and keeps
+        /// its proxies only while it is repeated; any other request makes the proxies it touches
+        /// permanent. Candidates, when given, receive the proxies in reach; for a vine (plant
+        /// false) only those of shapes that accept vines.
+        /// </summary>
+        private int PreparePlantSupport(Vector3 point, float radius, bool plant, bool temporary, List<Collider> candidates)
+        {
+            // The same query box as HasPreparedDedicatedCollision, so a prepared point reads as
+            // prepared there.
+            Bounds query = new Bounds(point, Vector3.one * Mathf.Max(0.1f, radius * 2.0f));
+            Vector2Int center = GetCell(point);
+            var visited = new HashSet<PlantSupportShape>();
+            int created = 0;
+            for (int cx = -1; cx <= 1; cx++)
+                for (int cz = -1; cz <= 1; cz++)
+                {
+                    PlantSupportCell cell = GetPlantSupportCell(center + new Vector2Int(cx, cz));
+                    if (cell == null) continue;
+                    for (int x = Mathf.FloorToInt(query.min.x / 8f); x <= Mathf.FloorToInt(query.max.x / 8f); x++)
+                        for (int z = Mathf.FloorToInt(query.min.z / 8f); z <= Mathf.FloorToInt(query.max.z / 8f); z++)
+                        {
+                            if (!cell.tiles.TryGetValue(new Vector2Int(x, z), out var shapes)) continue;
+                            foreach (PlantSupportShape shape in shapes)
+                            {
+                                if (!shape.bounds.Intersects(query) || !visited.Add(shape)) continue;
+                                if (shape.proxy == null)
+                                {
+                                    if (CreatePlantSupportProxy(cell, shape, temporary) == null) continue;
+                                    created++;
+                                }
+                                else if (!temporary) cell.temporaryCollisionShapes.Remove(shape);
+                                else if (cell.temporaryCollisionShapes.ContainsKey(shape))
+                                    cell.temporaryCollisionShapes[shape] = Time.unscaledTime + SupportGuardGraceSeconds;
+                                if (candidates != null && (plant || !shape.noVines)) candidates.Add(shape.proxy);
+                            }
+                        }
+                }
+            if (created > 0)
+            {
+                collisionCoverageRevision++;
+                // New proxies must reach physics before the caller's next query in this frame.
+                Physics.SyncTransforms();
+            }
+            return created;
+        }
+
+        /// <summary>
+        /// The proxies near the point that a plant or a vine may attach to; they are made on demand
+        /// and kept.
+        /// </summary>
+        private List<Collider> EnsurePlantSupport(Vector3 point, float radius, bool plant)
+        {
+            var candidates = new List<Collider>();
+            PreparePlantSupport(point, radius, plant, false, candidates);
+            return candidates;
+        }
+
+        /// <summary>
+        /// Copies the shape's source collider under the cell's root, in the shape's world pose and
+        /// on the source layer, so physics queries find it where the parked original stood. A
+        /// temporary proxy expires SupportGuardGraceSeconds after it was last asked for.
+        /// </summary>
+        private Collider CreatePlantSupportProxy(PlantSupportCell owner, PlantSupportShape shape, bool temporary)
+        {
+            if (owner.root == null || shape.source == null) return null;
+            var holder = new GameObject($"PUP_PlantSupportProxy_{shape.prefab}") { layer = shape.source.gameObject.layer };
+            ApplyWorldMatrix(holder.transform, shape.matrix);
+            holder.transform.SetParent(owner.root.transform, true);
+            Collider proxy = null;
+            if (shape.source is BoxCollider box)
+            { var c = holder.AddComponent<BoxCollider>(); c.center = box.center; c.size = box.size; proxy = c; }
+            else if (shape.source is SphereCollider sphere)
+            { var c = holder.AddComponent<SphereCollider>(); c.center = sphere.center; c.radius = sphere.radius; proxy = c; }
+            else if (shape.source is CapsuleCollider capsule)
+            { var c = holder.AddComponent<CapsuleCollider>(); c.center = capsule.center; c.radius = capsule.radius; c.height = capsule.height; c.direction = capsule.direction; proxy = c; }
+            else if (shape.source is MeshCollider mesh && mesh.sharedMesh != null)
+            { var c = holder.AddComponent<MeshCollider>(); c.sharedMesh = mesh.sharedMesh; c.convex = mesh.convex; proxy = c; }
+            if (proxy == null) { UnityEngine.Object.Destroy(holder); return null; }
+            proxy.sharedMaterial = shape.source.sharedMaterial;
+            shape.proxy = proxy;
+            owner.proxies.Add(proxy);
+            if (temporary) owner.temporaryCollisionShapes[shape] = Time.unscaledTime + SupportGuardGraceSeconds;
+            return proxy;
         }
 
         private Collider CreatePlantSupportProxy(PlantSupportCell owner, PlantSupportShape shape) => CreatePlantSupportProxy(owner, shape, false);

@@ -141,6 +141,87 @@ namespace ValheimInstanceCombiner
             completed(lookup);
         }
 
+        // Every world object at this moment; empty without a ZDOMan.
+        ZDO[] SnapshotRestoreWorld()
+        {
+            return ZDOMan.instance != null ? EnumerateAllWorldZdos().ToArray() : Array.Empty<ZDO>();
+        }
+
+        // The objects the current identity index knows for these ids and cells: every object of a
+        // wanted id, and every indexed object parked for one of the cells. Null when the index is
+        // stale, misses a wanted id, or a record in the cells has no id and so needs the position
+        // match of a full world scan.
+        ZDO[] SnapshotKnownRestoreObjects(HashSet<string> wantedIds, ICollection<Vector2Int> cells)
+        {
+            if (ZDOMan.instance == null || !HasCurrentRestoreIdentityIndex()) { return null; }
+            foreach (Vector2Int cell in cells)
+            {
+                List<BakedRecord> rows;
+                if (records.TryGetValue(cell, out rows) && rows.Any(row => string.IsNullOrEmpty(row.customId))) { return null; }
+            }
+            foreach (string id in wantedIds)
+            {
+                List<ZDO> known;
+                if (!stableZdoIndexCache.TryGetValue(id, out known) ||
+                    !known.Any(zdo => zdo != null && ZDOMan.instance.GetZDO(zdo.m_uid) == zdo && zdo.GetString(CustomIdKey, "") == id)) { return null; }
+            }
+            HashSet<Vector2Int> cellSet = new HashSet<Vector2Int>(cells);
+            HashSet<ZDOID> added = new HashSet<ZDOID>();
+            List<ZDO> result = new List<ZDO>();
+            foreach (KeyValuePair<string, List<ZDO>> entry in stableZdoIndexCache)
+            {
+                bool wanted = wantedIds.Contains(entry.Key);
+                foreach (ZDO zdo in entry.Value)
+                {
+                    if (zdo == null || added.Contains(zdo.m_uid)) { continue; }
+                    if (wanted || (zdo.GetBool(BakedKey, false) &&
+                        cellSet.Contains(new Vector2Int(zdo.GetInt(CellXKey, int.MinValue), zdo.GetInt(CellZKey, int.MinValue)))))
+                    {
+                        added.Add(zdo.m_uid);
+                        result.Add(zdo);
+                    }
+                }
+            }
+            return result.ToArray();
+        }
+
+        // A lookup built for several cells may be used many frames later. Before one cell uses
+        // it, the entries of that cell's records drop objects that are gone or carry another id
+        // or pose, take objects the current identity index has gained, and parked objects found
+        // that way join their cell's parked set.
+        void RefreshRestoreLookup(List<BakedRecord> cellRecords, RestoreLookup lookup)
+        {
+            if (lookup == null || ZDOMan.instance == null) { return; }
+            Dictionary<string, List<ZDO>> index = HasCurrentRestoreIdentityIndex() ? stableZdoIndexCache : null;
+            foreach (BakedRecord record in cellRecords)
+            {
+                if (!string.IsNullOrEmpty(record.customId))
+                {
+                    List<ZDO> known;
+                    IEnumerable<ZDO> candidates = lookup.stable.TryGetValue(record.customId, out known) ? known : Enumerable.Empty<ZDO>();
+                    if (index != null && index.TryGetValue(record.customId, out known)) { candidates = candidates.Concat(known); }
+                    List<ZDO> current = candidates.Distinct().Where(zdo => zdo != null &&
+                        ZDOMan.instance.GetZDO(zdo.m_uid) == zdo && zdo.GetString(CustomIdKey, "") == record.customId).ToList();
+                    if (current.Count == 0) { lookup.stable.Remove(record.customId); }
+                    else { lookup.stable[record.customId] = current; }
+                    foreach (ZDO zdo in current)
+                    {
+                        if (!zdo.GetBool(BakedKey, false)) { continue; }
+                        Dictionary<ZDOID, ZDO> parkedByUid;
+                        var parkedCell = new Vector2Int(zdo.GetInt(CellXKey, int.MinValue), zdo.GetInt(CellZKey, int.MinValue));
+                        if (lookup.parked.TryGetValue(parkedCell, out parkedByUid)) { parkedByUid[zdo.m_uid] = zdo; }
+                    }
+                }
+                string positionKey = RecordPositionKey(record.prefabHash, record.position);
+                List<ZDO> matches;
+                if (lookup.positions.TryGetValue(positionKey, out matches))
+                {
+                    matches.RemoveAll(zdo => zdo == null || ZDOMan.instance.GetZDO(zdo.m_uid) != zdo || zdo.GetBool(BakedKey, false) ||
+                        RecordPositionKey(zdo.GetPrefab(), zdo.GetPosition()) != positionKey);
+                }
+            }
+        }
+
         void RepairRestoredZdoSector(ZDO zdo, bool restoring = false)
         {
             if (zdo == null || ZDOMan.instance == null) { return; }

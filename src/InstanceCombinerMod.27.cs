@@ -412,6 +412,31 @@ namespace ValheimInstanceCombiner
             }
         }
 
+        /// <summary>
+        /// Wear state 0 takes the hierarchy as it stands. Any other state shows only its own wear
+        /// branch, whatever the active flags of the branches are in the source; every other node
+        /// between the child and the root must be active.
+        /// </summary>
+        private static bool IsReplacementBranchForState(Transform child, GameObject root, byte wearState)
+        {
+            WearNTear wear = wearState != 0 ? root.GetComponent<WearNTear>() : null;
+            if (wear == null)
+                return ExperimentalStaticEligibility.VisibleBranch(child, root.transform);
+            GameObject selected = SelectedWearBranch(wear, wearState);
+            for (Transform node = child; node != null && node != root.transform; node = node.parent)
+            {
+                GameObject branch = node.gameObject;
+                if (branch == wear.m_new || branch == wear.m_worn || branch == wear.m_broken)
+                {
+                    if (branch != selected)
+                        return false;
+                }
+                else if (!branch.activeSelf)
+                    return false;
+            }
+            return true;
+        }
+
         internal static bool IsStationaryWorldBuilding(StaticPhysics physics)
         {
             return physics != null && WorldBuildingFalling != null &&

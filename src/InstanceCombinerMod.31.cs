@@ -9,7 +9,6 @@ using UnityEngine;
 
 namespace ValheimInstanceCombiner
 {
-    [BepInPlugin("com.pup.instancecombiner.safe", "PUP FPS", "1.0.38")]
     public partial class InstanceCombinerMod : BaseUnityPlugin
     {
         public sealed partial class ZoneBodyGuard : MonoBehaviour

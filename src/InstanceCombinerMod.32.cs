@@ -17,7 +17,7 @@ namespace ValheimInstanceCombiner
         /// the cell leaves multiplayerProvisionalVisualCells, and installs the result only once the
         /// local player and main camera exist.
         /// </summary>
-        private IEnumerator buildRemoteCluster(RemoteCellManifest remote, List<BakedRecord> cellRecords)
+        private IEnumerator BuildProvisionalCachedVisual(RemoteCellManifest remote, List<BakedRecord> cellRecords)
         {
             Vector2Int cell = remote.cell;
             var cellRoot = new GameObject($"PUP_MP_PROVISIONAL_{cell.x}_{cell.y}");
@@ -117,6 +117,16 @@ namespace ValheimInstanceCombiner
             gpuCellWorldBounds.Remove(cell);
             gpuCellCameraVisible.Remove(cell);
             gpuCullVisibilityDirty = true;
+        }
+
+        /// <summary>
+        /// Queues above GeometryLast (2500) are past the opaque and alpha-test range, so such a
+        /// material needs sorting that one instanced draw cannot give. A null material is not
+        /// transparent.
+        /// </summary>
+        private static bool IsGpuMaterialTransparent(Material material)
+        {
+            return material != null && material.renderQueue > (int)RenderQueue.GeometryLast;
         }
     }
 }

@@ -93,7 +93,7 @@ namespace ValheimInstanceCombiner
             {
                 var a = prefabColliders[i]; var b = liveColliders[i];
                 bool aBranch = fractureState != 0 ? FractureBranch(a.transform, prefab, fractureState, false) : IsReplacementBranchForState(a.transform, prefab, wearState);
-                bool bBranch = IsReplacementBranch(b.transform, live);
+                bool bBranch = ExperimentalStaticEligibility.VisibleBranch(b.transform, live.transform);
                 if (a.GetType() != b.GetType() || aBranch != bBranch) return false;
                 // Colliders outside the active branch only need a matching type and branch flag.
                 // Their other settings are not compared.
@@ -138,6 +138,15 @@ namespace ValheimInstanceCombiner
             foreach (var group in root.GetComponentsInChildren<LODGroup>(true).Where(g => IsReplacementBranchForState(g.transform, root.gameObject, wearState)))
             { var lods = group.GetLODs(); foreach (var lod in lods) foreach (var renderer in lod.renderers) if (renderer != null) controlled.Add(renderer); if (lods.Length != 0) foreach (var renderer in lods[0].renderers) if (renderer != null) first.Add(renderer); }
             return root.GetComponentsInChildren<MeshFilter>(true).Where(f => { var m = f.GetComponent<MeshRenderer>(); return IsReplacementBranchForState(f.transform, root.gameObject, wearState) && m != null && (first.Contains(m) || (!controlled.Contains(m) && m.enabled)); });
+        }
+        /// <summary>
+        /// The colliders a replacement takes from a source in the given wear and fracture state: a
+        /// fracture state keeps its standing areas, otherwise the wear branch decides. The empty
+        /// stair colliders a bake skips are left out here as well.
+        /// </summary>
+        private static IEnumerable<Collider> ReplacementCollidersSnapshot(GameObject root, byte wearState, long fractureState)
+        {
+            return root.GetComponentsInChildren<Collider>(true).Where(c => c != null && !ExperimentalStaticEligibility.IsEmptyStairCollider(root, c) && (fractureState != 0 ? FractureBranch(c.transform, root, fractureState, false) : IsReplacementBranchForState(c.transform, root, wearState)));
         }
         private void BuildExpandedStaticShadows(GameObject root, List<BakedRecord> rows)
         {

@@ -20,7 +20,7 @@ namespace ValheimInstanceCombiner
         /// </summary>
         private static (Mesh Mesh, Material Material) ResolveRecordedGpuSource(RawGpuGroup raw, List<BakedRecord> cellRecords)
         {
-            var primary = ResolveGpuSource(
+            (Mesh Mesh, Material Material) primary = ResolveGpuSource(
                 raw.meshName,
                 raw.vertexCount,
                 raw.subMeshCount,
@@ -111,6 +111,16 @@ namespace ValheimInstanceCombiner
                 return;
             }
             body.angularVelocity = value;
+        }
+
+        /// <summary>
+        /// The settings live in PUP_FPS.cfg in the loader's config folder, named like the PUP_FPS
+        /// cache folder rather than after the plugin id. The file is written when it is opened,
+        /// and again as each new key is bound.
+        /// </summary>
+        private static ConfigFile OpenPupConfiguration()
+        {
+            return new ConfigFile(Path.Combine(Paths.ConfigPath, "PUP_FPS.cfg"), true);
         }
 
         private void ConfigureHotkeys(ConfigFile config)

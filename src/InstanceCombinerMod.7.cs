@@ -8,7 +8,6 @@ using UnityEngine.Rendering;
 
 namespace ValheimInstanceCombiner
 {
-    [BepInPlugin("com.pup.instancecombiner.safe", "PUP FPS", "1.0.38")]
     public partial class InstanceCombinerMod : BaseUnityPlugin
     {
         private void UpdateMultiplayerCacheLoadingProgress()

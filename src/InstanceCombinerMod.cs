@@ -81,7 +81,7 @@ namespace ValheimInstanceCombiner {
         private const string RestorePendingCacheId = "RESTORE_PENDING";
         private static Dictionary<string, Mesh> meshAssetCache;
         private static Dictionary<string, Material> materialAssetCache;
-        private static Dictionary<string, (Mesh, Material)> gpuSourceCache;
+        private static Dictionary<string, (Mesh mesh, Material material)> gpuSourceCache;
         private static bool gpuSourceCacheBuilding;
         private bool startupVisualBatchRevealed;
         private bool visualWarmupRunning;
@@ -181,8 +181,6 @@ namespace ValheimInstanceCombiner {
         private Vector2Int multiplayerSpawnSafetyCell;
         private float multiplayerSpawnSafetyY;
         private float nextPlantSupportMaintenance;
-        private int remoteRestoreWorkCount;
-        private long remoteRestoreWorkStarted;
         private Dictionary<string, List<ZDO>> remoteRestoreFallback;
         private ZDOMan remoteRestoreFallbackOwner;
         private bool remoteRestoreFallbackBuilding;

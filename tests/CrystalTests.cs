@@ -1,0 +1,119 @@
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine;
+using ValheimInstanceCombiner;
+using Xunit;
+
+public class CrystalTests
+{
+    static Camera CameraAtOrigin()
+    {
+        var camera = new GameObject("camera").AddComponent<Camera>();
+        camera.aspect = 1f;
+        return camera;
+    }
+
+    static Mesh Pane()
+    {
+        var mesh = new Mesh();
+        mesh.vertices = new[] { new Vector3(-0.5f, -0.5f, 0f), new Vector3(0.5f, -0.5f, 0f), new Vector3(0.5f, 0.5f, 0f), new Vector3(-0.5f, 0.5f, 0f) };
+        mesh.triangles = new[] { 0, 1, 2, 0, 2, 3 };
+        mesh.RecalculateBounds();
+        return mesh;
+    }
+
+    static Matrix4x4 At(float x, float z) => Matrix4x4.TRS(new Vector3(x, 0f, z), Quaternion.identity, Vector3.one);
+
+    [Fact]
+    public void PlannerMergesSeparatePanesAndOrdersOverlapsBackToFront()
+    {
+        Camera camera = CameraAtOrigin();
+        var planner = new CrystalBatchPlanner();
+        var apart = new List<Matrix4x4> { At(-3f, 10f), At(3f, 10f), At(0f, -10f) };
+        List<CrystalBatchPlanner.Batch> merged = planner.Plan(camera, Pane(), apart, new Bounds[0]);
+        // Side-by-side panes share one batch; the pane behind the camera is culled.
+        Assert.Single(merged);
+        Assert.Equal(2, merged[0].matrices.Count);
+
+        var stacked = new List<Matrix4x4> { At(0f, 10f), At(0f, 20f) };
+        List<CrystalBatchPlanner.Batch> ordered = new CrystalBatchPlanner().Plan(camera, Pane(), stacked, new Bounds[0]);
+        Assert.Equal(2, ordered.Count);
+        Assert.Equal(20f, ordered[0].matrices[0].m23);
+        Assert.Equal(10f, ordered[1].matrices[0].m23);
+    }
+
+    [Fact]
+    public void PlannerSplitsOnCompatibilityAndExternalObjects()
+    {
+        Camera camera = CameraAtOrigin();
+        var panes = new List<Matrix4x4> { At(-3f, 30f), At(3f, 10f) };
+        List<CrystalBatchPlanner.Batch> keyed = new CrystalBatchPlanner().Plan(camera, Pane(), panes, new Bounds[0],
+            null, m => m.m03 < 0f ? "left" : "right");
+        Assert.Equal(2, keyed.Count);
+        Assert.Equal("left", keyed[0].compatibility);
+
+        Assert.Single(new CrystalBatchPlanner().Plan(camera, Pane(), panes, new Bounds[0]));
+        // A transparent object between the far pane and the near one, covering the near pane,
+        // must be drawn between them, so the panes cannot share one draw.
+        var external = new[] { new Bounds(new Vector3(3f, 0f, 20f), new Vector3(4f, 4f, 1f)) };
+        Assert.Equal(2, new CrystalBatchPlanner().Plan(camera, Pane(), panes, external).Count);
+    }
+
+    [Fact]
+    public void BoundsIndexCollectsVisibleCellsAndFollowsMoves()
+    {
+        var index = new CrystalBoundsIndex();
+        index.Set(1, new Bounds(new Vector3(5f, 0f, 5f), Vector3.one));
+        index.Set(2, new Bounds(new Vector3(100f, 0f, 5f), Vector3.one));
+        var all = new List<Bounds>();
+        index.Collect(b => true, all);
+        Assert.Equal(2, all.Count);
+
+        var near = new List<Bounds>();
+        index.Collect(b => b.center.x < 50f, near);
+        Assert.Equal(new[] { 5f }, near.Select(b => b.center.x));
+
+        index.Set(2, new Bounds(new Vector3(6f, 0f, 5f), Vector3.one));
+        index.Remove(1);
+        near.Clear();
+        index.Collect(b => b.center.x < 50f, near);
+        Assert.Equal(new[] { 6f }, near.Select(b => b.center.x));
+    }
+
+    [Fact]
+    public void BarriersFindNearestOverlapAndHighestBatch()
+    {
+        var external = new CrystalExternalBarriers();
+        object owner = new object();
+        external.Add(0.1f, 0.4f, 0.1f, 0.4f, 5f);
+        external.Add(0.1f, 0.4f, 0.1f, 0.4f, 3f, owner);
+        external.Add(0.6f, 0.9f, 0.6f, 0.9f, 1f);
+        external.Add(0f, 1f, 0f, 1f, float.NaN);
+        external.Sort();
+        Assert.Equal(3, external.Count);
+        Assert.Equal(3f, external.Limit(0.2f, 0.3f, 0.2f, 0.3f, 2f));
+        Assert.Equal(5f, external.Limit(0.2f, 0.3f, 0.2f, 0.3f, 2f, owner));
+        Assert.Equal(float.PositiveInfinity, external.Limit(0.45f, 0.55f, 0.45f, 0.55f, 0f));
+        Assert.True(external.MaySeparate(2f, 4f));
+        Assert.False(external.MaySeparate(3.5f, 4f));
+
+        var overlap = new CrystalOverlapBarriers();
+        overlap.Add(0.1f, 0.5f, 0.1f, 0.5f, 0);
+        overlap.Add(0.3f, 0.6f, 0.3f, 0.6f, 2);
+        Assert.Equal(2, overlap.Find(0.35f, 0.4f, 0.35f, 0.4f));
+        Assert.Equal(0, overlap.Find(0.1f, 0.2f, 0.1f, 0.2f));
+        Assert.Equal(-1, overlap.Find(0.8f, 0.9f, 0.8f, 0.9f));
+
+        Assert.Equal(1, CrystalTransparencyIntervals.Find(new List<float> { 1f, 2f, 2f, 4f }, 2f));
+        Assert.Equal(4, CrystalTransparencyIntervals.Find(new List<float> { 1f, 2f, 2f, 4f }, 9f));
+    }
+
+    [Fact]
+    public void LightTestMeasuresDistanceToTheBox()
+    {
+        var box = new Bounds(Vector3.zero, new Vector3(2f, 2f, 2f));
+        Assert.True(CrystalLightTest.Intersects(box, box.center, box.extents, new Vector3(2.5f, 0f, 0f), 4f, 0f));
+        Assert.False(CrystalLightTest.Intersects(box, box.center, box.extents, new Vector3(3.5f, 0f, 0f), 4f, 0f));
+        Assert.False(CrystalLightTest.Intersects(box, box.center, box.extents, new Vector3(2.5f, 2.5f, 2.5f), 4f, 0f));
+    }
+}

@@ -342,7 +342,7 @@ namespace ValheimInstanceCombiner
                 CreateInitialGuardBounds(cellRecords),
                 candidates);
             BuildRemoteCandidateIndex(remote.cell, candidates);
-            GameObject clusterRoot = null;
+            GameObject clusterRoot = null, previousRoot = null;
             List<BakeJob> jobs = null;
             int materialCount = 0;
             int physicsGenerationAtSubmit = localBakeWorkGeneration;
@@ -362,7 +362,9 @@ namespace ValheimInstanceCombiner
                 clusterRoot = new GameObject($"PUP_FPS_Client_{remote.cell.x}_{remote.cell.y}");
                 clusterRoot.transform.position = Vector3.zero;
                 // The root is registered before the bake is awaited, so selection and provisional
-                // checks treat the cell as occupied while the bake runs.
+                // checks treat the cell as occupied while the bake runs. The root it displaces is
+                // kept, to be retired by the handoff or put back if the build fails.
+                clusters.TryGetValue(remote.cell, out previousRoot);
                 clusters[remote.cell] = clusterRoot;
                 Task<BakeOutput> task = Task.Run(() => RunBake(remote.cell, candidates, guardBounds, false), bakeCts.Token);
                 while (!task.IsCompleted)
@@ -398,6 +400,7 @@ namespace ValheimInstanceCombiner
                         remote.cacheId,
                         remote.cell,
                         clusterRoot,
+                        previousRoot,
                         EncapsulateLocalBakeBounds(guardBounds, output.Candidates),
                         buildGeneration,
                         totalActiveWorldSources > MaximumCompleteVisualSources,
@@ -531,7 +534,12 @@ namespace ValheimInstanceCombiner
             // exact records.
             if (clusterRoot != null && !built)
             {
-                Destroy(clusterRoot);
+                if (clusters.TryGetValue(remote.cell, out GameObject registered) && ReferenceEquals(registered, clusterRoot))
+                {
+                    if (previousRoot != null) clusters[remote.cell] = previousRoot;
+                    else clusters.Remove(remote.cell);
+                }
+                DestroyRemoteBuildRoot(clusterRoot);
                 clusterRoot = null;
                 if (hardRoot != null)
                 {

@@ -192,7 +192,8 @@ namespace ValheimInstanceCombiner
         /// <summary>
         /// Turns a bake's descriptors into instanced draw groups under the build's root, then waits
         /// for the core's evidence that the cell's physics is built. It validates the root against
-        /// that evidence and hands it on to be published; anything stale or failed is dropped.
+        /// that evidence and hands it on to be published, which retires the root and groups it
+        /// replaces; anything stale or failed is dropped.
         /// </summary>
         private sealed class RemoteClusterHandle
         {
@@ -201,12 +202,13 @@ namespace ValheimInstanceCombiner
             private readonly string cacheId;
             private readonly Vector2Int cell;
             private readonly GameObject root;
+            private readonly GameObject previousRoot;
             private readonly int generation;
             private readonly int physicsGeneration;
             private readonly List<GpuDrawGroup> groups = new List<GpuDrawGroup>();
 
             public RemoteClusterHandle(InstanceCombinerMod mod, string label, string cacheId, Vector2Int cell, GameObject root,
-                Bounds bounds, int generation, bool reducedVisual, int physicsGeneration, bool physicsCurrent, bool provisional,
+                GameObject previousRoot, Bounds bounds, int generation, bool reducedVisual, int physicsGeneration, bool physicsCurrent, bool provisional,
                 List<BakedArtifactCache.Descriptor> descriptors)
             {
                 this.mod = mod;
@@ -214,6 +216,7 @@ namespace ValheimInstanceCombiner
                 this.cacheId = cacheId;
                 this.cell = cell;
                 this.root = root;
+                this.previousRoot = previousRoot;
                 this.generation = generation;
                 this.physicsGeneration = physicsGeneration;
                 foreach (BakedArtifactCache.Descriptor descriptor in descriptors)
@@ -277,14 +280,14 @@ namespace ValheimInstanceCombiner
                 // visual is published now.
                 if (!mod.multiplayerRemoteServerDedicated)
                 {
-                    mod.PublishRemoteFinalVisual(cell, root, groups, null, previousGroups);
+                    mod.PublishRemoteFinalVisual(cell, root, groups, previousRoot, previousGroups);
                     yield break;
                 }
                 if (mod.multiplayerPendingFinalVisualHandoffs.TryGetValue(cell, out RemoteFinalVisualHandoff stale))
                     mod.DestroyPendingRemoteFinalVisualHandoff(stale);
                 mod.multiplayerPendingFinalVisualHandoffs[cell] = new RemoteFinalVisualHandoff
                 {
-                    root = root, groups = groups, previousGroups = previousGroups,
+                    root = root, groups = groups, previousRoot = previousRoot, previousGroups = previousGroups,
                     queuedFrame = Time.frameCount, queuedTime = Time.realtimeSinceStartup
                 };
             }

@@ -1,0 +1,346 @@
+// A console host that plays the plugin loader's and the game's part: it loads the plugin, builds a
+// world from a world file in the game's stand-in classes, and runs frames on commands read from
+// standard input. It holds no logic of the plugin's.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using BepInEx;
+using UnityEngine;
+
+namespace Example
+{
+    public static class Program
+    {
+        const float FrameTime = 1f / 60f;
+        // Parked objects lie near x, z = 1,900,000; nothing of a world is that far out.
+        const float ParkedDistance = 1000000f;
+        const long WorldUserId = 1;
+        const int MaxLoadingFrames = 3600;
+
+        static World s_world;
+        // Kept past quit, when the game's singletons are gone, to report where the pieces are left.
+        static ZDOMan s_zdoMan;
+        static readonly List<ZDOID> s_pieceIds = new List<ZDOID>();
+        static Player s_player;
+        static Camera s_mainCamera;
+        static Camera s_skyCamera;
+        static List<string> s_lastLabels = new List<string>();
+        static List<DrawRecord> s_lastDraws = new List<DrawRecord>();
+
+        public static int Main(string[] args)
+        {
+            string worldPath = null;
+            string configPath = null;
+            for (int i = 0; i < args.Length; i++)
+            {
+                // Multiplayer roles (--listen PORT, --connect PORT, --dedicated, --admin) come here.
+                switch (args[i])
+                {
+                    case "--world" when i + 1 < args.Length: worldPath = args[++i]; break;
+                    case "--config" when i + 1 < args.Length: configPath = args[++i]; break;
+                    default:
+                        Console.Error.WriteLine("Unknown argument: " + args[i]);
+                        return Usage();
+                }
+            }
+            if (worldPath == null || configPath == null) return Usage();
+            try
+            {
+                s_world = World.Load(worldPath);
+            }
+            catch (Exception e) when (e is IOException || e is FormatException)
+            {
+                Console.Error.WriteLine("[Error] " + e.Message);
+                return 2;
+            }
+
+            Application.logMessageReceived += OnLog;
+            Directory.CreateDirectory(configPath);
+            Paths.ConfigPath = Path.GetFullPath(configPath);
+            if (!LoadPlugins()) return 3;
+            StartGame();
+
+            string line;
+            while ((line = Console.ReadLine()) != null)
+            {
+                line = line.Trim();
+                if (line.Length == 0 || line.StartsWith("#")) continue;
+                if (line == "quit") break;
+                try
+                {
+                    RunCommand(line.Split((char[])null, StringSplitOptions.RemoveEmptyEntries));
+                }
+                catch (Exception e)
+                {
+                    Console.WriteLine("[Error] " + line + ": " + e.Message);
+                }
+            }
+            Quit();
+            return 0;
+        }
+
+        static int Usage()
+        {
+            Console.Error.WriteLine("Usage: Example --world FILE --config DIR");
+            return 1;
+        }
+
+        // As the loader does: every plugin class of the plugin assembly goes on one GameObject, and
+        // its Awake runs as it is added.
+        static bool LoadPlugins()
+        {
+            Assembly assembly = Assembly.Load("InstanceCombiner");
+            var manager = new GameObject("BepInEx_Manager");
+            int loaded = 0;
+            foreach (Type type in assembly.GetTypes())
+            {
+                if (type.IsAbstract || !typeof(BaseUnityPlugin).IsAssignableFrom(type)) continue;
+                BepInPlugin metadata = type.GetCustomAttribute<BepInPlugin>();
+                if (metadata == null) continue;
+                manager.AddComponent(type);
+                Console.WriteLine("[Host] Loaded plugin " + metadata.Name + " " + metadata.Version + " (" + metadata.GUID + ")");
+                loaded++;
+            }
+            if (loaded == 0) Console.WriteLine("[Error] No plugin class found in " + assembly.GetName().Name);
+            return loaded > 0;
+        }
+
+        // The game's singletons, the world, the player and the cameras, in the order the game
+        // brings them up.
+        static void StartGame()
+        {
+            ZNet.IsSinglePlayer = true;
+            var main = new GameObject("_GameMain");
+            ZNet znet = main.AddComponent<ZNet>();
+            znet.m_worldName = s_world.Name;
+            znet.m_worldUID = s_world.Uid;
+            znet.m_onSaveWorld = OnSaveWorld;
+            main.AddComponent<ZNetScene>();
+            main.AddComponent<ZoneSystem>();
+            Game game = main.AddComponent<Game>();
+            main.AddComponent<Pathfinding>();
+            main.AddComponent<GraphicsSettingsManager>();
+            var ui = new GameObject("_GameUI");
+            ui.AddComponent<Hud>();
+            ui.AddComponent<MessageHud>();
+
+            // Terrain stands in as one large box whose top is y = 0.
+            var ground = new GameObject("Ground");
+            var groundBox = ground.AddComponent<BoxCollider>();
+            groundBox.center = new Vector3(0f, -0.5f, 0f);
+            groundBox.size = new Vector3(100000f, 1f, 100000f);
+
+            foreach (PrefabSpec spec in s_world.Prefabs) ZNetScene.instance.AddPrefab(World.BuildPrefab(spec));
+            ZNetScene.instance.AddPrefab(BuildPlayerPrefab());
+            // Fixed ids from the file's order, so each run of a file gives the same ZDOs. The scene
+            // instantiates them (CreateObject) once their zone is loaded.
+            for (int i = 0; i < s_world.Pieces.Count; i++)
+            {
+                PieceSpec piece = s_world.Pieces[i];
+                var id = new ZDOID(WorldUserId, (uint)(i + 1));
+                ZDO zdo = ZDOMan.instance.CreateNewZDO(id, piece.Position, piece.Prefab.GetStableHashCode());
+                zdo.SetRotation(Quaternion.Euler(0f, piece.RotationY, 0f));
+                if (!float.IsNaN(piece.Health)) zdo.Set(ZDOVars.s_health, piece.Health);
+                s_pieceIds.Add(id);
+            }
+            Quaternion playerRotation = Quaternion.Euler(0f, s_world.PlayerRotationY, 0f);
+            game.m_playerProfile.m_haveLogoutPoint = true;
+            game.m_playerProfile.m_logoutPoint = s_world.PlayerPosition;
+            znet.LoadWorld();
+            Console.WriteLine("[Host] World " + s_world.Name + " (" + s_world.Uid + "): " + s_world.Prefabs.Count + " prefabs, " + s_world.Pieces.Count + " pieces");
+
+            ZDO playerZdo = ZDOMan.instance.CreateNewZDO(s_world.PlayerPosition, "Player".GetStableHashCode());
+            playerZdo.Persistent = false;
+            playerZdo.SetRotation(playerRotation);
+            s_zdoMan = ZDOMan.instance;
+            s_player = ZNetScene.instance.CreateObject(playerZdo).GetComponent<Player>();
+            s_player.OnSpawned();
+            Console.WriteLine("[Host] Player spawned at " + Format(s_player.transform.position));
+
+            var cameraObject = new GameObject("Main Camera") { tag = "MainCamera" };
+            s_mainCamera = cameraObject.AddComponent<Camera>();
+            // Precipitation masks are drawn into this camera, which looks down on the player.
+            s_skyCamera = new GameObject("SkyAlphaCamera").AddComponent<Camera>();
+            s_skyCamera.orthographic = true;
+            s_skyCamera.orthographicSize = 64f;
+
+            // As behind the game's loading screen: frames run until the player's area is loaded
+            // and instantiated.
+            int frames = 0;
+            while (frames < MaxLoadingFrames && !ZNetScene.instance.IsAreaReady(s_player.transform.position))
+            {
+                RunFrame();
+                frames++;
+            }
+            Console.WriteLine("[Host] Area " + (frames < MaxLoadingFrames ? "ready" : "still not ready") + " after " + frames + " frames");
+        }
+
+        static GameObject BuildPlayerPrefab()
+        {
+            var go = new GameObject("Player");
+            go.SetActive(false);
+            // The character layer, out of the pieces' support mask.
+            go.layer = 9;
+            go.AddComponent<ZNetView>();
+            go.AddComponent<Rigidbody>();
+            var capsule = go.AddComponent<CapsuleCollider>();
+            capsule.center = new Vector3(0f, 1f, 0f);
+            go.AddComponent<Player>();
+            // After Player, so a teleport's move reaches the ZDO in the same fixed step.
+            go.AddComponent<ZSyncTransform>();
+            return go;
+        }
+
+        static void RunCommand(string[] w)
+        {
+            switch (w[0])
+            {
+                case "key":
+                    Input.PressKey(Enum.Parse<KeyCode>(w[1], true));
+                    RunFrame();
+                    break;
+                case "frames":
+                    int count = int.Parse(w[1], CultureInfo.InvariantCulture);
+                    var draws = new List<DrawRecord>();
+                    for (int i = 0; i < count; i++)
+                    {
+                        RunFrame();
+                        draws.AddRange(s_lastDraws);
+                    }
+                    PrintDraws("[Draws] " + count + " frames", draws);
+                    break;
+                case "move":
+                    Vector3 position = ParseVector(w);
+                    s_player.transform.position = position;
+                    // The owner's sync would write this at the next fixed step; the scene must not
+                    // see the player outside its own zone before that.
+                    s_player.GetComponent<ZNetView>().GetZDO().SetPosition(position);
+                    Console.WriteLine("[Host] Player moved to " + Format(position));
+                    break;
+                case "teleport":
+                    bool started = s_player.TeleportTo(ParseVector(w), s_player.transform.rotation, true);
+                    Console.WriteLine("[Host] Teleport " + (started ? "started" : "refused"));
+                    break;
+                case "save":
+                    ZNet.instance.SaveWorld(false);
+                    break;
+                case "status":
+                    PrintStatus();
+                    break;
+                default:
+                    Console.WriteLine("[Error] Unknown command: " + string.Join(" ", w));
+                    break;
+            }
+        }
+
+        static void RunFrame()
+        {
+            FollowPlayer();
+            EngineLoop.Frame(FrameTime);
+            s_lastDraws = new List<DrawRecord>(Graphics.FrameDraws);
+            foreach (string label in GUI.FrameLabels)
+                if (!s_lastLabels.Contains(label)) Console.WriteLine("[Label] " + label);
+            s_lastLabels = new List<string>(GUI.FrameLabels);
+        }
+
+        // A third-person view behind and above the player, and the sky camera straight above.
+        static void FollowPlayer()
+        {
+            if (s_player == null) return;
+            Transform player = s_player.transform;
+            Vector3 eye = player.position + player.rotation * new Vector3(0f, 3f, -6f);
+            s_mainCamera.transform.SetPositionAndRotation(eye, Quaternion.LookRotation(player.position + Vector3.up * 1.5f - eye));
+            s_skyCamera.transform.SetPositionAndRotation(player.position + Vector3.up * 100f, Quaternion.Euler(90f, 0f, 0f));
+        }
+
+        static void Quit()
+        {
+            // As the game ends: OnApplicationQuit on every behaviour, then OnDestroy.
+            EngineLoop.Quit();
+            Console.WriteLine("[Host] Quit: " + CountPieces());
+        }
+
+        static void OnSaveWorld(bool sync)
+        {
+            Console.WriteLine("[Host] World saved: " + CountPieces());
+        }
+
+        static string CountPieces()
+        {
+            int home = 0, parked = 0;
+            foreach (ZDOID id in s_pieceIds)
+            {
+                ZDO zdo = s_zdoMan.GetZDO(id);
+                if (zdo == null) continue;
+                if (IsParked(zdo.GetPosition())) parked++;
+                else home++;
+            }
+            return home + " pieces home, " + parked + " parked";
+        }
+
+        static void PrintStatus()
+        {
+            Console.WriteLine("[Status] Frame " + Time.frameCount + ", player at " + Format(s_player.transform.position));
+            for (int i = 0; i < s_pieceIds.Count; i++)
+            {
+                string prefix = "[Status] Piece " + (i + 1) + " " + s_world.Pieces[i].Prefab + ": ";
+                ZDO zdo = s_zdoMan.GetZDO(s_pieceIds[i]);
+                if (zdo == null)
+                {
+                    Console.WriteLine(prefix + "destroyed");
+                    continue;
+                }
+                ZNetView view = ZNetScene.instance.FindInstance(zdo);
+                string renderers = "no instance";
+                if (view != null)
+                {
+                    MeshRenderer[] all = view.GetComponentsInChildren<MeshRenderer>(true);
+                    bool on = view.gameObject.activeInHierarchy && all.All(r => r.enabled);
+                    renderers = "renderers " + (on ? "on" : "off");
+                }
+                Console.WriteLine(prefix + Format(zdo.GetPosition()) + " " + (IsParked(zdo.GetPosition()) ? "parked" : "home") + ", " + renderers);
+            }
+            var roots = Resources.FindObjectsOfTypeAll<GameObject>()
+                .Where(go => go.transform.parent == null && go.name.StartsWith("PUP_", StringComparison.Ordinal)).ToList();
+            if (roots.Count == 0) Console.WriteLine("[Status] Plugin objects: none");
+            foreach (GameObject root in roots)
+                Console.WriteLine("[Status] Plugin object " + root.name + ": " + (root.activeInHierarchy ? "active" : "inactive") + ", " +
+                    root.GetComponentsInChildren<Transform>(true).Length + " objects, " +
+                    root.GetComponentsInChildren<MeshRenderer>(true).Count(r => r.enabled) + " renderers on, " +
+                    root.GetComponentsInChildren<Collider>(true).Count(c => c.enabled) + " colliders on");
+            PrintDraws("[Status] Last frame", s_lastDraws);
+        }
+
+        // Per kind, camera and layer: calls, instances and materials.
+        static void PrintDraws(string title, List<DrawRecord> draws)
+        {
+            if (draws.Count == 0)
+            {
+                Console.WriteLine(title + ": no draws");
+                return;
+            }
+            Console.WriteLine(title + ": " + draws.Count + " draw calls");
+            foreach (var group in draws.GroupBy(d => (d.kind, camera: d.camera != null ? d.camera.name : "all cameras", d.layer)))
+            {
+                string materials = string.Join(", ", group.Select(d => d.material.name.Length > 0 ? d.material.name : "(unnamed)").Distinct().OrderBy(n => n, StringComparer.Ordinal));
+                Console.WriteLine("  " + group.Key.kind + " (" + group.Key.camera + ", layer " + group.Key.layer + "): " +
+                    group.Count() + " calls, " + group.Sum(d => d.instanceCount) + " instances; materials " + materials);
+            }
+        }
+
+        static void OnLog(string condition, string stackTrace, LogType type)
+        {
+            if (type == LogType.Error || type == LogType.Exception || type == LogType.Assert)
+                Console.WriteLine("[Error] " + condition);
+        }
+
+        static bool IsParked(Vector3 p) => Math.Abs(p.x) > ParkedDistance || Math.Abs(p.z) > ParkedDistance;
+
+        static Vector3 ParseVector(string[] w) => new Vector3(World.ParseFloat(w[1]), World.ParseFloat(w[2]), World.ParseFloat(w[3]));
+
+        static string Format(Vector3 v) => string.Format(CultureInfo.InvariantCulture, "({0:0.##}, {1:0.##}, {2:0.##})", v.x, v.y, v.z);
+    }
+}

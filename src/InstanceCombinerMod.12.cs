@@ -476,7 +476,7 @@ namespace ValheimInstanceCombiner
                 }
                 return null;
             }
-            GameObject cluster = new GameObject(String.Format("TELSATRO_SafeCluster_{0}_{1}",
+            GameObject cluster = new GameObject(String.Format("PUP_SafeCluster_{0}_{1}",
                 cell.x, cell.y));
             cluster.transform.position = new Vector3(cell.x * CellSize, 0f, cell.y * CellSize);
             foreach (KeyValuePair<Vector2Int, Dictionary<string, MaterialCombineGroup>> tile
@@ -508,7 +508,7 @@ namespace ValheimInstanceCombiner
                 // dictionary order just above.
                 finalMesh.CombineMeshes(materialGroups.ToArray(), false, false, false);
                 finalMeshes.Add(finalMesh);
-                GameObject part = new GameObject(String.Format("TELSATRO_SubCluster_{0}_{1}",
+                GameObject part = new GameObject(String.Format("PUP_SubCluster_{0}_{1}",
                     tile.Key.x, tile.Key.y));
                 part.transform.SetParent(cluster.transform, false);
                 part.AddComponent<MeshFilter>().sharedMesh = finalMesh;

@@ -368,7 +368,31 @@ namespace ValheimInstanceCombiner
                 Mathf.Abs(matrix.m10)*e.x+Mathf.Abs(matrix.m11)*e.y+Mathf.Abs(matrix.m12)*e.z,
                 Mathf.Abs(matrix.m20)*e.x+Mathf.Abs(matrix.m21)*e.y+Mathf.Abs(matrix.m22)*e.z)*2f);
         }
-        private void BuildCrystalVisuals(GameObject root, IEnumerable<GpuDrawGroup> groups) { }
+        private void BuildCrystalVisuals(GameObject root, IEnumerable<GpuDrawGroup> groups)
+        {
+            if (!EnsureCrystalGroupedShader()) { BuildLegacyCrystalVisuals(root, groups); return; }
+            foreach (GpuDrawGroup group in groups)
+            {
+                if (!IsCrystalWindowGroup(group) || crystalBatches.ContainsKey(group)) continue;
+                var matrices = group.chunks.SelectMany(chunk => chunk).ToArray();
+                var state = new CrystalBatchState { root = root, source = group, matrices = matrices, bounds = matrices.Select(m => CrystalBounds(group.mesh, m)).ToArray(),
+                    reflectionRegion = new int[matrices.Length], paneReflectionKeys = new string[matrices.Length],
+                    material = new Material(group.material) { shader = crystalGroupedShader },
+                    singlePassMaterial = crystalSinglePassShader != null ? new Material(group.material) { shader = crystalSinglePassShader } : null };
+                var regions = new Dictionary<Vector2Int, int>();
+                for (int i = 0; i < matrices.Length; i++)
+                {
+                    Bounds pane = state.bounds[i];
+                    if (i == 0) state.combinedBounds = pane; else state.combinedBounds.Encapsulate(pane);
+                    // Panes share a reflection region per 16-unit square, the sub-cluster grid.
+                    var key = new Vector2Int(Mathf.FloorToInt(pane.center.x / 16f), Mathf.FloorToInt(pane.center.z / 16f));
+                    if (!regions.TryGetValue(key, out int region)) { regions[key] = region = state.reflectionRegions.Count; state.reflectionRegions.Add(new CrystalReflectionRegion { bounds = pane }); }
+                    state.reflectionRegions[region].bounds.Encapsulate(pane);
+                    state.reflectionRegion[i] = region;
+                }
+                crystalBatches[group] = state;
+            }
+        }
         private void ResetCrystalSubmission()
         {
             ResetLegacyCrystalSubmission();

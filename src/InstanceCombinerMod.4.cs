@@ -289,8 +289,7 @@ namespace ValheimInstanceCombiner
             if (root == null || (ZNet.instance != null && ZNet.instance.IsDedicated())) return;
             foreach (GpuDrawGroup group in groups)
             {
-                if (group == null || group.crystalRenderers != null || group.mesh == null || group.mesh.subMeshCount != 1 || group.subMesh != 0 || group.material == null) continue;
-                if (!NormalizeMaterialName(group.material.name).Equals("crystal_window", StringComparison.OrdinalIgnoreCase)) continue;
+                if (!IsCrystalWindowGroup(group) || group.crystalRenderers != null) continue;
                 group.crystalRenderers = new List<MeshRenderer>();
                 foreach (Matrix4x4[] chunk in group.chunks) foreach (Matrix4x4 worldMatrix in chunk)
                 {
@@ -313,6 +312,8 @@ namespace ValheimInstanceCombiner
                 BatchCrystalGeometry(root, group);
             }
         }
+        private static bool IsCrystalWindowGroup(GpuDrawGroup group) => group != null && group.mesh != null && group.mesh.subMeshCount == 1 && group.subMesh == 0 &&
+            group.material != null && NormalizeMaterialName(group.material.name).Equals("crystal_window", StringComparison.OrdinalIgnoreCase);
         private void BatchCrystalGeometry(GameObject root, GpuDrawGroup group)
         {
             // Static batching needs readable mesh data, and combining fewer than two renderers

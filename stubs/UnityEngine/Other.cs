@@ -199,9 +199,10 @@ namespace UnityEngine
 
     public sealed class AssetBundle : Object
     {
+        // Any bytes load, the plugin's blank placeholder bundle as well.
         public static AssetBundle LoadFromMemory(byte[] binary)
         {
-            return binary == null || binary.Length == 0 ? null : new AssetBundle { name = "AssetBundle" };
+            return binary == null ? null : new AssetBundle { name = "AssetBundle" };
         }
 
         // Any requested shader is present, named after the requested asset path.

@@ -116,4 +116,35 @@ public class CrystalTests
         Assert.False(CrystalLightTest.Intersects(box, box.center, box.extents, new Vector3(3.5f, 0f, 0f), 4f, 0f));
         Assert.False(CrystalLightTest.Intersects(box, box.center, box.extents, new Vector3(2.5f, 2.5f, 2.5f), 4f, 0f));
     }
+
+    [Fact]
+    public void SinglePassPlanRunsBackToFrontAndSplitsOnKeysExternalsAndTheDrawCap()
+    {
+        Camera camera = CameraAtOrigin();
+        Matrix4x4[] panes = { At(0f, 10f), At(0f, 30f), At(0f, 20f) };
+        Bounds[] bounds = panes.Select(m => new Bounds(m.GetColumn(3), Vector3.one)).ToArray();
+        string[] keys = { "a", "a", "a" };
+        Mesh mesh = Pane();
+        var planner = new CrystalBatchPlanner { AllowSinglePass = true, KnownAllUnlit = true };
+        // Panes overlapping on screen still share one draw, farthest first.
+        List<CrystalBatchPlanner.Batch> one = planner.PlanIndexed(camera, mesh, panes, bounds, keys, new Bounds[0]);
+        Assert.Single(one);
+        Assert.True(one[0].singlePass);
+        Assert.Equal(new[] { 30f, 20f, 10f }, one[0].matrices.Select(m => m.m23));
+
+        // The plan is kept for the same matrices until the keys are declared changed.
+        keys[2] = "b";
+        Assert.Single(planner.PlanIndexed(camera, mesh, panes, bounds, keys, new Bounds[0]));
+        planner.InvalidateCompatibility();
+        Assert.Equal(new[] { "a", "b", "a" }, planner.PlanIndexed(camera, mesh, panes, bounds, keys, new Bounds[0]).Select(b => b.compatibility));
+
+        var external = new[] { new Bounds(new Vector3(0f, 0f, 25f), new Vector3(4f, 4f, 1f)) };
+        var split = new CrystalBatchPlanner { AllowSinglePass = true, KnownAllUnlit = true }
+            .PlanIndexed(camera, Pane(), panes, bounds, new[] { "a", "a", "a" }, external);
+        Assert.Equal(new[] { 1, 2 }, split.Select(b => b.matrices.Count));
+
+        Matrix4x4[] many = Enumerable.Range(0, 1100).Select(i => At(i * 0.001f, 10f + i * 0.01f)).ToArray();
+        var capped = new CrystalBatchPlanner { AllowSinglePass = true, KnownAllUnlit = true }.Plan(camera, Pane(), many, new Bounds[0]);
+        Assert.Equal(new[] { 1023, 77 }, capped.Select(b => b.matrices.Count));
+    }
 }

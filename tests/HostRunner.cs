@@ -39,4 +39,12 @@ public static class HostRunner
         process.WaitForExit();
         return new Result { ExitCode = exited ? process.ExitCode : -1, TimedOut = !exited, Output = output.Result, Errors = errors.Result };
     }
+
+    // Runs the host on a world under tests/worlds with a fresh config folder, deleted afterwards.
+    public static Result RunFresh(string worldFile, params string[] commands)
+    {
+        string config = Path.Combine(Path.GetTempPath(), "host-test-" + Guid.NewGuid().ToString("N"));
+        try { return Run(Path.Combine(WorldsDir(), worldFile), config, commands); }
+        finally { if (Directory.Exists(config)) Directory.Delete(config, true); }
+    }
 }

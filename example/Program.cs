@@ -7,6 +7,9 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Collections.Concurrent;
+using System.Diagnostics;
+using System.Threading;
 using BepInEx;
 using UnityEngine;
 
@@ -29,6 +32,14 @@ namespace Example
         static Camera s_skyCamera;
         static List<string> s_lastLabels = new List<string>();
         static List<DrawRecord> s_lastDraws = new List<DrawRecord>();
+        // Multiplayer role from the start arguments: a port to listen on (a server) or to connect to
+        // (a guest); a networked run keeps running frames while it waits for commands.
+        static int s_listenPort, s_connectPort;
+        static bool s_dedicated, s_admin;
+        static ConcurrentQueue<string> s_commands;
+        static volatile bool s_inputEnded;
+        static readonly Stopwatch s_clock = Stopwatch.StartNew();
+        static double s_nextFrameAt;
 
         public static int Main(string[] args)
         {
@@ -41,12 +52,16 @@ namespace Example
                 {
                     case "--world" when i + 1 < args.Length: worldPath = args[++i]; break;
                     case "--config" when i + 1 < args.Length: configPath = args[++i]; break;
+                    case "--listen" when i + 1 < args.Length: s_listenPort = int.Parse(args[++i], CultureInfo.InvariantCulture); break;
+                    case "--connect" when i + 1 < args.Length: s_connectPort = int.Parse(args[++i], CultureInfo.InvariantCulture); break;
+                    case "--dedicated": s_dedicated = true; break;
+                    case "--admin": s_admin = true; break;
                     default:
                         Console.Error.WriteLine("Unknown argument: " + args[i]);
                         return Usage();
                 }
             }
-            if (worldPath == null || configPath == null) return Usage();
+            if (worldPath == null || configPath == null || (s_listenPort != 0 && s_connectPort != 0) || (s_dedicated && s_listenPort == 0)) return Usage();
             try
             {
                 s_world = World.Load(worldPath);
@@ -58,13 +73,16 @@ namespace Example
             }
 
             Application.logMessageReceived += OnLog;
+            // A dedicated server renders nothing.
+            if (s_dedicated) SystemInfo.graphicsDeviceType = UnityEngine.Rendering.GraphicsDeviceType.Null;
+            if (s_listenPort != 0 || s_connectPort != 0) StartReadingCommands();
             Directory.CreateDirectory(configPath);
             Paths.ConfigPath = Path.GetFullPath(configPath);
             if (!LoadPlugins()) return 3;
             StartGame();
 
             string line;
-            while ((line = Console.ReadLine()) != null)
+            while ((line = ReadCommand()) != null)
             {
                 line = line.Trim();
                 if (line.Length == 0 || line.StartsWith("#")) continue;
@@ -84,7 +102,7 @@ namespace Example
 
         static int Usage()
         {
-            Console.Error.WriteLine("Usage: Example --world FILE --config DIR");
+            Console.Error.WriteLine("Usage: Example --world FILE --config DIR [--listen PORT [--dedicated] | --connect PORT [--admin]]");
             return 1;
         }
 
@@ -112,9 +130,11 @@ namespace Example
         // brings them up.
         static void StartGame()
         {
-            ZNet.IsSinglePlayer = true;
+            ZNet.IsSinglePlayer = s_listenPort == 0 && s_connectPort == 0;
             var main = new GameObject("_GameMain");
             ZNet znet = main.AddComponent<ZNet>();
+            znet.m_isServer = s_connectPort == 0;
+            znet.m_isDedicated = s_dedicated;
             znet.m_worldName = s_world.Name;
             znet.m_worldUID = s_world.Uid;
             znet.m_onSaveWorld = OnSaveWorld;
@@ -141,6 +161,12 @@ namespace Example
             {
                 PieceSpec piece = s_world.Pieces[i];
                 var id = new ZDOID(WorldUserId, (uint)(i + 1));
+                // A guest gets the world's ZDOs from the server's ZDO data.
+                if (s_connectPort != 0)
+                {
+                    s_pieceIds.Add(id);
+                    continue;
+                }
                 ZDO zdo = ZDOMan.instance.CreateNewZDO(id, piece.Position, piece.Prefab.GetStableHashCode());
                 zdo.SetRotation(Quaternion.Euler(0f, piece.RotationY, 0f));
                 if (!float.IsNaN(piece.Health)) zdo.Set(ZDOVars.s_health, piece.Health);
@@ -149,8 +175,16 @@ namespace Example
             Quaternion playerRotation = Quaternion.Euler(0f, s_world.PlayerRotationY, 0f);
             game.m_playerProfile.m_haveLogoutPoint = true;
             game.m_playerProfile.m_logoutPoint = s_world.PlayerPosition;
-            znet.LoadWorld();
+            if (s_connectPort == 0) znet.LoadWorld();
             Console.WriteLine("[Host] World " + s_world.Name + " (" + s_world.Uid + "): " + s_world.Prefabs.Count + " prefabs, " + s_world.Pieces.Count + " pieces");
+            if (s_dedicated)
+            {
+                // A dedicated server has no player and no cameras; its world streams in around
+                // its guests.
+                s_zdoMan = ZDOMan.instance;
+                ZLink.Listen(s_listenPort);
+                return;
+            }
 
             ZDO playerZdo = ZDOMan.instance.CreateNewZDO(s_world.PlayerPosition, "Player".GetStableHashCode());
             playerZdo.Persistent = false;
@@ -167,10 +201,12 @@ namespace Example
             s_skyCamera.orthographic = true;
             s_skyCamera.orthographicSize = 64f;
 
+            if (s_listenPort != 0) ZLink.Listen(s_listenPort);
+            if (s_connectPort != 0) ZLink.Connect(s_connectPort, s_admin);
             // As behind the game's loading screen: frames run until the player's area is loaded
-            // and instantiated.
+            // and instantiated (on a guest, once the server's ZDO data has come).
             int frames = 0;
-            while (frames < MaxLoadingFrames && !ZNetScene.instance.IsAreaReady(s_player.transform.position))
+            while (frames < MaxLoadingFrames && (!ZNetScene.instance.IsAreaReady(s_player.transform.position) || (s_connectPort != 0 && ZLink.s_zdoReceived == 0)))
             {
                 RunFrame();
                 frames++;
@@ -238,6 +274,14 @@ namespace Example
 
         static void RunFrame()
         {
+            if (s_commands != null)
+            {
+                // A networked run keeps to real time, so both sides' clocks and timeouts agree.
+                double wait = s_nextFrameAt - s_clock.Elapsed.TotalSeconds;
+                if (wait > 0) Thread.Sleep(TimeSpan.FromSeconds(wait));
+                s_nextFrameAt = Math.Max(s_nextFrameAt, s_clock.Elapsed.TotalSeconds) + FrameTime;
+                ZLink.Pump();
+            }
             FollowPlayer();
             EngineLoop.Frame(FrameTime);
             s_lastDraws = new List<DrawRecord>(Graphics.FrameDraws);
@@ -254,6 +298,31 @@ namespace Example
             Vector3 eye = player.position + player.rotation * new Vector3(0f, 3f, -6f);
             s_mainCamera.transform.SetPositionAndRotation(eye, Quaternion.LookRotation(player.position + Vector3.up * 1.5f - eye));
             s_skyCamera.transform.SetPositionAndRotation(player.position + Vector3.up * 100f, Quaternion.Euler(90f, 0f, 0f));
+        }
+
+        // Standard input is read on its own thread in a networked run, so frames go on between
+        // commands.
+        static void StartReadingCommands()
+        {
+            s_commands = new ConcurrentQueue<string>();
+            new Thread(() =>
+            {
+                string line;
+                while ((line = Console.ReadLine()) != null) s_commands.Enqueue(line);
+                s_inputEnded = true;
+            }) { IsBackground = true }.Start();
+        }
+
+        static string ReadCommand()
+        {
+            if (s_commands == null) return Console.ReadLine();
+            string line;
+            while (!s_commands.TryDequeue(out line))
+            {
+                if (s_inputEnded && s_commands.IsEmpty) return null;
+                RunFrame();
+            }
+            return line;
         }
 
         static void Quit()
@@ -283,7 +352,10 @@ namespace Example
 
         static void PrintStatus()
         {
-            Console.WriteLine("[Status] Frame " + Time.frameCount + ", player at " + Format(s_player.transform.position));
+            Console.WriteLine("[Status] Frame " + Time.frameCount + ", player " + (s_player != null ? "at " + Format(s_player.transform.position) : "none"));
+            if (s_commands != null)
+                Console.WriteLine("[Status] Link: " + ZNet.instance.GetConnectedPeers().Count + " peers; ZDO data sent " + ZLink.s_zdoSent + " (largest " + ZLink.s_largestZdoSent +
+                    " bytes), received " + ZLink.s_zdoReceived + " (largest " + ZLink.s_largestZdoReceived + " bytes)");
             for (int i = 0; i < s_pieceIds.Count; i++)
             {
                 string prefix = "[Status] Piece " + (i + 1) + " " + s_world.Pieces[i].Prefab + ": ";

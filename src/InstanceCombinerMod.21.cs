@@ -528,6 +528,7 @@ namespace ValheimInstanceCombiner
                     materialCount,
                     ownerCount,
                     cellRecords.Count);
+                StartCoroutine(EnsureRemoteLateOriginalsHidden(remote, cellRecords, buildGeneration));
             }
             // A failed build undoes the cluster, the made count, the artifact, the cache id and
             // the baked-cell mark. The retry is cleared only when the manifest still matches these

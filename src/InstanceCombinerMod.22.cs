@@ -348,6 +348,8 @@ namespace ValheimInstanceCombiner
                     if (multiplayerPendingChunkAcks.Remove(chunkAckKey)) yield break;
                     next += MultiplayerRecordBatchSize;
                 }
+                // The cell's cache files follow the records; their completion ends the guest's request.
+                yield return SendCellFiles(peer, cell, cacheId);
             }
             finally { multiplayerSendingPeers.Remove(peer); }
         }

@@ -190,6 +190,8 @@ namespace ValheimInstanceCombiner
             ready.Write(cell.x); ready.Write(cell.y); ready.Write(MetadataAckName); ready.Write(-1L);
             ZNetPeer server=ZNet.instance!=null?ZNet.instance.GetServerPeer():null;
             if(server!=null) multiplayerRpc.InvokeRoutedRPC(server.m_uid,RpcCellAck,ready);
+            // A transfer of no files, as from a server that keeps no cache files, is complete once announced.
+            if(count==0){ multiplayerIncomingTransfer=null; multiplayerRequestedCells.Remove(cell); multiplayerOutstandingRequest=null; nextMultiplayerCellRequestAllowed=Time.realtimeSinceStartup+1.0f; multiplayerPendingLoadCells.Add(cell); }
         }
         private void RpcMultiplayerCellChunk(long sender,ZPackage package)
         {

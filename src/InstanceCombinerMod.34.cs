@@ -250,13 +250,12 @@ namespace ValheimInstanceCombiner
 
             private IEnumerator HandOff(bool reducedVisual)
             {
-                // Shadow proxies are skipped while the world is over the complete-visual source limit.
-                if (!reducedVisual && mod.records.TryGetValue(cell, out List<BakedRecord> rows))
-                    yield return mod.BuildCachedShadowProxies(root, rows);
                 // The core records the evidence once the cell's physics is built, as it sends BAKE_READY.
+                // It is looked for at the end of each frame, so the visual is handed on in the frame
+                // the build ends, before anything can start another build of the cell.
                 ReplacementEvidence evidence = null;
                 while (IsCurrent() && !mod.multiplayerRemoteBakeEvidence.TryGetValue(cell, out evidence))
-                    yield return null;
+                    yield return new WaitForEndOfFrame();
                 if (evidence == null || !IsCurrent())
                 {
                     Abandon("the build failed or was replaced");
@@ -279,17 +278,21 @@ namespace ValheimInstanceCombiner
                 // Only a dedicated parent commits queued handoffs before its draw; otherwise the
                 // visual is published now.
                 if (!mod.multiplayerRemoteServerDedicated)
-                {
                     mod.PublishRemoteFinalVisual(cell, root, groups, previousRoot, previousGroups);
-                    yield break;
-                }
-                if (mod.multiplayerPendingFinalVisualHandoffs.TryGetValue(cell, out RemoteFinalVisualHandoff stale))
-                    mod.DestroyPendingRemoteFinalVisualHandoff(stale);
-                mod.multiplayerPendingFinalVisualHandoffs[cell] = new RemoteFinalVisualHandoff
+                else
                 {
-                    root = root, groups = groups, previousRoot = previousRoot, previousGroups = previousGroups,
-                    queuedFrame = Time.frameCount, queuedTime = Time.realtimeSinceStartup
-                };
+                    if (mod.multiplayerPendingFinalVisualHandoffs.TryGetValue(cell, out RemoteFinalVisualHandoff stale))
+                        mod.DestroyPendingRemoteFinalVisualHandoff(stale);
+                    mod.multiplayerPendingFinalVisualHandoffs[cell] = new RemoteFinalVisualHandoff
+                    {
+                        root = root, groups = groups, previousRoot = previousRoot, previousGroups = previousGroups,
+                        queuedFrame = Time.frameCount, queuedTime = Time.realtimeSinceStartup
+                    };
+                }
+                // Shadow proxies follow on the handed-on root; they are skipped while the world is over
+                // the complete-visual source limit.
+                if (!reducedVisual && mod.records.TryGetValue(cell, out List<BakedRecord> rows))
+                    yield return mod.BuildCachedShadowProxies(root, rows);
             }
 
             private void Abandon(string reason)

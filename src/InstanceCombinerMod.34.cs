@@ -275,20 +275,8 @@ namespace ValheimInstanceCombiner
                 mod.validatedReplacementCacheIds[root] = cacheId;
                 mod.multiplayerBakedCells.Add(cell);
                 mod.gpuBakedGroups.TryGetValue(cell, out List<GpuDrawGroup> previousGroups);
-                // Only a dedicated parent commits queued handoffs before its draw; otherwise the
-                // visual is published now.
-                if (!mod.multiplayerRemoteServerDedicated)
-                    mod.PublishRemoteFinalVisual(cell, root, groups, previousRoot, previousGroups);
-                else
-                {
-                    if (mod.multiplayerPendingFinalVisualHandoffs.TryGetValue(cell, out RemoteFinalVisualHandoff stale))
-                        mod.DestroyPendingRemoteFinalVisualHandoff(stale);
-                    mod.multiplayerPendingFinalVisualHandoffs[cell] = new RemoteFinalVisualHandoff
-                    {
-                        root = root, groups = groups, previousRoot = previousRoot, previousGroups = previousGroups,
-                        queuedFrame = Time.frameCount, queuedTime = Time.realtimeSinceStartup
-                    };
-                }
+                // Published at the end of the frame, so it joins before the next draw on any parent.
+                mod.PublishRemoteFinalVisual(cell, root, groups, previousRoot, previousGroups);
                 // Shadow proxies follow on the handed-on root; they are skipped while the world is over
                 // the complete-visual source limit.
                 if (!reducedVisual && mod.records.TryGetValue(cell, out List<BakedRecord> rows))

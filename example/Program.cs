@@ -2,13 +2,13 @@
 // world from a world file in the game's stand-in classes, and runs frames on commands read from
 // standard input. It holds no logic of the plugin's.
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Collections.Concurrent;
-using System.Diagnostics;
 using System.Threading;
 using BepInEx;
 using UnityEngine;

@@ -11,6 +11,13 @@ using UnityEngine.Rendering;
 using ValheimInstanceCombiner;
 using Xunit;
 
+// The plugin in-process shares the engine's and the game's singletons, and the send rules go by
+// the clock: these tests run alone.
+[CollectionDefinition("Plugin in process", DisableParallelization = true)]
+public class PluginInProcess
+{
+}
+
 // The plugin loaded in-process as the loader does, on a server whose ZDOMan.SendZDOs is driven
 // directly for one peer with many large ZDOs pending.
 [Collection("Plugin in process")]

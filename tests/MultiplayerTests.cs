@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Threading;
 using Xunit;
 
 // A server and a guest, each a host process of its own, linked on 127.0.0.1 and loading the same
@@ -45,6 +46,10 @@ public class MultiplayerTests : IDisposable
             admin.WaitFor("Routed PUP_FPS_MP_CELL_RECORDS");
             server.WaitFor("Routed PUP_FPS_MP_BAKE_READY");
             Assert.True(File.Exists(Path.Combine(root, "guest", "PUP_FPS", "MultiplayerClientCache", "c14", "1001", "cell_0_0.records")));
+            // The server's cache files for the cell follow the records.
+            string gpuCache = Path.Combine("PUPSafeGraustenCombiner", "ClusterCache", "small_1001_c14_solo_0_0_support_guard_v9.bin.ugpu");
+            Assert.True(SpinWait.SpinUntil(() => File.Exists(Path.Combine(root, "guest", gpuCache)), 30000));
+            Assert.Equal(File.ReadAllBytes(Path.Combine(root, "server", gpuCache)), File.ReadAllBytes(Path.Combine(root, "guest", gpuCache)));
             admin.Poll("status", "[Status] Plugin object PUP_FPS_Client_0_0: active");
             // The originals the cell replaces are unloaded.
             admin.Poll("status", "[Status] Piece 3 stone_wall: (6, 0, 14) home, no instance");
@@ -111,6 +116,10 @@ public class MultiplayerTests : IDisposable
         server.Send("status");
         Assert.EndsWith("parked, no instance", server.WaitFor("[Status] Piece 3 stone_wall:", mark));
         Assert.DoesNotContain("Bake cancelled", guest.Output);
+        // The cell's transfer is over (there were no cache files to send), so the next command goes.
+        guest.Send("key RightBracket");
+        guest.WaitFor("[Message] Server accepted restore command");
+        guest.WaitFor("[Message] Restored objects: 3");
         AssertClean(guest);
         AssertClean(server);
     }

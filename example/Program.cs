@@ -21,6 +21,7 @@ namespace Example
         const int MaxLoadingFrames = 3600;
 
         static World s_world;
+        static string s_savePath;
         // Kept past quit, when the game's singletons are gone, to report where the pieces are left.
         static ZDOMan s_zdoMan;
         static readonly List<ZDOID> s_pieceIds = new List<ZDOID>();
@@ -136,21 +137,27 @@ namespace Example
             foreach (PrefabSpec spec in s_world.Prefabs) ZNetScene.instance.AddPrefab(World.BuildPrefab(spec));
             ZNetScene.instance.AddPrefab(BuildPlayerPrefab());
             // Fixed ids from the file's order, so each run of a file gives the same ZDOs. The scene
-            // instantiates them (CreateObject) once their zone is loaded.
+            // instantiates them (CreateObject) once their zone is loaded. A world saved by an
+            // earlier run is loaded from its save instead, as the game loads it.
+            s_savePath = Path.Combine(Paths.ConfigPath, s_world.Name + ".db");
+            bool saved = File.Exists(s_savePath);
+            if (saved)
+                using (var reader = new BinaryReader(File.OpenRead(s_savePath))) ZDOMan.instance.LoadWorld(reader);
             for (int i = 0; i < s_world.Pieces.Count; i++)
             {
                 PieceSpec piece = s_world.Pieces[i];
                 var id = new ZDOID(WorldUserId, (uint)(i + 1));
+                s_pieceIds.Add(id);
+                if (saved) continue;
                 ZDO zdo = ZDOMan.instance.CreateNewZDO(id, piece.Position, piece.Prefab.GetStableHashCode());
                 zdo.SetRotation(Quaternion.Euler(0f, piece.RotationY, 0f));
                 if (!float.IsNaN(piece.Health)) zdo.Set(ZDOVars.s_health, piece.Health);
-                s_pieceIds.Add(id);
             }
             Quaternion playerRotation = Quaternion.Euler(0f, s_world.PlayerRotationY, 0f);
             game.m_playerProfile.m_haveLogoutPoint = true;
             game.m_playerProfile.m_logoutPoint = s_world.PlayerPosition;
             znet.LoadWorld();
-            Console.WriteLine("[Host] World " + s_world.Name + " (" + s_world.Uid + "): " + s_world.Prefabs.Count + " prefabs, " + s_world.Pieces.Count + " pieces");
+            Console.WriteLine("[Host] World " + s_world.Name + " (" + s_world.Uid + "): " + s_world.Prefabs.Count + " prefabs, " + s_world.Pieces.Count + " pieces" + (saved ? ", loaded from its save" : ""));
 
             ZDO playerZdo = ZDOMan.instance.CreateNewZDO(s_world.PlayerPosition, "Player".GetStableHashCode());
             playerZdo.Persistent = false;
@@ -260,12 +267,20 @@ namespace Example
         {
             // As the game ends: OnApplicationQuit on every behaviour, then OnDestroy.
             EngineLoop.Quit();
+            // As the game saves its world on shutdown, after the plugins have let go of it.
+            WriteSave();
             Console.WriteLine("[Host] Quit: " + CountPieces());
         }
 
         static void OnSaveWorld(bool sync)
         {
+            WriteSave();
             Console.WriteLine("[Host] World saved: " + CountPieces());
+        }
+
+        static void WriteSave()
+        {
+            using (var writer = new BinaryWriter(File.Create(s_savePath))) s_zdoMan.SaveWorld(writer);
         }
 
         static string CountPieces()

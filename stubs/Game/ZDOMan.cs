@@ -2,6 +2,7 @@
 // changed ones to the connected peers.
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
@@ -50,6 +51,39 @@ public class ZDOMan
         m_objectsByID.Add(uid, zdo);
         if (uid.UserID == m_sessionID && uid.ID >= m_nextUid) m_nextUid = uid.ID + 1;
         return zdo;
+    }
+
+    // The world's save, as the game keeps it between runs: every persistent ZDO with its id,
+    // prefab, position, rotation and values.
+    public void SaveWorld(BinaryWriter writer)
+    {
+        var persistent = new List<ZDO>();
+        foreach (ZDO zdo in m_objectsByID.Values)
+            if (zdo.Persistent) persistent.Add(zdo);
+        writer.Write(persistent.Count);
+        foreach (ZDO zdo in persistent)
+        {
+            var body = new ZPackage();
+            body.Write(zdo.m_uid);
+            zdo.Serialize(body);
+            byte[] data = body.GetArray();
+            writer.Write(data.Length);
+            writer.Write(data);
+        }
+    }
+
+    // Reads a save made by SaveWorld; the ZDOs keep their ids and are owned by this session.
+    public void LoadWorld(BinaryReader reader)
+    {
+        int count = reader.ReadInt32();
+        for (int i = 0; i < count; i++)
+        {
+            var body = new ZPackage(reader.ReadBytes(reader.ReadInt32()));
+            var zdo = new ZDO(body.ReadZDOID(), Vector3.zero);
+            zdo.Deserialize(body, true);
+            zdo.SetOwner(m_sessionID);
+            m_objectsByID[zdo.m_uid] = zdo;
+        }
     }
 
     public ZDO GetZDO(ZDOID id)

@@ -22,8 +22,8 @@ public class SinglePlayerTests : IClassFixture<SinglePlayerTests.Town>
 
         public Town()
         {
-            var commands = new List<string> { "key LeftBracket", "frames 30", "status", "move 182 0 20", "frames 30", "status",
-                "move 32 0 20", "frames 30", "status", "save", "frames 5", "status" };
+            var commands = new List<string> { "key LeftBracket", "frames 30", "status", "save", "frames 5", "status",
+                "move 182 0 20", "frames 30", "status", "move 32 0 20", "frames 30", "status" };
             foreach (string at in new[] { "992 0 28", "1056 0 28", "1120 0 28", "992 0 92", "1056 0 92", "1120 0 92" })
                 commands.AddRange(new[] { "move " + at, "frames 5", "key LeftBracket", "frames 30" });
             commands.AddRange(new[] { "move 32 0 20", "frames 30", "quit" });
@@ -140,9 +140,9 @@ public class SinglePlayerTests : IClassFixture<SinglePlayerTests.Town>
         Assert.NotEmpty(Directory.GetFiles(CacheDir(town.Config), "p_*.sub"));
         // 7. The cluster's colliders are on near the player, off 150 m away and on again back home.
         string[] statuses = town.Output.Split("[Status] Frame");
-        Assert.True(CollidersOn(statuses[1], "PUP_SafeCluster_0_0") > 0, statuses[1]);
-        Assert.Equal(0, CollidersOn(statuses[2], "PUP_SafeCluster_0_0"));
-        Assert.True(CollidersOn(statuses[3], "PUP_SafeCluster_0_0") > 0, statuses[3]);
+        Assert.True(CollidersOn(statuses[2], "PUP_SafeCluster_0_0") > 0, statuses[2]);
+        Assert.Equal(0, CollidersOn(statuses[3], "PUP_SafeCluster_0_0"));
+        Assert.True(CollidersOn(statuses[4], "PUP_SafeCluster_0_0") > 0, statuses[4]);
         // 5. The save sees every piece home; the baked ones are parked again after it.
         string saved = After(town.Output, "[Host] World saved: 9 pieces home, 0 parked");
         Assert.Contains("[Status] Piece 1 grausten_floor: (1900000, 0, 1900000) parked", UpTo(saved, "[Host] Player moved"));
@@ -237,30 +237,32 @@ public class SinglePlayerTests : IClassFixture<SinglePlayerTests.Town>
         }
     }
 
-    // Lines of 16 to 19 fields and a wear state above 3 against each header: the three newer
-    // headers take 17 to 19 fields, the oldest only 16, and any other header is refused.
+    // The three newer headers take lines of 17 to 19 fields with a wear state of at most 3, the
+    // oldest only lines of 16, and any other header is refused.
     [Theory]
-    [InlineData("PUP_SAFE|13|64|STABLE_OBJECT_ID|CACHE_ID|TRANSACTIONAL|MODE_ISOLATED|WEAR_STATE|FRACTURE_STATE", "restored 3, missing 0")]
-    [InlineData("PUP_SAFE|12|64|STABLE_OBJECT_ID|CACHE_ID|TRANSACTIONAL|MODE_ISOLATED|WEAR_STATE", "restored 3, missing 0")]
-    [InlineData("PUP_SAFE|11|64|STABLE_OBJECT_ID|CACHE_ID|TRANSACTIONAL|MODE_ISOLATED", "restored 3, missing 0")]
-    [InlineData("PUP_SAFE|8|64|GRAUSTEN|SUBCLUSTER16|CUSTOM_ID", "restored 1, missing 0")]
-    [InlineData("PUP_SAFE|14|64", "State file is incompatible")]
-    public void StateFileHeadersAndFieldCounts(string header, string expected)
+    [InlineData("PUP_SAFE|13|64|STABLE_OBJECT_ID|CACHE_ID|TRANSACTIONAL|MODE_ISOLATED|WEAR_STATE|FRACTURE_STATE", false, "restored 3, missing 0")]
+    [InlineData("PUP_SAFE|12|64|STABLE_OBJECT_ID|CACHE_ID|TRANSACTIONAL|MODE_ISOLATED|WEAR_STATE", false, "restored 3, missing 0")]
+    [InlineData("PUP_SAFE|11|64|STABLE_OBJECT_ID|CACHE_ID|TRANSACTIONAL|MODE_ISOLATED", false, "restored 3, missing 0")]
+    [InlineData("PUP_SAFE|8|64|GRAUSTEN|SUBCLUSTER16|CUSTOM_ID", true, "restored 1, missing 0")]
+    [InlineData("PUP_SAFE|14|64", false, "State file is incompatible")]
+    public void StateFileHeadersAndFieldCounts(string header, bool legacy, string expected)
     {
         string config = NewFolder();
         try
         {
             string folder = Path.Combine(config, "PUPSafeGraustenCombiner");
             Directory.CreateDirectory(folder);
-            File.WriteAllLines(Path.Combine(folder, "SafeState_small_1001_c14_solo.txt"), new[]
-            {
-                header,
-                "0|0|1|1|423326415|A|c|10|0|14|0|0|0|1|1|1|1|1|0",
-                "0|0|1|2|423326415|B|c|14|0|14|0|0.70710677|0|0.70710677|1|1|1|1",
-                "0|0|1|3|1684708571|C|c|6|0|14|0|0|0|1|1|1|1",
-                "0|0|1|3|1684708571|D|6|0|14|0|0|0|1|1|1|1",
-                "0|0|1|9|1684708571|E|c|6|0|14|0|0|0|1|1|1|1|4"
-            });
+            string[] lines = legacy
+                ? new[] { "0|0|1|3|1684708571|D|6|0|14|0|0|0|1|1|1|1", "0|0|1|2|423326415|B|14|0|14|0|0.70710677|0|0.70710677|1|1|1|0" }
+                : new[]
+                {
+                    "0|0|1|1|423326415|A|c|10|0|14|0|0|0|1|1|1|1|1|0",
+                    "0|0|1|2|423326415|B|c|14|0|14|0|0.70710677|0|0.70710677|1|1|1|1",
+                    "0|0|1|3|1684708571|C|c|6|0|14|0|0|0|1|1|1|1",
+                    "0|0|1|3|1684708571|D|6|0|14|0|0|0|1|1|1|1",
+                    "0|0|1|9|1684708571|E|c|6|0|14|0|0|0|1|1|1|1|4"
+                };
+            File.WriteAllLines(Path.Combine(folder, "SafeState_small_1001_c14_solo.txt"), lines.Prepend(header));
             Assert.Contains(expected, Run("small.txt", config, "frames 10", "quit"));
         }
         finally

@@ -138,16 +138,17 @@ public class SinglePlayerTests : IClassFixture<SinglePlayerTests.Town>
             foreach (string suffix in new[] { "", ".support", ".ugpu" })
                 Assert.True(File.Exists(Path.Combine(CacheDir(town.Config), "town_3003_c14_solo_" + cell + "_support_guard_v9.bin" + suffix)), cell + suffix);
         Assert.NotEmpty(Directory.GetFiles(CacheDir(town.Config), "p_*.sub"));
-        // 7. The cluster's colliders are on near the player, off 150 m away and on again back home.
+        // 7. The cluster's colliders are on near the player; 150 m away only the one under the
+        // ledge stays on, as it supports a piece that was not baked.
         string[] statuses = town.Output.Split("[Status] Frame");
-        Assert.True(CollidersOn(statuses[2], "PUP_SafeCluster_0_0") > 0, statuses[2]);
-        Assert.Equal(0, CollidersOn(statuses[3], "PUP_SafeCluster_0_0"));
-        Assert.True(CollidersOn(statuses[4], "PUP_SafeCluster_0_0") > 0, statuses[4]);
+        Assert.Equal(3, CollidersOn(statuses[2], "PUP_SafeCluster_0_0"));
+        Assert.Equal(1, CollidersOn(statuses[3], "PUP_SafeCluster_0_0"));
+        Assert.Equal(3, CollidersOn(statuses[4], "PUP_SafeCluster_0_0"));
         // 5. The save sees every piece home; the baked ones are parked again after it.
-        string saved = After(town.Output, "[Host] World saved: 9 pieces home, 0 parked");
+        string saved = After(town.Output, "[Host] World saved: 10 pieces home, 0 parked");
         Assert.Contains("[Status] Piece 1 grausten_floor: (1900000, 0, 1900000) parked", UpTo(saved, "[Host] Player moved"));
         // 10. Quit leaves the world vanilla: every original home in the game's save.
-        Assert.Contains("[Host] Quit: 9 pieces home, 0 parked", town.Output);
+        Assert.Contains("[Host] Quit: 10 pieces home, 0 parked", town.Output);
     }
 
     [Fact]

@@ -135,6 +135,7 @@ namespace Example
 
             foreach (PrefabSpec spec in s_world.Prefabs) ZNetScene.instance.AddPrefab(World.BuildPrefab(spec));
             ZNetScene.instance.AddPrefab(BuildPlayerPrefab());
+            foreach (PrefabSpec spec in s_world.Prefabs) World.ApplySettings(ZNetScene.instance.GetPrefab(spec.Name), spec, ZNetScene.instance.GetPrefab);
             // Fixed ids from the file's order, so each run of a file gives the same ZDOs. The scene
             // instantiates them (CreateObject) once their zone is loaded.
             for (int i = 0; i < s_world.Pieces.Count; i++)
@@ -224,6 +225,18 @@ namespace Example
                     bool started = s_player.TeleportTo(ParseVector(w), s_player.transform.rotation, true);
                     Console.WriteLine("[Host] Teleport " + (started ? "started" : "refused"));
                     break;
+                case "build":
+                    Build(w);
+                    break;
+                case "destroy":
+                    // The player removes piece N (its instance and ZDO), as the game does when a
+                    // piece is broken or taken down.
+                    ZDO target = s_zdoMan.GetZDO(s_pieceIds[int.Parse(w[1], CultureInfo.InvariantCulture) - 1]);
+                    ZNetView targetView = ZNetScene.instance.FindInstance(target);
+                    if (targetView != null) ZNetScene.instance.Destroy(targetView.gameObject);
+                    else if (target != null) ZDOMan.instance.DestroyZDO(target);
+                    Console.WriteLine("[Host] Destroyed piece " + w[1]);
+                    break;
                 case "save":
                     ZNet.instance.SaveWorld(false);
                     break;
@@ -234,6 +247,20 @@ namespace Example
                     Console.WriteLine("[Error] Unknown command: " + string.Join(" ", w));
                     break;
             }
+        }
+
+        // The player places a piece: a new ZDO that the scene instantiates at once. It is listed
+        // after the world file's pieces.
+        static void Build(string[] w)
+        {
+            var piece = new PieceSpec { Prefab = w[1], Position = new Vector3(World.ParseFloat(w[2]), World.ParseFloat(w[3]), World.ParseFloat(w[4])) };
+            if (w.Length > 5) piece.RotationY = World.ParseFloat(w[5]);
+            ZDO zdo = ZDOMan.instance.CreateNewZDO(piece.Position, piece.Prefab.GetStableHashCode());
+            zdo.SetRotation(Quaternion.Euler(0f, piece.RotationY, 0f));
+            if (ZNetScene.instance.CreateObject(zdo) == null) throw new FormatException("unknown prefab '" + piece.Prefab + "'");
+            s_world.Pieces.Add(piece);
+            s_pieceIds.Add(zdo.m_uid);
+            Console.WriteLine("[Host] Built " + piece.Prefab + " at " + Format(piece.Position) + " as piece " + s_pieceIds.Count);
         }
 
         static void RunFrame()
@@ -299,10 +326,16 @@ namespace Example
                 {
                     MeshRenderer[] all = view.GetComponentsInChildren<MeshRenderer>(true);
                     bool on = view.gameObject.activeInHierarchy && all.All(r => r.enabled);
-                    renderers = "renderers " + (on ? "on" : "off");
+                    renderers = "renderers " + (on ? "on" : "off") + DescribeGuarded(view);
                 }
                 Console.WriteLine(prefix + Format(zdo.GetPosition()) + " " + (IsParked(zdo.GetPosition()) ? "parked" : "home") + ", " + renderers);
             }
+            Character[] creatures = UnityEngine.Object.FindObjectsByType<Character>(FindObjectsSortMode.None).Where(c => !(c is Player)).ToArray();
+            Console.WriteLine("[Status] Creatures: " + creatures.Length + ", held " + creatures.Count(c => c.GetComponent<Rigidbody>().isKinematic));
+            Console.WriteLine("[Status] Navigation links at player: " + Pathfinding.instance.m_playerEdgeLinks.Count);
+            Console.WriteLine("[Status] Comfort at player: " + SE_Rested.GetNearbyComfortPieces(s_player.transform.position).Count + " pieces");
+            CanvasGroup curtain = Hud.instance.m_loadingScreen;
+            Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "[Status] Loading screen: {0}, alpha {1:0.##}", curtain.gameObject.activeSelf ? "on" : "off", curtain.alpha));
             var roots = Resources.FindObjectsOfTypeAll<GameObject>()
                 .Where(go => go.transform.parent == null && go.name.StartsWith("PUP_", StringComparison.Ordinal)).ToList();
             if (roots.Count == 0) Console.WriteLine("[Status] Plugin objects: none");
@@ -312,6 +345,26 @@ namespace Example
                     root.GetComponentsInChildren<MeshRenderer>(true).Count(r => r.enabled) + " renderers on, " +
                     root.GetComponentsInChildren<Collider>(true).Count(c => c.enabled) + " colliders on");
             PrintDraws("[Status] Last frame", s_lastDraws);
+        }
+
+        // What the guards change on an instance: its body held (kinematic) or free, support, roof,
+        // plant and vine attachment, and a random piece rotation.
+        static string DescribeGuarded(ZNetView view)
+        {
+            string text = "";
+            Rigidbody body = view.GetComponent<Rigidbody>();
+            if (body != null) text += ", body " + (body.isKinematic ? "held" : "free");
+            WearNTear wear = view.GetComponent<WearNTear>();
+            if (wear != null)
+                text += string.Format(CultureInfo.InvariantCulture, ", support {0:0.#}, health {1:0.#}, roof {2}",
+                    view.GetZDO().GetFloat(ZDOVars.s_support, -1f), view.GetZDO().GetFloat(ZDOVars.s_health, wear.m_health), wear.m_haveRoof ? "yes" : "no");
+            Plant plant = view.GetComponent<Plant>();
+            if (plant != null) text += ", attached " + (plant.m_attached ? "yes" : "no");
+            Vine vine = view.GetComponent<Vine>();
+            if (vine != null) text += ", vine " + (vine.m_supported ? "supported" : "unsupported");
+            RandomPieceRotation rotation = view.GetComponentInChildren<RandomPieceRotation>(true);
+            if (rotation != null) text += string.Format(CultureInfo.InvariantCulture, ", turned {0:0}", rotation.transform.localRotation.eulerAngles.y);
+            return text;
         }
 
         // Per kind, camera and layer: calls, instances and materials.

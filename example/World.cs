@@ -19,6 +19,12 @@ namespace Example
         public WearNTear.MaterialType MaterialType;
         public float Health;
         public readonly List<string> Components = new List<string>();
+        // Set by "set": public fields of the prefab's components, applied once every prefab exists.
+        public readonly List<(string Component, string Field, string Value)> Settings = new List<(string, string, string)>();
+        // Set by "sensor": the size of a trigger box around the mesh (a vine's support sensor).
+        public Vector3 Sensor;
+        // Set by "rotator": mesh and collider sit on a child that turns at random about Y.
+        public bool Rotator;
     }
 
     public sealed class PieceSpec
@@ -123,6 +129,18 @@ namespace Example
                     case "add":
                         spec.Components.AddRange(w[++i].Split(','));
                         break;
+                    case "set":
+                        string[] name = w[++i].Split('.');
+                        if (name.Length != 2) throw new FormatException("set takes COMPONENT.FIELD VALUE");
+                        spec.Settings.Add((name[0], name[1], w[++i]));
+                        break;
+                    case "sensor":
+                        spec.Sensor = ParseVector(w, i + 1);
+                        i += 3;
+                        break;
+                    case "rotator":
+                        spec.Rotator = true;
+                        break;
                     default:
                         throw new FormatException("unknown prefab option '" + w[i] + "'");
                 }
@@ -144,15 +162,29 @@ namespace Example
             // Building pieces sit on the game's piece layer.
             go.layer = 10;
             go.AddComponent<ZNetView>();
-            go.AddComponent<MeshFilter>().sharedMesh = BuildBoxMesh(spec.Name, spec.Size, spec.Materials.Length);
+            GameObject body = go;
+            if (spec.Rotator)
+            {
+                body = new GameObject("rotated") { layer = go.layer };
+                body.transform.SetParent(go.transform, false);
+                body.AddComponent<RandomPieceRotation>().m_rotateY = true;
+            }
+            body.AddComponent<MeshFilter>().sharedMesh = BuildBoxMesh(spec.Name, spec.Size, spec.Materials.Length);
             var materials = new Material[spec.Materials.Length];
             for (int i = 0; i < materials.Length; i++) materials[i] = GetMaterial(spec.Materials[i]);
-            go.AddComponent<MeshRenderer>().sharedMaterials = materials;
+            body.AddComponent<MeshRenderer>().sharedMaterials = materials;
             if (spec.Collider)
             {
-                var box = go.AddComponent<BoxCollider>();
+                var box = body.AddComponent<BoxCollider>();
                 box.center = new Vector3(0f, spec.Size.y * 0.5f, 0f);
                 box.size = spec.Size;
+            }
+            if (spec.Sensor != Vector3.zero)
+            {
+                var sensor = go.AddComponent<BoxCollider>();
+                sensor.isTrigger = true;
+                sensor.center = new Vector3(0f, spec.Size.y * 0.5f, 0f);
+                sensor.size = spec.Sensor;
             }
             if (spec.Wear)
             {
@@ -163,6 +195,22 @@ namespace Example
             }
             foreach (string name in spec.Components) go.AddComponent(FindComponentType(name));
             return go;
+        }
+
+        // Sets the "set" fields on the prefab's components: numbers, flags, enums, text, or a
+        // GameObject given by prefab name.
+        public static void ApplySettings(GameObject prefab, PrefabSpec spec, Func<string, GameObject> findPrefab)
+        {
+            foreach (var (componentName, fieldName, value) in spec.Settings)
+            {
+                Component component = prefab.GetComponent(FindComponentType(componentName)) ?? throw new FormatException(spec.Name + " has no " + componentName);
+                System.Reflection.FieldInfo field = component.GetType().GetField(fieldName) ?? throw new FormatException(componentName + " has no field " + fieldName);
+                Type type = field.FieldType;
+                object parsed = type == typeof(GameObject) ? findPrefab(value) ?? throw new FormatException("unknown prefab '" + value + "'")
+                    : type.IsEnum ? Enum.Parse(type, value, true)
+                    : Convert.ChangeType(value, type, CultureInfo.InvariantCulture);
+                field.SetValue(component, parsed);
+            }
         }
 
         // A game component by its class name, else an engine component.

@@ -113,9 +113,42 @@ public class BaseAI : MonoBehaviour
     }
 }
 
-public class SpawnArea : MonoBehaviour
+// Each spawner ticks while this peer owns it and the local player is within its trigger
+// distance, and spawns one creature once its own check lets it.
+public abstract class CreatureSpawnerBase : MonoBehaviour
+{
+    public float m_triggerDistance = 10f;
+
+    ZNetView m_nview;
+    ZNetView m_spawned;
+
+    void Awake() { m_nview = GetComponent<ZNetView>(); }
+
+    void Update()
+    {
+        if (m_spawned != null || (m_nview != null && !m_nview.IsOwner()) || Player.m_localPlayer == null ||
+            (Player.m_localPlayer.transform.position - transform.position).sqrMagnitude > m_triggerDistance * m_triggerDistance) return;
+        m_spawned = TrySpawn();
+    }
+
+    protected abstract ZNetView TrySpawn();
+
+    // Creates a ZDO for the registered prefab at the point and instantiates it.
+    protected static ZNetView SpawnAt(GameObject prefab, Vector3 point)
+    {
+        if (prefab == null || ZDOMan.instance == null || ZNetScene.instance == null) return null;
+        ZDO zdo = ZDOMan.instance.CreateNewZDO(point, prefab.name.GetStableHashCode());
+        GameObject go = ZNetScene.instance.CreateObject(zdo);
+        return go != null ? go.GetComponent<ZNetView>() : null;
+    }
+}
+
+public class SpawnArea : CreatureSpawnerBase
 {
     public float m_spawnRadius = 2f;
+    public GameObject m_prefab;
+
+    protected override ZNetView TrySpawn() => FindSpawnPoint(m_prefab, out Vector3 point) ? SpawnAt(m_prefab, point) : null;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool FindSpawnPoint(GameObject prefab, out Vector3 point)
@@ -125,26 +158,29 @@ public class SpawnArea : MonoBehaviour
     }
 }
 
-public class CreatureSpawner : MonoBehaviour
+public class CreatureSpawner : CreatureSpawnerBase
 {
     public GameObject m_creaturePrefab;
 
-    // Creates a ZDO for the registered creature prefab and instantiates it.
+    protected override ZNetView TrySpawn() => Spawn();
+
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public ZNetView Spawn()
-    {
-        if (m_creaturePrefab == null || ZDOMan.instance == null || ZNetScene.instance == null) return null;
-        ZDO zdo = ZDOMan.instance.CreateNewZDO(transform.position, m_creaturePrefab.name.GetStableHashCode());
-        GameObject go = ZNetScene.instance.CreateObject(zdo);
-        return go != null ? go.GetComponent<ZNetView>() : null;
-    }
+    public ZNetView Spawn() => SpawnAt(m_creaturePrefab, transform.position);
 }
 
-public class SpawnSystem : MonoBehaviour
+public class SpawnSystem : CreatureSpawnerBase
 {
     public class SpawnData
     {
         public GameObject m_prefab;
+    }
+
+    public GameObject m_prefab;
+
+    protected override ZNetView TrySpawn()
+    {
+        Vector3 point = transform.position;
+        return IsSpawnPointGood(new SpawnData { m_prefab = m_prefab }, ref point) ? SpawnAt(m_prefab, point) : null;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -306,14 +342,27 @@ public class EffectList
     }
 }
 
-// Ground is the top of each solid collider in a vertical column through the point; links along
-// an edge are placed every metre where ground is found.
+// Ground is the top of each solid collider in a vertical column through the point; an edge is
+// connected by clearing its links and placing one at each ground hit every metre along it. Each
+// second the edge through the local player is rebuilt, as the game rebuilds tiles near agents.
 public class Pathfinding : MonoBehaviour
 {
     public static Pathfinding instance;
 
+    public readonly List<KeyValuePair<Vector3, NavMeshLinkInstance>> m_playerEdgeLinks = new List<KeyValuePair<Vector3, NavMeshLinkInstance>>();
+
+    float m_nextEdgeUpdate;
+
     void Awake() { instance = this; }
     void OnDestroy() { if (instance == this) instance = null; }
+
+    void Update()
+    {
+        if (Player.m_localPlayer == null || Time.time < m_nextEdgeUpdate) return;
+        m_nextEdgeUpdate = Time.time + 1f;
+        Vector3 p = Player.m_localPlayer.transform.position;
+        ConnectAlongEdge(m_playerEdgeLinks, p - Vector3.right, p + Vector3.right);
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void FindGround(Vector3 p, List<Vector3> hits)
@@ -325,13 +374,14 @@ public class Pathfinding : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ConnectAlongEdge(List<KeyValuePair<Vector3, NavMeshLinkInstance>> links, Vector3 p0, Vector3 p1)
     {
+        ClearLinks(links);
         var hits = new List<Vector3>();
         int steps = Mathf.Max(1, Mathf.CeilToInt(Vector3.Distance(p0, p1)));
         for (int i = 0; i <= steps; i++)
         {
             hits.Clear();
             FindGround(Vector3.Lerp(p0, p1, i / (float)steps), hits);
-            if (hits.Count > 0) links.Add(new KeyValuePair<Vector3, NavMeshLinkInstance>(hits[0], new NavMeshLinkInstance()));
+            foreach (Vector3 hit in hits) links.Add(new KeyValuePair<Vector3, NavMeshLinkInstance>(hit, new NavMeshLinkInstance()));
         }
     }
 

@@ -257,6 +257,8 @@ public class StaticPhysics : MonoBehaviour
     }
 }
 
+// Turns the piece in steps about the chosen axes; the turn is seeded by where the piece stands, so
+// a piece placed at the same spot always shows the same turn.
 public class RandomPieceRotation : MonoBehaviour
 {
     public bool m_rotateX;
@@ -269,9 +271,13 @@ public class RandomPieceRotation : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     void Awake()
     {
+        Random.State state = Random.state;
+        Vector3 p = transform.position;
+        Random.InitState((int)p.x * (int)(p.y * 10f) * (int)(p.z * 100f));
         float x = m_rotateX ? Random.Range(0, Mathf.Max(1, m_stepsX)) * 360f / Mathf.Max(1, m_stepsX) : 0f;
         float y = m_rotateY ? Random.Range(0, Mathf.Max(1, m_stepsY)) * 360f / Mathf.Max(1, m_stepsY) : 0f;
         float z = m_rotateZ ? Random.Range(0, Mathf.Max(1, m_stepsZ)) * 360f / Mathf.Max(1, m_stepsZ) : 0f;
+        Random.state = state;
         transform.localRotation = Quaternion.Euler(x, y, z);
     }
 }

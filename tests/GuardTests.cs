@@ -1,11 +1,16 @@
 using System;
 using System.IO;
 using System.Linq;
+using BepInEx;
+using HarmonyLib;
+using UnityEngine;
+using ValheimInstanceCombiner;
 using Xunit;
 
 // The guards that run from the game's own calls, through the example host: each status report
 // shows bodies held or free, support, roofs, vines and plants, spawned creatures, comfort,
 // navigation links and the loading curtain.
+[Collection("Plugin in the test process")]
 public class GuardTests
 {
     [Fact]
@@ -48,6 +53,55 @@ public class GuardTests
         Assert.Contains("PUP_SafeCluster_2_0: active", status[1]);
         Assert.Contains("Loading screen: on, alpha 1\n", status[1].Replace("\r", ""));
         Assert.DoesNotContain("alpha 1\n", status[2].Replace("\r", ""));
+    }
+
+    // A baked ruin is made where it is parked only outside what the host can reach, so this runs
+    // in the test process with the plugin loaded as the loader does.
+    [Fact]
+    public void ABakedRuinMadeWhereItIsParkedKeepsItsHomeTurnAndDoesNotFall()
+    {
+        Paths.ConfigPath = Path.Combine(Path.GetTempPath(), "pup-ruin-" + Path.GetRandomFileName());
+        ZNet.IsSinglePlayer = true;
+        var game = new GameObject("game");
+        game.AddComponent<ZNet>();
+        game.AddComponent<ZNetScene>();
+        var loader = new GameObject("BepInEx_Manager");
+        loader.AddComponent<InstanceCombinerMod>();
+        try
+        {
+            var prefab = new GameObject("Ashlands_Pillar4");
+            prefab.SetActive(false);
+            prefab.AddComponent<ZNetView>();
+            prefab.AddComponent<WearNTear>();
+            prefab.AddComponent<StaticPhysics>();
+            var turned = new GameObject("rotated");
+            turned.transform.SetParent(prefab.transform, false);
+            turned.AddComponent<RandomPieceRotation>().m_rotateY = true;
+            ZNetScene.instance.AddPrefab(prefab);
+            var home = new Vector3(40f, 0.5f, 44f);
+            GameObject Make(Vector3 at, bool baked)
+            {
+                ZDO zdo = ZDOMan.instance.CreateNewZDO(at, prefab.name.GetStableHashCode());
+                if (baked)
+                {
+                    zdo.Set("PUP_SAFE_Baked_solo", true);
+                    zdo.Set("PUP_SAFE_Position_solo", home);
+                }
+                return ZNetScene.instance.CreateObject(zdo);
+            }
+            GameObject atHome = Make(home, false), parked = Make(new Vector3(1900000f, 0.5f, 1900000f), true);
+            Assert.Equal(atHome.transform.Find("rotated").localRotation, parked.transform.Find("rotated").localRotation);
+            // Nothing stands under the parked ruin, yet its fall physics does not run.
+            foreach (string step in new[] { "SUpdate", "FallUpdate" })
+                AccessTools.Method(typeof(StaticPhysics), step).Invoke(parked.GetComponent<StaticPhysics>(), null);
+            Assert.Equal(0.5f, parked.transform.position.y);
+        }
+        finally
+        {
+            UnityEngine.Object.Destroy(loader);
+            UnityEngine.Object.Destroy(game);
+            ZNet.IsSinglePlayer = false;
+        }
     }
 
     // Runs the host on a world under tests/worlds and returns its status reports in order.

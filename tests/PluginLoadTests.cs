@@ -6,6 +6,7 @@ using UnityEngine;
 using ValheimInstanceCombiner;
 using Xunit;
 
+[Collection("Plugin in the test process")]
 public class PluginLoadTests
 {
     [Fact]

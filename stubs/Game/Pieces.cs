@@ -8,6 +8,8 @@ public static class GameLayers
 {
     // Layer 0 (default), 10 (pieces) and 15 (static solids).
     public const int Solid = (1 << 0) | (1 << 10) | (1 << 15);
+    // The piece layer alone: what plants and vines attach to.
+    public const int Piece = 1 << 10;
 }
 
 public class Piece : MonoBehaviour
@@ -133,7 +135,7 @@ public class Plant : MonoBehaviour
     public float m_attachDistance;
     public bool m_attached = true;
 
-    static int m_pieceMask = GameLayers.Solid;
+    static int m_pieceMask = GameLayers.Piece;
     ZNetView m_nview;
 
     void Awake() { m_nview = GetComponent<ZNetView>(); }
@@ -176,7 +178,7 @@ public class Vine : MonoBehaviour
     public bool m_supported = true;
     public float m_growTime;
 
-    static int s_pieceMask = GameLayers.Solid;
+    static int s_pieceMask = GameLayers.Piece;
     BoxCollider m_supportCollider;
     ZNetView m_nview;
 

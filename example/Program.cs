@@ -348,7 +348,7 @@ namespace Example
         }
 
         // What the guards change on an instance: its body held (kinematic) or free, support, roof,
-        // plant and vine attachment, and a random piece rotation.
+        // plant and vine attachment.
         static string DescribeGuarded(ZNetView view)
         {
             string text = "";
@@ -362,8 +362,6 @@ namespace Example
             if (plant != null) text += ", attached " + (plant.m_attached ? "yes" : "no");
             Vine vine = view.GetComponent<Vine>();
             if (vine != null) text += ", vine " + (vine.m_supported ? "supported" : "unsupported");
-            RandomPieceRotation rotation = view.GetComponentInChildren<RandomPieceRotation>(true);
-            if (rotation != null) text += string.Format(CultureInfo.InvariantCulture, ", turned {0:0}", rotation.transform.localRotation.eulerAngles.y);
             return text;
         }
 

@@ -23,8 +23,6 @@ namespace Example
         public readonly List<(string Component, string Field, string Value)> Settings = new List<(string, string, string)>();
         // Set by "sensor": the size of a trigger box around the mesh (a vine's support sensor).
         public Vector3 Sensor;
-        // Set by "rotator": mesh and collider sit on a child that turns at random about Y.
-        public bool Rotator;
     }
 
     public sealed class PieceSpec
@@ -138,9 +136,6 @@ namespace Example
                         spec.Sensor = ParseVector(w, i + 1);
                         i += 3;
                         break;
-                    case "rotator":
-                        spec.Rotator = true;
-                        break;
                     default:
                         throw new FormatException("unknown prefab option '" + w[i] + "'");
                 }
@@ -162,20 +157,13 @@ namespace Example
             // Building pieces sit on the game's piece layer.
             go.layer = 10;
             go.AddComponent<ZNetView>();
-            GameObject body = go;
-            if (spec.Rotator)
-            {
-                body = new GameObject("rotated") { layer = go.layer };
-                body.transform.SetParent(go.transform, false);
-                body.AddComponent<RandomPieceRotation>().m_rotateY = true;
-            }
-            body.AddComponent<MeshFilter>().sharedMesh = BuildBoxMesh(spec.Name, spec.Size, spec.Materials.Length);
+            go.AddComponent<MeshFilter>().sharedMesh = BuildBoxMesh(spec.Name, spec.Size, spec.Materials.Length);
             var materials = new Material[spec.Materials.Length];
             for (int i = 0; i < materials.Length; i++) materials[i] = GetMaterial(spec.Materials[i]);
-            body.AddComponent<MeshRenderer>().sharedMaterials = materials;
+            go.AddComponent<MeshRenderer>().sharedMaterials = materials;
             if (spec.Collider)
             {
-                var box = body.AddComponent<BoxCollider>();
+                var box = go.AddComponent<BoxCollider>();
                 box.center = new Vector3(0f, spec.Size.y * 0.5f, 0f);
                 box.size = spec.Size;
             }

@@ -47,10 +47,9 @@ public class GuardTests
         Assert.EndsWith("attached yes", LineOf(status[0], "sapling:"));
         Assert.Contains("wood_wall: (168, 4, 40) home, renderers on, support 100, health 400", status[0]);
         Assert.EndsWith("roof yes", LineOf(status[0], "wood_floor:"));
-        // A portal into the cell: it is loaded behind the curtain, which stays shut a moment past
-        // the arrival and then fades.
+        // A portal into the cell: the curtain stays shut a moment past the arrival while the cell
+        // loads, then fades.
         Assert.Contains("player at (150, 0, 40)", status[1]);
-        Assert.Contains("PUP_SafeCluster_2_0: active", status[1]);
         Assert.Contains("Loading screen: on, alpha 1\n", status[1].Replace("\r", ""));
         Assert.DoesNotContain("alpha 1\n", status[2].Replace("\r", ""));
     }

@@ -310,7 +310,7 @@ namespace Example
 
         static void PrintStatus()
         {
-            Console.WriteLine("[Status] Frame " + Time.frameCount + ", player at " + Format(s_player.transform.position));
+            Console.WriteLine("[Status] Frame " + Time.frameCount + ", player at " + Format(s_player.transform.position) + ", body " + (s_player.GetComponent<Rigidbody>().isKinematic ? "held" : "free"));
             for (int i = 0; i < s_pieceIds.Count; i++)
             {
                 string prefix = "[Status] Piece " + (i + 1) + " " + s_world.Pieces[i].Prefab + ": ";

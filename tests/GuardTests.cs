@@ -23,11 +23,13 @@ public class GuardTests
         Assert.Contains("Comfort at player: 1 pieces", status[1]);
         Assert.Contains(LineOf(status[0], "Navigation links"), status[1]);
         // Restoring: the bodies next to the cell are held, the restored pieces stay hidden under
-        // the merged cover, and the spawner the player wakes spawns nothing.
+        // the merged cover, and the spawner the player walks up to spawns nothing while the player
+        // is held too.
         foreach (string body in new[] { "wolf", "cart", "raft", "karve" })
             Assert.EndsWith("body held", LineOf(status[2], body));
         Assert.Contains("stone_floor: (32, 0, 28) home, renderers off", status[2]);
         Assert.Contains("Creatures: 1, held 1", status[3]);
+        Assert.EndsWith("body held", LineOf(status[3], "player at"));
         // Once the restored pieces stand (the removed wall no longer counted), all is released.
         Assert.DoesNotContain("body held", status[4]);
         Assert.Contains("stone_floor: (32, 0, 28) home, renderers on", status[4]);

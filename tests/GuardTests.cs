@@ -68,9 +68,10 @@ public class GuardTests
         game.AddComponent<ZNetScene>();
         var loader = new GameObject("BepInEx_Manager");
         loader.AddComponent<InstanceCombinerMod>();
+        var prefab = new GameObject("Ashlands_Pillar4");
+        GameObject atHome = null, parked = null;
         try
         {
-            var prefab = new GameObject("Ashlands_Pillar4");
             prefab.SetActive(false);
             prefab.AddComponent<ZNetView>();
             prefab.AddComponent<WearNTear>();
@@ -90,7 +91,8 @@ public class GuardTests
                 }
                 return ZNetScene.instance.CreateObject(zdo);
             }
-            GameObject atHome = Make(home, false), parked = Make(new Vector3(1900000f, 0.5f, 1900000f), true);
+            atHome = Make(home, false);
+            parked = Make(new Vector3(1900000f, 0.5f, 1900000f), true);
             Assert.Equal(atHome.transform.Find("rotated").localRotation, parked.transform.Find("rotated").localRotation);
             // Nothing stands under the parked ruin, yet its fall physics does not run.
             foreach (string step in new[] { "SUpdate", "FallUpdate" })
@@ -99,9 +101,10 @@ public class GuardTests
         }
         finally
         {
-            UnityEngine.Object.Destroy(loader);
-            UnityEngine.Object.Destroy(game);
+            foreach (GameObject made in new[] { atHome, parked, prefab, loader, game })
+                if (made != null) UnityEngine.Object.Destroy(made);
             ZNet.IsSinglePlayer = false;
+            if (Directory.Exists(Paths.ConfigPath)) Directory.Delete(Paths.ConfigPath, true);
         }
     }
 

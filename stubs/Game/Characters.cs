@@ -1,6 +1,6 @@
 // Stand-in for the game's classes: characters and the local player, AI, spawners, carts, ships,
 // synced bodies, comfort, effects and navigation. The game ticks these itself, so each calls its
-// own update methods from FixedUpdate when this peer owns it.
+// own update methods from FixedUpdate (or Update) when this peer owns it.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
@@ -344,7 +344,7 @@ public class EffectList
 
 // Ground is the top of each solid collider in a vertical column through the point; an edge is
 // connected by clearing its links and placing one at each ground hit every metre along it. Each
-// second the edge through the local player is rebuilt, as the game rebuilds tiles near agents.
+// second the edge through the local player is connected anew.
 public class Pathfinding : MonoBehaviour
 {
     public static Pathfinding instance;

@@ -19,6 +19,10 @@ namespace Example
         public WearNTear.MaterialType MaterialType;
         public float Health;
         public readonly List<string> Components = new List<string>();
+        // Set by "set": public fields of the prefab's components, applied once every prefab exists.
+        public readonly List<(string Component, string Field, string Value)> Settings = new List<(string, string, string)>();
+        // Set by "sensor": the size of a trigger box around the mesh (a vine's support sensor).
+        public Vector3 Sensor;
     }
 
     public sealed class PieceSpec
@@ -123,6 +127,15 @@ namespace Example
                     case "add":
                         spec.Components.AddRange(w[++i].Split(','));
                         break;
+                    case "set":
+                        string[] name = w[++i].Split('.');
+                        if (name.Length != 2) throw new FormatException("set takes COMPONENT.FIELD VALUE");
+                        spec.Settings.Add((name[0], name[1], w[++i]));
+                        break;
+                    case "sensor":
+                        spec.Sensor = ParseVector(w, i + 1);
+                        i += 3;
+                        break;
                     default:
                         throw new FormatException("unknown prefab option '" + w[i] + "'");
                 }
@@ -154,6 +167,13 @@ namespace Example
                 box.center = new Vector3(0f, spec.Size.y * 0.5f, 0f);
                 box.size = spec.Size;
             }
+            if (spec.Sensor != Vector3.zero)
+            {
+                var sensor = go.AddComponent<BoxCollider>();
+                sensor.isTrigger = true;
+                sensor.center = new Vector3(0f, spec.Size.y * 0.5f, 0f);
+                sensor.size = spec.Sensor;
+            }
             if (spec.Wear)
             {
                 go.AddComponent<Piece>().m_name = spec.Name;
@@ -163,6 +183,22 @@ namespace Example
             }
             foreach (string name in spec.Components) go.AddComponent(FindComponentType(name));
             return go;
+        }
+
+        // Sets the "set" fields on the prefab's components: numbers, flags, enums, text, or a
+        // GameObject given by prefab name.
+        public static void ApplySettings(GameObject prefab, PrefabSpec spec, Func<string, GameObject> findPrefab)
+        {
+            foreach (var (componentName, fieldName, value) in spec.Settings)
+            {
+                Component component = prefab.GetComponent(FindComponentType(componentName)) ?? throw new FormatException(spec.Name + " has no " + componentName);
+                System.Reflection.FieldInfo field = component.GetType().GetField(fieldName) ?? throw new FormatException(componentName + " has no field " + fieldName);
+                Type type = field.FieldType;
+                object parsed = type == typeof(GameObject) ? findPrefab(value) ?? throw new FormatException("unknown prefab '" + value + "'")
+                    : type.IsEnum ? Enum.Parse(type, value, true)
+                    : Convert.ChangeType(value, type, CultureInfo.InvariantCulture);
+                field.SetValue(component, parsed);
+            }
         }
 
         // A game component by its class name, else an engine component.

@@ -8,6 +8,8 @@ public static class GameLayers
 {
     // Layer 0 (default), 10 (pieces) and 15 (static solids).
     public const int Solid = (1 << 0) | (1 << 10) | (1 << 15);
+    // The piece layer alone: what plants and vines attach to.
+    public const int Piece = 1 << 10;
 }
 
 public class Piece : MonoBehaviour
@@ -133,7 +135,7 @@ public class Plant : MonoBehaviour
     public float m_attachDistance;
     public bool m_attached = true;
 
-    static int m_pieceMask = GameLayers.Solid;
+    static int m_pieceMask = GameLayers.Piece;
     ZNetView m_nview;
 
     void Awake() { m_nview = GetComponent<ZNetView>(); }
@@ -176,7 +178,7 @@ public class Vine : MonoBehaviour
     public bool m_supported = true;
     public float m_growTime;
 
-    static int s_pieceMask = GameLayers.Solid;
+    static int s_pieceMask = GameLayers.Piece;
     BoxCollider m_supportCollider;
     ZNetView m_nview;
 
@@ -257,6 +259,8 @@ public class StaticPhysics : MonoBehaviour
     }
 }
 
+// Turns the piece in steps about the chosen axes; the turn is seeded by where the piece stands, so
+// a piece placed at the same spot always shows the same turn.
 public class RandomPieceRotation : MonoBehaviour
 {
     public bool m_rotateX;
@@ -269,9 +273,13 @@ public class RandomPieceRotation : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     void Awake()
     {
+        Random.State state = Random.state;
+        Vector3 p = transform.position;
+        Random.InitState((int)p.x * (int)(p.y * 10f) * (int)(p.z * 100f));
         float x = m_rotateX ? Random.Range(0, Mathf.Max(1, m_stepsX)) * 360f / Mathf.Max(1, m_stepsX) : 0f;
         float y = m_rotateY ? Random.Range(0, Mathf.Max(1, m_stepsY)) * 360f / Mathf.Max(1, m_stepsY) : 0f;
         float z = m_rotateZ ? Random.Range(0, Mathf.Max(1, m_stepsZ)) * 360f / Mathf.Max(1, m_stepsZ) : 0f;
+        Random.state = state;
         transform.localRotation = Quaternion.Euler(x, y, z);
     }
 }

@@ -29,7 +29,9 @@ public class PluginLoadTests
 
             string config = File.ReadAllText(Path.Combine(folder, "PUP_FPS.cfg"));
             foreach (string key in new[] { "[Keyboard]", "Bake = LeftBracket", "Unbake = RightBracket", "Highlight = Backslash",
-                "RestoreAll = F8", "[BakingMaterials]", "Grausten = true", "Crystal = true", "Finewood = true",
+                "RestoreAll = F8", "[BakingMaterials]", "Wood = true", "Stone = true", "Black Marble = true", "Grausten = true",
+                "Iron = true", "Other = true", "Corewood = true", "Darkwood = true", "Shingle Roof = true", "Ashwood = true",
+                "Thatch Roof = true", "Copper = true", "Flametal = true", "Crystal = true", "Ice = true", "Timberwood = true", "Finewood = true",
                 "[Baking]", "BakeDamagedPieces = true", "OtherGamePrefabs = false", "[ServerStreaming]", "Enabled = true" })
                 Assert.Contains(key, config);
             Assert.DoesNotContain("[Experimental]", config);

@@ -120,7 +120,7 @@ public class SinglePlayerTests : IClassFixture<SinglePlayerTests.Town>
             Assert.Contains("[Status] Plugin objects: none", unbaked);
             rest = After(rest, "[Message] Cell is not baked");
             After(rest, "[Message] No supported building pieces in this cell");
-            Assert.Empty(Directory.GetFiles(CacheDir(config)).Where(file => !file.EndsWith(".sub")));
+            Assert.DoesNotContain(Directory.GetFiles(CacheDir(config)), file => !file.EndsWith(".sub"));
         }
         finally
         {

@@ -236,37 +236,7 @@ namespace ValheimInstanceCombiner
             holder.transform.rotation = source.transform.rotation;
             holder.transform.localScale = source.transform.lossyScale;
 
-            Collider clone = null;
-            if (source is BoxCollider box)
-            {
-                BoxCollider copy = holder.AddComponent<BoxCollider>();
-                copy.center = box.center;
-                copy.size = box.size;
-                clone = copy;
-            }
-            else if (source is SphereCollider sphere)
-            {
-                SphereCollider copy = holder.AddComponent<SphereCollider>();
-                copy.center = sphere.center;
-                copy.radius = sphere.radius;
-                clone = copy;
-            }
-            else if (source is CapsuleCollider capsule)
-            {
-                CapsuleCollider copy = holder.AddComponent<CapsuleCollider>();
-                copy.center = capsule.center;
-                copy.radius = capsule.radius;
-                copy.height = capsule.height;
-                copy.direction = capsule.direction;
-                clone = copy;
-            }
-            else if (source is MeshCollider mesh && mesh.sharedMesh != null)
-            {
-                MeshCollider copy = holder.AddComponent<MeshCollider>();
-                copy.sharedMesh = mesh.sharedMesh;
-                copy.convex = mesh.convex;
-                clone = copy;
-            }
+            Collider clone = AddColliderShape(holder, source);
 
             // Collider types not handled here, and mesh colliders without a mesh, leave no empty
             // holder object behind.
@@ -278,6 +248,45 @@ namespace ValheimInstanceCombiner
 
             clone.isTrigger = source.isTrigger;
             clone.sharedMaterial = source.sharedMaterial;
+        }
+
+        /// <summary>
+        /// Adds to the holder a collider of the source's type with the source's local shape; null
+        /// for other collider types and for mesh colliders without a mesh.
+        /// </summary>
+        private static Collider AddColliderShape(GameObject holder, Collider source)
+        {
+            if (source is BoxCollider box)
+            {
+                BoxCollider copy = holder.AddComponent<BoxCollider>();
+                copy.center = box.center;
+                copy.size = box.size;
+                return copy;
+            }
+            if (source is SphereCollider sphere)
+            {
+                SphereCollider copy = holder.AddComponent<SphereCollider>();
+                copy.center = sphere.center;
+                copy.radius = sphere.radius;
+                return copy;
+            }
+            if (source is CapsuleCollider capsule)
+            {
+                CapsuleCollider copy = holder.AddComponent<CapsuleCollider>();
+                copy.center = capsule.center;
+                copy.radius = capsule.radius;
+                copy.height = capsule.height;
+                copy.direction = capsule.direction;
+                return copy;
+            }
+            if (source is MeshCollider mesh && mesh.sharedMesh != null)
+            {
+                MeshCollider copy = holder.AddComponent<MeshCollider>();
+                copy.sharedMesh = mesh.sharedMesh;
+                copy.convex = mesh.convex;
+                return copy;
+            }
+            return null;
         }
 
         private void Park(ZNetView view, Vector2Int cell)

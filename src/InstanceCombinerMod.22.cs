@@ -216,15 +216,7 @@ namespace ValheimInstanceCombiner
                 // The world matrix is applied before parenting and the world pose is kept, so the
                 // child ends up in place under any root transform.
                 child.transform.SetParent(root.transform, true);
-                Collider clone = null;
-                if (item.collider is BoxCollider box)
-                { var c = child.AddComponent<BoxCollider>(); c.center = box.center; c.size = box.size; clone = c; }
-                else if (item.collider is SphereCollider sphere)
-                { var c = child.AddComponent<SphereCollider>(); c.center = sphere.center; c.radius = sphere.radius; clone = c; }
-                else if (item.collider is CapsuleCollider capsule)
-                { var c = child.AddComponent<CapsuleCollider>(); c.center = capsule.center; c.radius = capsule.radius; c.height = capsule.height; c.direction = capsule.direction; clone = c; }
-                else if (item.collider is MeshCollider mesh && mesh.sharedMesh != null)
-                { var c = child.AddComponent<MeshCollider>(); c.sharedMesh = mesh.sharedMesh; c.convex = mesh.convex; clone = c; }
+                Collider clone = AddColliderShape(child, item.collider);
                 if (clone == null) { failures++; UnityEngine.Object.Destroy(child); }
                 else
                 {

@@ -569,15 +569,7 @@ namespace ValheimInstanceCombiner
             var holder = new GameObject($"PUP_PlantSupportProxy_{shape.prefab}") { layer = shape.source.gameObject.layer };
             ApplyWorldMatrix(holder.transform, shape.matrix);
             holder.transform.SetParent(owner.root.transform, true);
-            Collider proxy = null;
-            if (shape.source is BoxCollider box)
-            { var c = holder.AddComponent<BoxCollider>(); c.center = box.center; c.size = box.size; proxy = c; }
-            else if (shape.source is SphereCollider sphere)
-            { var c = holder.AddComponent<SphereCollider>(); c.center = sphere.center; c.radius = sphere.radius; proxy = c; }
-            else if (shape.source is CapsuleCollider capsule)
-            { var c = holder.AddComponent<CapsuleCollider>(); c.center = capsule.center; c.radius = capsule.radius; c.height = capsule.height; c.direction = capsule.direction; proxy = c; }
-            else if (shape.source is MeshCollider mesh && mesh.sharedMesh != null)
-            { var c = holder.AddComponent<MeshCollider>(); c.sharedMesh = mesh.sharedMesh; c.convex = mesh.convex; proxy = c; }
+            Collider proxy = AddColliderShape(holder, shape.source);
             if (proxy == null) { UnityEngine.Object.Destroy(holder); return null; }
             proxy.sharedMaterial = shape.source.sharedMaterial;
             shape.proxy = proxy;

@@ -627,16 +627,10 @@ namespace ValheimInstanceCombiner
 
         private Dictionary<string, List<ZDO>> GetStableZdoIndex(bool rebuild = false)
         {
-            long currentWorldUid = ZNet.instance != null ? ZNet.instance.GetWorldUID() : 0L;
             // The cached index is rebuilt whenever the ZDOMan instance or world UID changes, so an
             // index from another world session is never reused.
-            if (rebuild || stableZdoIndexCache == null ||
-                stableZdoIndexOwner != ZDOMan.instance || stableZdoIndexWorldUid != currentWorldUid)
-            {
-                stableZdoIndexOwner = ZDOMan.instance;
-                stableZdoIndexWorldUid = currentWorldUid;
-                stableZdoIndexCache = BuildStableZdoIndex();
-            }
+            if (rebuild || !HasCurrentRestoreIdentityIndex())
+                CacheRestoreIdentityIndex(BuildStableZdoIndex());
             return stableZdoIndexCache;
         }
 
@@ -659,7 +653,7 @@ namespace ValheimInstanceCombiner
         }
 
         /// <summary>
-        /// Same ownership test as GetStableZdoIndex, without rebuilding.
+        /// True while the cached index belongs to the current ZDOMan and world.
         /// </summary>
         private bool HasCurrentRestoreIdentityIndex()
         {

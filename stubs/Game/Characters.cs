@@ -203,13 +203,11 @@ public class Vagon : MonoBehaviour
     }
 }
 
-// Pushes the body up while it is below the water level.
-public class Floating : MonoBehaviour
+// A body its owner moves each fixed frame.
+public abstract class OwnedBody : MonoBehaviour
 {
-    public float m_waterLevel;
-
-    ZNetView m_nview;
-    Rigidbody m_body;
+    protected ZNetView m_nview;
+    protected Rigidbody m_body;
 
     void Awake()
     {
@@ -222,8 +220,16 @@ public class Floating : MonoBehaviour
         if (m_nview == null || m_nview.IsOwner()) CustomFixedUpdate(Time.fixedDeltaTime);
     }
 
+    public abstract void CustomFixedUpdate(float fixedDeltaTime);
+}
+
+// Pushes the body up while it is below the water level.
+public class Floating : OwnedBody
+{
+    public float m_waterLevel;
+
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void CustomFixedUpdate(float fixedDeltaTime)
+    public override void CustomFixedUpdate(float fixedDeltaTime)
     {
         if (m_body == null || m_body.isKinematic || transform.position.y >= m_waterLevel) return;
         Vector3 velocity = m_body.linearVelocity;
@@ -232,26 +238,12 @@ public class Floating : MonoBehaviour
 }
 
 // Moves by its body's velocity and damps both velocities.
-public class Ship : MonoBehaviour
+public class Ship : OwnedBody
 {
     public float m_damping = 0.5f;
 
-    ZNetView m_nview;
-    Rigidbody m_body;
-
-    void Awake()
-    {
-        m_nview = GetComponent<ZNetView>();
-        m_body = GetComponent<Rigidbody>();
-    }
-
-    void FixedUpdate()
-    {
-        if (m_nview == null || m_nview.IsOwner()) CustomFixedUpdate(Time.fixedDeltaTime);
-    }
-
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void CustomFixedUpdate(float fixedDeltaTime)
+    public override void CustomFixedUpdate(float fixedDeltaTime)
     {
         if (m_body == null || m_body.isKinematic) return;
         transform.position += m_body.linearVelocity * fixedDeltaTime;

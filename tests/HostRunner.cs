@@ -24,16 +24,7 @@ public static class HostRunner
 
     public static Result Run(string world, string configDir, string[] commands, int timeoutSeconds = 120)
     {
-        string host = Path.Combine(AppContext.BaseDirectory, "Example.dll");
-        var start = new ProcessStartInfo("dotnet")
-        {
-            RedirectStandardInput = true,
-            RedirectStandardOutput = true,
-            RedirectStandardError = true,
-            UseShellExecute = false
-        };
-        foreach (string arg in new[] { host, "--world", world, "--config", configDir }) start.ArgumentList.Add(arg);
-        using Process process = Process.Start(start);
+        using Process process = Process.Start(HostStart(world, configDir));
         Task<string> output = process.StandardOutput.ReadToEndAsync();
         Task<string> errors = process.StandardError.ReadToEndAsync();
         foreach (string command in commands) process.StandardInput.WriteLine(command);
@@ -42,6 +33,21 @@ public static class HostRunner
         if (!exited) process.Kill(true);
         process.WaitForExit();
         return new Result { ExitCode = exited ? process.ExitCode : -1, TimedOut = !exited, Output = output.Result, Errors = errors.Result };
+    }
+
+    // The built host on a world and config folder, with its standard streams redirected.
+    static ProcessStartInfo HostStart(string world, string configDir, params string[] role)
+    {
+        var start = new ProcessStartInfo("dotnet")
+        {
+            RedirectStandardInput = true,
+            RedirectStandardOutput = true,
+            RedirectStandardError = true,
+            UseShellExecute = false
+        };
+        foreach (string arg in new[] { Path.Combine(AppContext.BaseDirectory, "Example.dll"), "--world", world, "--config", configDir }) start.ArgumentList.Add(arg);
+        foreach (string arg in role) start.ArgumentList.Add(arg);
+        return start;
     }
 
     // Runs the host on a world under tests/worlds with a fresh config folder, deleted afterwards.
@@ -71,16 +77,7 @@ public static class HostRunner
 
         public Session(string world, string configDir, params string[] role)
         {
-            var start = new ProcessStartInfo("dotnet")
-            {
-                RedirectStandardInput = true,
-                RedirectStandardOutput = true,
-                RedirectStandardError = true,
-                UseShellExecute = false
-            };
-            foreach (string arg in new[] { Path.Combine(AppContext.BaseDirectory, "Example.dll"), "--world", world, "--config", configDir }) start.ArgumentList.Add(arg);
-            foreach (string arg in role) start.ArgumentList.Add(arg);
-            process = new Process { StartInfo = start };
+            process = new Process { StartInfo = HostStart(world, configDir, role) };
             process.OutputDataReceived += (_, e) => { if (e.Data != null) lock (lines) lines.Add(e.Data); };
             process.ErrorDataReceived += (_, e) => { if (e.Data != null) lock (lines) lines.Add(e.Data); };
             process.Start();

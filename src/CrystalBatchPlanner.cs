@@ -582,7 +582,7 @@ namespace ValheimInstanceCombiner
                 }
                 Remember(camera, viewMatrix, sortMode, pixelLightLimit, external);
                 cachedLights.Clear(); cachedLights.AddRange(currentLightsForBuild);
-                cachedOutput = one; return one;
+                cachedOutput = one; membership = null; return one;
             }
             overlapBarriers.Clear();
             List<Batch> output = new List<Batch>();

@@ -61,11 +61,14 @@ namespace ValheimInstanceCombiner
                 }
             }
             // Seeding scans every renderer in the scene. It happens again only after
-            // MaintainCrystalSceneTracking resets the flag.
+            // MaintainCrystalSceneTracking or DisposeCrystalGroupedRendering resets the flag.
             if (!crystalSceneSeeded)
             {
                 foreach (Renderer renderer in FindObjectsByType<Renderer>(FindObjectsSortMode.None))
+                {
                     RegisterCrystalTransparentRenderer(renderer);
+                    if (crystalSceneTracker != null && crystalTransparentCandidates.Contains(renderer)) crystalSceneTracker.Register(renderer);
+                }
                 crystalSceneSeeded = true;
             }
             crystalFrameLights = Light.GetLights(LightType.Point, 0).Concat(Light.GetLights(LightType.Spot, 0)).ToArray();
@@ -480,6 +483,7 @@ namespace ValheimInstanceCombiner
             if (crystalSceneTracker != null) crystalSceneTracker.Dispose();
             crystalSceneTracker = null;
             crystalSceneLastFrame = -1;
+            crystalSceneSeeded = false;
             if (crystalReflectionQuery != null) UnityEngine.Object.Destroy(crystalReflectionQuery.gameObject);
             // Unloading with true also destroys the shaders loaded from the bundle, so the shader
             // fields are cleared as well.

@@ -1,5 +1,8 @@
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using BepInEx;
+using HarmonyLib;
 using UnityEngine;
 using ValheimInstanceCombiner;
 using Xunit;
@@ -146,5 +149,58 @@ public class CrystalTests
         Matrix4x4[] many = Enumerable.Range(0, 1100).Select(i => At(i * 0.001f, 10f + i * 0.01f)).ToArray();
         var capped = new CrystalBatchPlanner { AllowSinglePass = true, KnownAllUnlit = true }.Plan(camera, Pane(), many, new Bounds[0]);
         Assert.Equal(new[] { 1023, 77 }, capped.Select(b => b.matrices.Count));
+
+        // With partition reuse, a single-pass plan replaces the layered plan's partition: the
+        // pane behind the camera, culled in the layered plan, comes into view and forces a single
+        // pass, and a later camera move plans afresh.
+        var reuse = new CrystalBatchPlanner { UsePartitionReuse = true };
+        Matrix4x4[] layered = { At(0f, 10f), At(0f, 20f), At(0f, -10f) };
+        Assert.Equal(2, reuse.Plan(camera, mesh, layered, new Bounds[0]).Count);
+        reuse.AllowSinglePass = reuse.KnownAllUnlit = true;
+        camera.transform.position = new Vector3(0f, 0f, -20f);
+        Assert.Equal(3, reuse.Plan(camera, mesh, layered, new Bounds[0]).Single().matrices.Count);
+        camera.transform.position = new Vector3(0f, 0f, -21f);
+        Assert.Equal(3, reuse.Plan(camera, mesh, layered, new Bounds[0]).Single().matrices.Count);
+    }
+}
+
+// The plugin loaded in-process as the loader does, for the glass scene tracking on the engine's
+// change tracker.
+[Collection("Plugin in process")]
+public class CrystalSceneTests
+{
+    [Fact]
+    public void EveryNewSceneTrackerGetsTheTransparentRenderers()
+    {
+        Paths.ConfigPath = Path.Combine(Path.GetTempPath(), "pup-glass-" + Path.GetRandomFileName());
+        var loader = new GameObject("BepInEx_Manager");
+        InstanceCombinerMod plugin = loader.AddComponent<InstanceCombinerMod>();
+        var glass = new GameObject("glass");
+        glass.transform.position = new Vector3(500f, 0f, 500f);
+        glass.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Custom/Piece")) { renderQueue = 3000 };
+        bool Tracked()
+        {
+            AccessTools.Method(typeof(InstanceCombinerMod), "RefreshCrystalEnvironment").Invoke(plugin, null);
+            var tracker = (CrystalTransparentScene)AccessTools.Field(typeof(InstanceCombinerMod), "crystalSceneTracker").GetValue(plugin);
+            tracker.Refresh();
+            return tracker.StaticBounds.Contains(glass.GetComponent<MeshRenderer>().bounds);
+        }
+        try
+        {
+            Assert.True(Tracked());
+            // Frames without glass batches leave the tracker stale; the new one must get the glass.
+            EngineLoop.Frame(); EngineLoop.Frame();
+            Assert.True(Tracked());
+            // Grouped rendering disposed, and set up again in the same scene a frame later.
+            AccessTools.Method(typeof(InstanceCombinerMod), "DisposeCrystalGroupedRendering").Invoke(plugin, null);
+            EngineLoop.Frame();
+            Assert.True(Tracked());
+        }
+        finally
+        {
+            Object.Destroy(glass);
+            Object.Destroy(loader);
+            if (Directory.Exists(Paths.ConfigPath)) Directory.Delete(Paths.ConfigPath, true);
+        }
     }
 }

@@ -346,7 +346,7 @@ namespace ValheimInstanceCombiner
         }
         private bool EnsureCrystalGroupedShader()
         {
-            if (crystalGroupedShader != null) return true;
+            if (crystalGroupedShader != null) return crystalGroupedShader.isSupported;
             using (var stream = typeof(InstanceCombinerMod).Assembly.GetManifestResourceStream("PUP.CrystalShader"))
             {
                 if (stream == null) return false;

@@ -352,10 +352,10 @@ namespace ValheimInstanceCombiner
         {
             SetLegacyCrystalCameraVisibility(camera, visible);
             if (!visible || camera == null || camera != crystalBatchCamera || submittedCrystalBatches.Count == 0) return;
-            double started = 0d;
+            double started = Time.realtimeSinceStartupAsDouble;
             RefreshCrystalEnvironment();
-            crystalFrameEnvironmentMs += (0d - started) * 1000d;
-            started = 0d;
+            crystalFrameEnvironmentMs += (Time.realtimeSinceStartupAsDouble - started) * 1000d;
+            started = Time.realtimeSinceStartupAsDouble;
             if (crystalSceneTracker != null)
             {
                 try
@@ -404,15 +404,15 @@ namespace ValheimInstanceCombiner
             foreach (CrystalBatchState batchState in submittedCrystalBatches)
                 sharedPlanner.AddExternal(camera, batchState.visibleBounds, crystalSharedBarriers, batchState);
             crystalSharedBarriers.Sort();
-            double sceneMs = (0d - started) * 1000d;
+            double sceneMs = (Time.realtimeSinceStartupAsDouble - started) * 1000d;
             crystalFrameSceneMs += sceneMs;
             crystalFramePlanMs += sceneMs;
             foreach (CrystalBatchState state in submittedCrystalBatches)
             {
-                started = 0d;
+                started = Time.realtimeSinceStartupAsDouble;
                 RefreshCrystalReflections(state);
-                crystalFrameReflectionMs += (0d - started) * 1000d;
-                started = 0d;
+                crystalFrameReflectionMs += (Time.realtimeSinceStartupAsDouble - started) * 1000d;
+                started = Time.realtimeSinceStartupAsDouble;
                 crystalExternalBounds.Clear();
                 crystalExternalBounds.AddRange(crystalVisibleExternalBounds);
                 // Each batch plans against every other batch's visible panes as external
@@ -422,11 +422,11 @@ namespace ValheimInstanceCombiner
                 state.planner.AllowSinglePass = true;
                 state.planner.KnownAllUnlit = true;
                 List<CrystalBatchPlanner.Batch> batches = state.planner.PlanShared(camera, state.source.mesh, state.matrices, crystalExternalBounds, null, m => state.keys[m], crystalSharedBarriers, state);
-                double groupingMs = (0d - started) * 1000d;
+                double groupingMs = (Time.realtimeSinceStartupAsDouble - started) * 1000d;
                 crystalFrameGroupingMs += groupingMs;
                 crystalFramePlanMs += groupingMs;
                 crystalFrameBatches += batches.Count;
-                started = 0d;
+                started = Time.realtimeSinceStartupAsDouble;
                 foreach (CrystalBatchPlanner.Batch batch in batches)
                 {
                     if (batch.singlePass)
@@ -437,7 +437,7 @@ namespace ValheimInstanceCombiner
                     RenderParams renderParams = new RenderParams(state.material) { camera = camera, worldBounds = batch.bounds, matProps = PrepareCrystalFastBlock(state.blocks[batch.compatibility], batch.matrices.Count, batch.bounds), shadowCastingMode = ShadowCastingMode.Off, receiveShadows = true, lightProbeUsage = LightProbeUsage.CustomProvided, reflectionProbeUsage = ReflectionProbeUsage.BlendProbes };
                     Graphics.RenderMeshInstanced(in renderParams, state.source.mesh, 0, batch.Instances, batch.matrices.Count, 0);
                 }
-                crystalFrameSubmitMs += (0d - started) * 1000d;
+                crystalFrameSubmitMs += (Time.realtimeSinceStartupAsDouble - started) * 1000d;
             }
         }
         private void DestroyCrystalVisuals(IEnumerable<GpuDrawGroup> groups)

@@ -125,13 +125,13 @@ namespace ValheimInstanceCombiner
             crystalUnifiedRejectReason = "none";
             if (crystalUnifiedSources[0].singlePassMaterial == null) { crystalUnifiedRejectReason = "shader"; return false; }
             crystalFrameUnified = true;
-            double afterScene = (0.0 - sceneStarted) * 1000.0;
+            double afterScene = (Time.realtimeSinceStartupAsDouble - sceneStarted) * 1000.0;
             crystalFrameSceneMs += afterScene; crystalFramePlanMs += afterScene;
-            double start = 0.0;
+            double start = Time.realtimeSinceStartupAsDouble;
             foreach (CrystalBatchState state in crystalUnifiedSources) RefreshCrystalReflections(state);
-            crystalFrameReflectionMs += (0.0 - start) * 1000.0;
+            crystalFrameReflectionMs += (Time.realtimeSinceStartupAsDouble - start) * 1000.0;
 
-            start = 0.0;
+            start = Time.realtimeSinceStartupAsDouble;
             crystalUnifiedReflections.Clear();
             crystalUnifiedBlockNames.Clear();
             crystalUnifiedBlocks.Clear();
@@ -196,8 +196,8 @@ namespace ValheimInstanceCombiner
             // All batches use the first source's mesh. This assumes the unified sources share that
             // mesh; kinds differ only in material and bindings.
             List<CrystalBatchPlanner.Batch> batches = crystalUnifiedPlanner.PlanIndexed(camera, first.source.mesh, crystalUnifiedMatrices, crystalUnifiedBounds, crystalUnifiedKeys, crystalVisibleExternalBounds);
-            double afterGroup = (0.0 - start) * 1000.0; crystalFrameGroupingMs += afterGroup; crystalFramePlanMs += afterGroup;
-            crystalFrameBatches += batches.Count; start = 0.0;
+            double afterGroup = (Time.realtimeSinceStartupAsDouble - start) * 1000.0; crystalFrameGroupingMs += afterGroup; crystalFramePlanMs += afterGroup;
+            crystalFrameBatches += batches.Count; start = Time.realtimeSinceStartupAsDouble;
             foreach (CrystalBatchPlanner.Batch batch in batches)
             {
                 if (batch.singlePass) { crystalFrameFastBatches++; crystalFrameFastPanes += batch.matrices.Count; }
@@ -207,7 +207,7 @@ namespace ValheimInstanceCombiner
                 RenderParams parameters = new RenderParams(first.singlePassMaterial) { camera = camera, worldBounds = batch.bounds, matProps = PrepareCrystalFastBlock(crystalUnifiedBlocks[batch.compatibility], batch.matrices.Count, batch.bounds), shadowCastingMode = ShadowCastingMode.Off, receiveShadows = true, lightProbeUsage = LightProbeUsage.CustomProvided, reflectionProbeUsage = ReflectionProbeUsage.BlendProbes };
                 Graphics.RenderMeshInstanced(ref parameters, first.source.mesh, 0, batch.Instances, batch.matrices.Count, 0);
             }
-            crystalFrameSubmitMs += (0.0 - start) * 1000.0;
+            crystalFrameSubmitMs += (Time.realtimeSinceStartupAsDouble - start) * 1000.0;
             return true;
         }
 

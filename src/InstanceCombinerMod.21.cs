@@ -377,7 +377,7 @@ namespace ValheimInstanceCombiner
                 // artifact, and still matches the current work generation and the exact guard
                 // bounds it was given. Any mismatch falls back to the CPU path, so a bake from
                 // before a physics reset is never used.
-                if (!task.IsCompleted || task.IsFaulted || task.Result == null || string.IsNullOrEmpty(task.Result.CompleteArtifactPath) || task.Result.Generation != localBakeWorkGeneration || task.Result.GuardBounds != guardBounds)
+                if (!task.IsCompleted || task.IsFaulted || task.IsCanceled || task.Result == null || string.IsNullOrEmpty(task.Result.CompleteArtifactPath) || task.Result.Generation != localBakeWorkGeneration || task.Result.GuardBounds != guardBounds)
                 {
                     output = FallbackBakeExpert.CreateDeprecated(candidates, new List<ReferenceRoot>(), guardBounds);
                     baked = output != null;

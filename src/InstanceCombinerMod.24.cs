@@ -142,13 +142,13 @@ namespace ValheimInstanceCombiner
         }
 
 
-        private void PublishRemoteFinalVisual(Vector2Int cell, GameObject root, List<GpuDrawGroup> groups, GameObject previousRoot, List<GpuDrawGroup> previousGroups)
+        private bool PublishRemoteFinalVisual(Vector2Int cell, GameObject root, List<GpuDrawGroup> groups, GameObject previousRoot, List<GpuDrawGroup> previousGroups)
         {
             InvalidateWearDataReadiness();
             // Publishes only a root that passed validation and whose proven cache id still matches
-            // the current manifest. A stale handoff for a replaced or deleted cell is dropped
-            // silently here, and destroying it stays with the caller.
-            if (root == null || groups == null || groups.Count == 0 || !validatedReplacementRoots.Contains(root) || !validatedReplacementCacheIds.TryGetValue(root, out string provenCacheId) || !multiplayerRemoteCells.TryGetValue(cell, out RemoteCellManifest currentRoot) || currentRoot.cacheId != provenCacheId) return;
+            // the current manifest. A stale handoff for a replaced or deleted cell is refused here
+            // with false, and destroying it stays with the caller.
+            if (root == null || groups == null || groups.Count == 0 || !validatedReplacementRoots.Contains(root) || !validatedReplacementCacheIds.TryGetValue(root, out string provenCacheId) || !multiplayerRemoteCells.TryGetValue(cell, out RemoteCellManifest currentRoot) || currentRoot.cacheId != provenCacheId) return false;
             replacementRetryAt.Remove(cell);
             verifiedRemoteReplacements.Add(cell);
             multiplayerProvisionalVisualCells.Remove(cell);
@@ -165,6 +165,7 @@ namespace ValheimInstanceCombiner
             // released.
             if ((previousRoot != null && previousRoot != root) || ((previousGroups != null) && !ReferenceEquals(previousGroups, groups)))
                 StartCoroutine(RetireRemoteClusterAfterVisualHandoff(previousRoot, previousGroups, groups));
+            return true;
         }
 
         private void CommitRemoteFinalVisualHandoffsBeforeDraw()
@@ -177,7 +178,14 @@ namespace ValheimInstanceCombiner
             {
                 var handoff = multiplayerPendingFinalVisualHandoffs[cell];
                 multiplayerPendingFinalVisualHandoffs.Remove(cell);
-                PublishRemoteFinalVisual(cell, handoff.root, handoff.groups, handoff.previousRoot, handoff.previousGroups);
+                if (PublishRemoteFinalVisual(cell, handoff.root, handoff.groups, handoff.previousRoot, handoff.previousGroups)) continue;
+                // A refused handoff is taken down here; the root it displaced goes back in its place.
+                if (clusters.TryGetValue(cell, out GameObject registered) && ReferenceEquals(registered, handoff.root))
+                {
+                    if (handoff.previousRoot != null) clusters[cell] = handoff.previousRoot;
+                    else clusters.Remove(cell);
+                }
+                DestroyPendingRemoteFinalVisualHandoff(handoff);
             }
         }
 

@@ -190,8 +190,10 @@ namespace ValheimInstanceCombiner
             ready.Write(cell.x); ready.Write(cell.y); ready.Write(MetadataAckName); ready.Write(-1L);
             ZNetPeer server=ZNet.instance!=null?ZNet.instance.GetServerPeer():null;
             if(server!=null) multiplayerRpc.InvokeRoutedRPC(server.m_uid,RpcCellAck,ready);
-            // A transfer of no files, as from a server that keeps no cache files, is complete once announced.
-            if(count==0){ multiplayerIncomingTransfer=null; multiplayerRequestedCells.Remove(cell); multiplayerOutstandingRequest=null; nextMultiplayerCellRequestAllowed=Time.realtimeSinceStartup+1.0f; multiplayerPendingLoadCells.Add(cell); }
+            // An empty file gets no chunk, so it is moved to the cache now; a transfer of no files, as
+            // from a server that keeps no cache files, or of only empty ones is complete once announced.
+            foreach(IncomingFile empty in transfer.files.Values.Where(value=>value.length==0)){ string stage=GetIncomingFilePath(cell,empty.name), final=GetFinalIncomingFilePath(empty.name); if(File.Exists(final)) File.Replace(stage,final,final+".bak"); else File.Move(stage,final); }
+            if(transfer.files.Values.All(value=>value.length==0)){ multiplayerIncomingTransfer=null; multiplayerRequestedCells.Remove(cell); multiplayerOutstandingRequest=null; nextMultiplayerCellRequestAllowed=Time.realtimeSinceStartup+1.0f; multiplayerPendingLoadCells.Add(cell); }
         }
         private void RpcMultiplayerCellChunk(long sender,ZPackage package)
         {
@@ -219,8 +221,8 @@ namespace ValheimInstanceCombiner
                 // The previous final file is kept as a .bak copy when it is replaced.
                 if(File.Exists(final)) File.Replace(stage,final,final+".bak"); else File.Move(stage,final);
             }
-            // A file announced with zero length counts as complete without any chunk, so a
-            // manifest made only of empty files finishes only when some chunk arrives.
+            // A file announced with zero length counts as complete without any chunk; it reached
+            // the cache when announced.
             bool complete=transfer.files.Values.All(value=>value.received==value.length);
             if(complete)
             {

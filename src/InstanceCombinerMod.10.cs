@@ -114,6 +114,9 @@ namespace ValheimInstanceCombiner
                 {
                     var record = cellRecords[index++];
                     var zdo = ResolveRecordZdo(record, cell, stableIndex, true);
+                    // An object removed or changed since the first pass is skipped here; the check
+                    // before commit counts it and parks the cell again.
+                    if (zdo == null) continue;
                     // The saved values fall back to the record's own position, rotation and scale
                     // when the object lacks them.
                     var position = zdo.GetVec3(PositionKey, record.position);
@@ -224,8 +227,8 @@ namespace ValheimInstanceCombiner
                     // Taking ownership first lets the cleared metadata come from this session.
                     zdo.SetOwner(ZDOMan.GetSessionID());
                 }
-                ClearBakedMetadata(zdo);
-                if (ZNet.instance != null && ZNet.instance.IsServer() && ZDOMan.instance != null)
+                if (zdo != null) ClearBakedMetadata(zdo);
+                if (zdo != null && ZNet.instance != null && ZNet.instance.IsServer() && ZDOMan.instance != null)
                 {
                     ZDOMan.instance.ForceSendZDO(zdo.m_uid);
                 }

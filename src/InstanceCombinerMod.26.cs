@@ -350,7 +350,7 @@ namespace ValheimInstanceCombiner
                 // those exact truncations. It picks one of 4 quarter turns: 0, 90, 180 or 270
                 // degrees.
                 Random.InitState(
-                    (int)position.x * (int)(position.y * SupportGuardGraceSeconds) *
+                    (int)position.x * (int)(position.y * 10.0f) *
                     (int)(position.z * 100.0f));
                 return Quaternion.Euler(
                     0f, Random.Range(0, 4) * 90f, 0f);

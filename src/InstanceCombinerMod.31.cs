@@ -205,7 +205,8 @@ namespace ValheimInstanceCombiner
             {
                 Vector2Int central = GetCell(point);
                 // Checks the 3x3 block around the point's cell. The centre cell always passes
-                // because its distance is zero.
+                // because its distance is zero; a neighbour passes within 8 units, the radius the
+                // guard's Step checks readiness with.
                 for (int x = -1; x <= 1; x++)
                 for (int z = -1; z <= 1; z++)
                 {
@@ -219,7 +220,7 @@ namespace ValheimInstanceCombiner
                         candidate.y * CellSize - point.z,
                         0f,
                         point.z - (candidate.y + 1) * CellSize);
-                    if (dx * dx + dz * dz <= CellSize)
+                    if (dx * dx + dz * dz <= 8f * 8f)
                         cells.Add(candidate);
                 }
             }

@@ -468,7 +468,7 @@ namespace ValheimInstanceCombiner
             }
             // When no visible readable mesh was collected there is nothing to show, so the copies
             // made so far are released and no cluster object is created.
-            if (tiled.Count == 0)
+            if (tiled.Values.All(groups => groups.Count == 0))
             {
                 foreach (Mesh mesh in temporaryMeshes)
                 {

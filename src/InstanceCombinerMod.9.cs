@@ -71,6 +71,7 @@ namespace ValheimInstanceCombiner
             if (!TrySaveSupportColliders(cell, protectedSupportCollidersForCell))
             {
                 Destroy(cluster);
+                protectedSupportColliders.Remove(cell);
                 records.Remove(cell);
                 cacheIds.Remove(cell);
                 DeleteCellCacheFiles(cell);
@@ -87,8 +88,10 @@ namespace ValheimInstanceCombiner
                 RemoveGpuBakedCell(cell, true);
                 Destroy(cluster);
                 clusters.Remove(cell);
+                protectedSupportColliders.Remove(cell);
                 records.Remove(cell);
                 cacheIds.Remove(cell);
+                DeleteCellCacheFiles(cell);
                 ShowMessage("Bake cancelled: unreadable GPU cache was not saved");
                 processing = false;
                 yield break;

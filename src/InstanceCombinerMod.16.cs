@@ -434,6 +434,12 @@ public partial class InstanceCombinerMod : BaseUnityPlugin {
         Mesh colliderMesh = null;
         IEnumerator meshWork = CreateMeshStreaming(collider.rawMesh, value => colliderMesh = value);
         while (meshWork.MoveNext()) yield return meshWork.Current;
+        // The root may have gone while the collider mesh streamed; the owned list is dead then,
+        // so the new mesh is destroyed here.
+        if (root == null) {
+          if (colliderMesh != null) UnityEngine.Object.Destroy(colliderMesh);
+          yield break;
+        }
         collider.mesh = colliderMesh;
         owned.Add(colliderMesh);
       }

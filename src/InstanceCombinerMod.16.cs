@@ -101,10 +101,10 @@ public partial class InstanceCombinerMod : BaseUnityPlugin {
         started = Time.realtimeSinceStartup;
       }
     }
-    if (root == null) yield break;
+    if (root == null) { DiscardUnpublishedGpuGroups(loaded); yield break; }
     if (loaded.Count > 0) {
       yield return BuildCachedShadowProxies(root, recoveryRecords);
-      if (root == null) yield break;
+      if (root == null) { DiscardUnpublishedGpuGroups(loaded); yield break; }
       BuildCrystalVisuals(root, loaded);
       gpuBakedGroups[cell] = loaded;
       // Stale bounds and visibility for this cell are dropped, and the cull pass is flagged. The

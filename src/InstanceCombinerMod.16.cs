@@ -251,6 +251,7 @@ public partial class InstanceCombinerMod : BaseUnityPlugin {
   /// </summary>
   void FailPreparedSubClusterLoad(Vector2Int cell, Exception exception) {
     // A failed subcluster load must not leave a partially built cluster.
+    Logger.LogWarning($"[PUP-CACHE-LOAD] cell={cell}; stage=subcluster; error={exception.GetType().Name}: {exception.Message}");
     DestroyCluster(cell);
     materialAssetCache = null;
     gpuSourceCache = null;

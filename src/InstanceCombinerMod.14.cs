@@ -407,6 +407,9 @@ namespace ValheimInstanceCombiner
                             mesh = source.mesh, subMesh = subMesh, material = material,
                             usesTessellation = material.IsKeywordEnabled("TESSELATION_ON"), tessellationEnabled = true,
                         };
+                        // Listed at once, so a read failure below still reaches its material in
+                        // the catch block.
+                        groups.Add(group);
                         var matrices = new Matrix4x4[instanceCount];
                         for (var j = 0; j < instanceCount; j++)
                         {
@@ -424,7 +427,6 @@ namespace ValheimInstanceCombiner
                             Array.Copy(matrices, start, chunk, 0, count);
                             group.chunks.Add(chunk);
                         }
-                        groups.Add(group);
                     }
                 }
                 gpuBakedGroups[cell] = groups;
@@ -436,7 +438,7 @@ namespace ValheimInstanceCombiner
             }
             catch (Exception)
             {
-                // Materials cloned for groups read before the failure are destroyed, since the
+                // Materials cloned for groups read up to the failure are destroyed, since the
                 // partial list is discarded and nothing else would release them.
                 foreach (var group in groups) if (group.material != null) UnityEngine.Object.Destroy(group.material);
                 return false;

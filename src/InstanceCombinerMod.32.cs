@@ -93,7 +93,9 @@ namespace ValheimInstanceCombiner
             }
             yield return BuildCachedShadowProxies(cellRoot, cellRecords);
 
-            while (Player.m_localPlayer == null || Camera.main == null)
+            // The loop is entered as well when the cell left the set during the shadow build, so the
+            // abandoned work is freed even when player and camera already exist.
+            while (Player.m_localPlayer == null || Camera.main == null || !multiplayerProvisionalVisualCells.Contains(cell))
             {
                 if (!multiplayerProvisionalVisualCells.Contains(cell))
                 {

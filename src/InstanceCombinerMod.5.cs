@@ -185,11 +185,12 @@ namespace ValheimInstanceCombiner
                         shadowMesh.sharedMaterials = renderer.sharedMaterials; shadowMesh.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.ShadowsOnly; shadowMesh.receiveShadows = false;
                         continue;
                     }
-                    for (int i = 0; i < filter.sharedMesh.subMeshCount; i++)
+                    for (int i = 0; i < filter.sharedMesh.subMeshCount && i < renderer.sharedMaterials.Length; i++)
                     {
                         // One merged list is built per material, so every submesh that shares a
-                        // material lands in the same shadow batch.
-                        var material = renderer.sharedMaterials[i]; List<CombineInstance> combines; if (!bySubmesh.TryGetValue(material, out combines)) bySubmesh[material] = combines = new List<CombineInstance>();
+                        // material lands in the same shadow batch. A submesh without a material
+                        // casts no shadow.
+                        var material = renderer.sharedMaterials[i]; if (material == null) continue; List<CombineInstance> combines; if (!bySubmesh.TryGetValue(material, out combines)) bySubmesh[material] = combines = new List<CombineInstance>();
                         combines.Add(new CombineInstance { mesh = filter.sharedMesh, subMeshIndex = i, transform = rootMatrix * RecordRelativeMatrix(filter.transform, prefab, row.position) });
                     }
                 }

@@ -126,7 +126,7 @@ namespace ValheimInstanceCombiner
                 cacheLoadingProgressStyle = new GUIStyle(GUI.skin.label)
                 {
                     alignment = TextAnchor.MiddleCenter,
-                    fontSize = SinglePlayerDormantCellLimit,
+                    fontSize = 20,
                     fontStyle = FontStyle.Bold
                 };
                 cacheLoadingProgressStyle.normal.textColor = Color.white;

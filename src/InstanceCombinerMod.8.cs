@@ -288,7 +288,7 @@ namespace ValheimInstanceCombiner {
             // Unless the cell is fully GPU-drawn, the cluster's own renderers are switched on.
             // Depth masks and shadow-only renderers stay as they are.
             if (!HasCompleteGpuVisual(cell) && clusters.TryGetValue(cell, out var cluster) && cluster != null) {
-                foreach (var renderer in cluster.GetComponentsInChildren<MeshRenderer>(true)) if (renderer != null && renderer.gameObject.name != "PUP_DarkwoodDepth" && renderer.shadowCastingMode != ShadowCastingMode.ShadowsOnly) renderer.enabled = true;
+                foreach (var renderer in cluster.GetComponentsInChildren<MeshRenderer>(true)) if (renderer != null && renderer.gameObject.name != "PUP_DarkwoodDepth" && renderer.gameObject.name != "PUP_AshwoodDepth" && renderer.shadowCastingMode != ShadowCastingMode.ShadowsOnly) renderer.enabled = true;
             }
             revealedStartupCells.Add(cell);
             warmingStartupCells.Remove(cell);

@@ -332,8 +332,9 @@ namespace ValheimInstanceCombiner {
                 if (directionToCell.sqrMagnitude < 0.01f) directionToCell = sourceCamera.transform.forward;
                 var virtualRotation = Quaternion.LookRotation(directionToCell.normalized, Vector3.up);
                 // SetViewProjectionMatrices expects the matrix that transforms world space into view
-                // space, i.e. the camera's world matrix inverted.
-                var virtualWorldToView = Matrix4x4.TRS(position, virtualRotation, Vector3.one).inverse;
+                // space, i.e. the camera's world matrix inverted with Z negated, as view space looks
+                // down -Z.
+                var virtualWorldToView = Matrix4x4.Scale(new Vector3(1f, 1f, -1f)) * Matrix4x4.TRS(position, virtualRotation, Vector3.one).inverse;
                 command.SetViewProjectionMatrices(virtualWorldToView, sourceCamera.projectionMatrix);
                 if (gpuBakedGroups.TryGetValue(cell, out var groups)) {
                     foreach (var group in groups) {

@@ -138,6 +138,9 @@ public class SinglePlayerTests : IClassFixture<SinglePlayerTests.Town>
             foreach (string suffix in new[] { "", ".support", ".ugpu" })
                 Assert.True(File.Exists(Path.Combine(CacheDir(town.Config), "town_3003_c14_solo_" + cell + "_support_guard_v9.bin" + suffix)), cell + suffix);
         Assert.NotEmpty(Directory.GetFiles(CacheDir(town.Config), "p_*.sub"));
+        // The bake's invisible prepass draws the home cell's groups and renderers in front of its
+        // virtual camera, none clipped.
+        Assert.Contains("CommandBuffer (all cameras, layer 0): 5 calls", UpTo(town.Output, "[Status] Frame"));
         // 7. The cluster's colliders are on near the player; 150 m away only the one under the
         // ledge stays on, as it supports a piece that was not baked.
         string[] statuses = town.Output.Split("[Status] Frame");

@@ -659,11 +659,12 @@ namespace UnityEngine.Rendering
     public class CommandBuffer
     {
         internal readonly List<DrawRecord> draws = new List<DrawRecord>();
+        private Matrix4x4? view;
 
         public string name { get; set; }
 
-        public void Clear() => draws.Clear();
-        public void Release() => draws.Clear();
+        public void Clear() { draws.Clear(); view = null; }
+        public void Release() { draws.Clear(); view = null; }
 
         public void SetRenderTarget(RenderTexture rt)
         {
@@ -671,6 +672,7 @@ namespace UnityEngine.Rendering
 
         public void SetViewProjectionMatrices(Matrix4x4 view, Matrix4x4 proj)
         {
+            this.view = view;
         }
 
         public void ClearRenderTarget(bool clearDepth, bool clearColor, Color backgroundColor, float depth = 1f)
@@ -680,22 +682,34 @@ namespace UnityEngine.Rendering
         public void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int submeshIndex = 0, int shaderPass = -1,
             MaterialPropertyBlock properties = null)
         {
-            Add(mesh, submeshIndex, material, 1);
+            Add(mesh, submeshIndex, material, 1, new[] { matrix });
         }
 
         public void DrawMeshInstanced(Mesh mesh, int submeshIndex, Material material, int shaderPass, Matrix4x4[] matrices,
             int count = -1, MaterialPropertyBlock properties = null)
         {
-            Add(mesh, submeshIndex, material, count < 0 ? matrices.Length : count);
+            Add(mesh, submeshIndex, material, count < 0 ? matrices.Length : count, matrices);
         }
 
-        private void Add(Mesh mesh, int subMeshIndex, Material material, int instanceCount)
+        private void Add(Mesh mesh, int subMeshIndex, Material material, int instanceCount, Matrix4x4[] matrices)
         {
             if (mesh == null)
                 throw new ArgumentNullException(nameof(mesh));
             if (material == null)
                 throw new ArgumentNullException(nameof(material));
+            // With a view set, a draw whose mesh lies wholly behind it (view space looks down -Z)
+            // at every instance is clipped away.
+            if (view.HasValue && matrices.Take(instanceCount).All(m => Behind(mesh.bounds, view.Value * m)))
+                return;
             draws.Add(new DrawRecord { kind = "CommandBuffer", mesh = mesh, subMeshIndex = subMeshIndex, material = material, instanceCount = instanceCount });
+        }
+
+        private static bool Behind(Bounds bounds, Matrix4x4 toView)
+        {
+            for (int i = 0; i < 8; i++)
+                if (toView.MultiplyPoint(bounds.center + Vector3.Scale(bounds.extents, new Vector3((i & 1) * 2 - 1, (i & 2) - 1, (i & 4) / 2 - 1))).z <= 0f)
+                    return false;
+            return true;
         }
     }
 }

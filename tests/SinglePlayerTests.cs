@@ -6,6 +6,7 @@ using System.Linq;
 using System.Reflection;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
+using BepInEx;
 using UnityEngine;
 using ValheimInstanceCombiner;
 using Xunit;
@@ -353,5 +354,95 @@ public class SinglePlayerTests : IClassFixture<SinglePlayerTests.Town>
         };
         foreach (var change in changes)
             Assert.True(baseline != Fingerprint(Record("a"), Record("b", r => recordType.GetField(change.Key).SetValue(r, change.Value))), change.Key);
+    }
+}
+
+// The shadow builds of a cached or remote cell, run on the plugin loaded in the test process as
+// the loader does, each coroutine driven frame by frame.
+[Collection("Plugin in process")]
+public class ShadowBuildTests
+{
+    static readonly BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Instance;
+
+    static GameObject Prefab(string name, bool piece, int subMeshes, params Material[] materials)
+    {
+        var go = new GameObject(name);
+        go.SetActive(false);
+        go.AddComponent<ZNetView>();
+        var mesh = new Mesh { name = name, vertices = new[] { Vector3.zero, Vector3.right, Vector3.forward, Vector3.up }, subMeshCount = subMeshes };
+        for (int i = 0; i < subMeshes; i++) mesh.SetTriangles(new[] { 0, 1 + i % 3, 1 + (i + 1) % 3 }, i);
+        go.AddComponent<MeshFilter>().sharedMesh = mesh;
+        go.AddComponent<MeshRenderer>().sharedMaterials = materials;
+        if (piece) { go.AddComponent<Piece>(); go.AddComponent<BoxCollider>().size = new Vector3(4f, 4f, 0.5f); }
+        ZNetScene.instance.AddPrefab(go);
+        return go;
+    }
+
+    static IList Rows(GameObject prefab)
+    {
+        Type recordType = typeof(InstanceCombinerMod).GetNestedType("BakedRecord", BindingFlags.NonPublic);
+        object record = Activator.CreateInstance(recordType);
+        recordType.GetField("prefabHash").SetValue(record, prefab.name.GetStableHashCode());
+        recordType.GetField("position").SetValue(record, new Vector3(330f, 0f, 330f));
+        recordType.GetField("rotation").SetValue(record, Quaternion.identity);
+        recordType.GetField("scale").SetValue(record, Vector3.one);
+        var rows = (IList)Activator.CreateInstance(typeof(List<>).MakeGenericType(recordType));
+        rows.Add(record);
+        return rows;
+    }
+
+    // Runs a coroutine with its nested ones to the end, calling atFirstFrame at its first frame.
+    static void Drive(IEnumerator routine, Action atFirstFrame)
+    {
+        var stack = new Stack<IEnumerator>();
+        stack.Push(routine);
+        while (stack.Count > 0)
+        {
+            if (!stack.Peek().MoveNext()) stack.Pop();
+            else if (stack.Peek().Current is IEnumerator nested) stack.Push(nested);
+            else { atFirstFrame?.Invoke(); atFirstFrame = null; }
+        }
+    }
+
+    [Fact]
+    public void EmptyMaterialSlotsCastNoShadowAndAnAbandonedRemoteCellIsNotInstalled()
+    {
+        Paths.ConfigPath = Path.Combine(Path.GetTempPath(), "pup-shadow-" + Path.GetRandomFileName());
+        var game = new GameObject("game");
+        game.AddComponent<ZNet>();
+        game.AddComponent<ZNetScene>();
+        var loader = new GameObject("BepInEx_Manager");
+        var mod = loader.AddComponent<InstanceCombinerMod>();
+        var camera = new GameObject("camera") { tag = "MainCamera" };
+        var root = new GameObject("PUP_SafeCluster_5_5");
+        try
+        {
+            camera.AddComponent<Camera>();
+            Player.m_localPlayer = camera.AddComponent<Player>();
+            var material = new Material(Shader.Find("Custom/Piece")) { name = "stone_mat" };
+            // A static rock of three submeshes, the first slot empty and the third missing: only
+            // the second casts a shadow.
+            typeof(InstanceCombinerMod).GetMethod("BuildExpandedStaticShadows", Private)
+                .Invoke(mod, new object[] { root, Rows(Prefab("rock", false, 3, null, material)) });
+            Assert.Equal(new[] { material }, root.GetComponentsInChildren<MeshRenderer>(true).Select(r => r.sharedMaterial));
+
+            // A remote cell left while its shadow proxies build is dropped, player and camera present.
+            var cell = new Vector2Int(5, 5);
+            var cells = (HashSet<Vector2Int>)typeof(InstanceCombinerMod).GetField("multiplayerProvisionalVisualCells", Private).GetValue(mod);
+            cells.Add(cell);
+            Type manifestType = typeof(InstanceCombinerMod).GetNestedType("RemoteCellManifest", BindingFlags.NonPublic);
+            object manifest = Activator.CreateInstance(manifestType, true);
+            manifestType.GetField("cell").SetValue(manifest, cell);
+            Drive((IEnumerator)typeof(InstanceCombinerMod).GetMethod("BuildProvisionalCachedVisual", Private)
+                .Invoke(mod, new object[] { manifest, Rows(Prefab("wall", true, 1, material)) }), () => cells.Remove(cell));
+            Assert.False(((Dictionary<Vector2Int, GameObject>)typeof(InstanceCombinerMod).GetField("clusters", Private).GetValue(mod)).ContainsKey(cell));
+        }
+        finally
+        {
+            Player.m_localPlayer = null;
+            foreach (GameObject made in ZNetScene.instance.m_prefabs.Concat(new[] { root, camera, loader, game }).ToList())
+                UnityEngine.Object.Destroy(made);
+            if (Directory.Exists(Paths.ConfigPath)) Directory.Delete(Paths.ConfigPath, true);
+        }
     }
 }

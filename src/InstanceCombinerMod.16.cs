@@ -101,10 +101,10 @@ public partial class InstanceCombinerMod : BaseUnityPlugin {
         started = Time.realtimeSinceStartup;
       }
     }
-    if (root == null) yield break;
+    if (root == null) { DiscardUnpublishedGpuGroups(loaded); yield break; }
     if (loaded.Count > 0) {
       yield return BuildCachedShadowProxies(root, recoveryRecords);
-      if (root == null) yield break;
+      if (root == null) { DiscardUnpublishedGpuGroups(loaded); yield break; }
       BuildCrystalVisuals(root, loaded);
       gpuBakedGroups[cell] = loaded;
       // Stale bounds and visibility for this cell are dropped, and the cull pass is flagged. The
@@ -251,6 +251,7 @@ public partial class InstanceCombinerMod : BaseUnityPlugin {
   /// </summary>
   void FailPreparedSubClusterLoad(Vector2Int cell, Exception exception) {
     // A failed subcluster load must not leave a partially built cluster.
+    Logger.LogWarning($"[PUP-CACHE-LOAD] cell={cell}; stage=subcluster; error={exception.GetType().Name}: {exception.Message}");
     DestroyCluster(cell);
     materialAssetCache = null;
     gpuSourceCache = null;
@@ -434,6 +435,12 @@ public partial class InstanceCombinerMod : BaseUnityPlugin {
         Mesh colliderMesh = null;
         IEnumerator meshWork = CreateMeshStreaming(collider.rawMesh, value => colliderMesh = value);
         while (meshWork.MoveNext()) yield return meshWork.Current;
+        // The root may have gone while the collider mesh streamed; the owned list is dead then,
+        // so the new mesh is destroyed here.
+        if (root == null) {
+          if (colliderMesh != null) UnityEngine.Object.Destroy(colliderMesh);
+          yield break;
+        }
         collider.mesh = colliderMesh;
         owned.Add(colliderMesh);
       }

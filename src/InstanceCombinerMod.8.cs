@@ -288,7 +288,7 @@ namespace ValheimInstanceCombiner {
             // Unless the cell is fully GPU-drawn, the cluster's own renderers are switched on.
             // Depth masks and shadow-only renderers stay as they are.
             if (!HasCompleteGpuVisual(cell) && clusters.TryGetValue(cell, out var cluster) && cluster != null) {
-                foreach (var renderer in cluster.GetComponentsInChildren<MeshRenderer>(true)) if (renderer != null && renderer.gameObject.name != "PUP_DarkwoodDepth" && renderer.shadowCastingMode != ShadowCastingMode.ShadowsOnly) renderer.enabled = true;
+                foreach (var renderer in cluster.GetComponentsInChildren<MeshRenderer>(true)) if (renderer != null && renderer.gameObject.name != "PUP_DarkwoodDepth" && renderer.gameObject.name != "PUP_AshwoodDepth" && renderer.shadowCastingMode != ShadowCastingMode.ShadowsOnly) renderer.enabled = true;
             }
             revealedStartupCells.Add(cell);
             warmingStartupCells.Remove(cell);
@@ -332,8 +332,9 @@ namespace ValheimInstanceCombiner {
                 if (directionToCell.sqrMagnitude < 0.01f) directionToCell = sourceCamera.transform.forward;
                 var virtualRotation = Quaternion.LookRotation(directionToCell.normalized, Vector3.up);
                 // SetViewProjectionMatrices expects the matrix that transforms world space into view
-                // space, i.e. the camera's world matrix inverted.
-                var virtualWorldToView = Matrix4x4.TRS(position, virtualRotation, Vector3.one).inverse;
+                // space, i.e. the camera's world matrix inverted with Z negated, as view space looks
+                // down -Z.
+                var virtualWorldToView = Matrix4x4.Scale(new Vector3(1f, 1f, -1f)) * Matrix4x4.TRS(position, virtualRotation, Vector3.one).inverse;
                 command.SetViewProjectionMatrices(virtualWorldToView, sourceCamera.projectionMatrix);
                 if (gpuBakedGroups.TryGetValue(cell, out var groups)) {
                     foreach (var group in groups) {

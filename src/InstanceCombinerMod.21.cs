@@ -535,11 +535,7 @@ namespace ValheimInstanceCombiner
             // exact records.
             if (clusterRoot != null && !built)
             {
-                if (clusters.TryGetValue(remote.cell, out GameObject registered) && ReferenceEquals(registered, clusterRoot))
-                {
-                    if (previousRoot != null) clusters[remote.cell] = previousRoot;
-                    else clusters.Remove(remote.cell);
-                }
+                RestoreDisplacedClusterRoot(remote.cell, clusterRoot, previousRoot);
                 DestroyRemoteBuildRoot(clusterRoot);
                 clusterRoot = null;
                 if (hardRoot != null)

@@ -180,11 +180,7 @@ namespace ValheimInstanceCombiner
                 multiplayerPendingFinalVisualHandoffs.Remove(cell);
                 if (PublishRemoteFinalVisual(cell, handoff.root, handoff.groups, handoff.previousRoot, handoff.previousGroups)) continue;
                 // A refused handoff is taken down here; the root it displaced goes back in its place.
-                if (clusters.TryGetValue(cell, out GameObject registered) && ReferenceEquals(registered, handoff.root))
-                {
-                    if (handoff.previousRoot != null) clusters[cell] = handoff.previousRoot;
-                    else clusters.Remove(cell);
-                }
+                RestoreDisplacedClusterRoot(cell, handoff.root, handoff.previousRoot);
                 DestroyPendingRemoteFinalVisualHandoff(handoff);
             }
         }
@@ -218,6 +214,15 @@ namespace ValheimInstanceCombiner
                 foreach (Material material in oldGroups.Where(group => group != null && group.material != null).Select(group => group.material).Distinct())
                     if (material != null && !activeMaterials.Contains(material)) retiredGpuMaterials.Add(material);
             if (oldRoot != null) DestroyRemoteBuildRoot(oldRoot);
+        }
+
+        // A root that is still registered for its cell gives the place back to the root it displaced,
+        // or leaves the cell unregistered when it displaced none.
+        private void RestoreDisplacedClusterRoot(Vector2Int cell, GameObject root, GameObject previousRoot)
+        {
+            if (!clusters.TryGetValue(cell, out GameObject registered) || !ReferenceEquals(registered, root)) return;
+            if (previousRoot != null) clusters[cell] = previousRoot;
+            else clusters.Remove(cell);
         }
 
         private void DestroyRemoteBuildRoot(GameObject root)

@@ -41,8 +41,8 @@ namespace ValheimInstanceCombiner
                 highlightedClusterMaterials[renderer] = materials;
                 renderer.sharedMaterials = materials.Select(value =>
                 {
-                    var matrixGroup = GetMaterialGroup(value);
-                    return GetGpuHighlightMaterial(value, matrixGroup != 0 ? matrixGroup : fallbackGroup);
+                    var materialGroup = GetMaterialGroup(value);
+                    return GetGpuHighlightMaterial(value, materialGroup != 0 ? materialGroup : fallbackGroup);
                 }).ToArray();
                 added++;
             }
@@ -110,7 +110,7 @@ namespace ValheimInstanceCombiner
             var sourceName = source.name.Replace("(Clone)", "").Trim();
             // The four named stone floor materials in group 7 get a flat cyan with no texture so
             // they stand out from other stone.
-            var stonePath = group == 7 &&
+            var stoneFloor = group == 7 &&
                             (sourceName == "stonefloor" || sourceName == "stonefloor_worn" ||
                              sourceName == "stonefloor_2x2" || sourceName == "stonefloor_2x2_worn");
             // The group's base color is brightened by 1.35 and made opaque; for example 0.65
@@ -118,15 +118,15 @@ namespace ValheimInstanceCombiner
             var color = GetHighlightMaterial(group).color;
             color = new Color(Mathf.Clamp01(color.r * 1.35f), Mathf.Clamp01(color.g * 1.35f),
                               Mathf.Clamp01(color.b * 1.35f), 1.0f);
-            if (stonePath) color = new Color(0.02f, 0.95f, 1.0f, 1.0f);
+            if (stoneFloor) color = new Color(0.02f, 0.95f, 1.0f, 1.0f);
             var standard = Shader.Find("Standard");
             var material = standard != null ? new Material(standard) : new Material(source);
             material.enableInstancing = true;
             var mainTexture = source.HasProperty("_MainTex") ? source.GetTexture("_MainTex")
                 : source.HasProperty("_BaseMap") ? source.GetTexture("_BaseMap") : null;
-            if (stonePath) mainTexture = null;
+            if (stoneFloor) mainTexture = null;
             if (material.HasProperty("_MainTex")) material.SetTexture("_MainTex", mainTexture);
-            if (stonePath && material.HasProperty("_BaseMap")) material.SetTexture("_BaseMap", null);
+            if (stoneFloor && material.HasProperty("_BaseMap")) material.SetTexture("_BaseMap", null);
             if (material.HasProperty("_Color")) material.SetColor("_Color", color);
             if (material.HasProperty("_BaseColor")) material.SetColor("_BaseColor", color);
             if (material.HasProperty("_Metallic")) material.SetFloat("_Metallic", 0.0f);
@@ -188,8 +188,8 @@ namespace ValheimInstanceCombiner
                 var fallbackGroup = materials.Select(GetMaterialGroup).FirstOrDefault(value => value != 0);
                 if (fallbackGroup == 0) fallbackGroup = 1;
                 var overlayMaterials = materials.Select(value => {
-                    var matrixGroup = GetMaterialGroup(value);
-                    return GetGpuHighlightMaterial(value, matrixGroup != 0 ? matrixGroup : fallbackGroup); }).ToArray();
+                    var materialGroup = GetMaterialGroup(value);
+                    return GetGpuHighlightMaterial(value, materialGroup != 0 ? materialGroup : fallbackGroup); }).ToArray();
                 highlightedClusterMaterials[renderer] = materials;
                 renderer.sharedMaterials = overlayMaterials;
             }
@@ -230,8 +230,8 @@ namespace ValheimInstanceCombiner
 
         private string GetCachePath(Vector2Int cell)
         {
-            var worldsDir = Path.Combine(Paths.ConfigPath, "PUPSafeGraustenCombiner");
-            var dir = Path.Combine(worldsDir, "ClusterCache");
+            var configDir = Path.Combine(Paths.ConfigPath, "PUPSafeGraustenCombiner");
+            var dir = Path.Combine(configDir, "ClusterCache");
             Directory.CreateDirectory(dir);
             // Characters not allowed in file names become '_'; a null world name falls back to
             // "world".

@@ -45,7 +45,7 @@ namespace ValheimInstanceCombiner { public partial class InstanceCombinerMod : B
                     }
                     // The time check runs once per prefab, so one large prefab can go past the 2
                     // ms budget before the coroutine gives up the frame.
-                    if (((Time.realtimeSinceStartup - lastYield) * 1000.0) >= 2.0) { yield return null; lastYield = Time.realtimeSinceStartup; }
+                    if (((Time.realtimeSinceStartup - lastYield) * 1000.0) >= MainThreadLoadBudgetMs) { yield return null; lastYield = Time.realtimeSinceStartup; }
                 }
             }
             finally { gpuSourceCacheBuilding = false; }
@@ -108,14 +108,14 @@ namespace ValheimInstanceCombiner { public partial class InstanceCombinerMod : B
                     string subPath = Path.Combine(Path.GetDirectoryName(path), fileName);
                     string tempSubPath = subPath + ".tmp";
                     var renderer = child.GetComponent<MeshRenderer>();
-                    using (var sv = new BinaryWriter(File.Open(tempSubPath, FileMode.Create, FileAccess.Write, FileShare.None))) {
-                        sv.Write("PUP_SUBCLUSTER_GRAUSTEN_3"); sv.Write(cacheId); sv.Write(subX); sv.Write(subZ);
-                        WriteMesh(sv, child.sharedMesh);
+                    using (var subWriter = new BinaryWriter(File.Open(tempSubPath, FileMode.Create, FileAccess.Write, FileShare.None))) {
+                        subWriter.Write("PUP_SUBCLUSTER_GRAUSTEN_3"); subWriter.Write(cacheId); subWriter.Write(subX); subWriter.Write(subZ);
+                        WriteMesh(subWriter, child.sharedMesh);
                         var mats = renderer != null ? renderer.sharedMaterials : Array.Empty<Material>();
-                        sv.Write(mats.Length);
+                        subWriter.Write(mats.Length);
                         // A null material is written under the normalized empty name, so the count
                         // written above still matches the number of names.
-                        foreach (Material material in mats) sv.Write(NormalizeMaterialName(material != null ? material.name : ""));
+                        foreach (Material material in mats) subWriter.Write(NormalizeMaterialName(material != null ? material.name : ""));
                         var owned = colliders.Where(collider => {
                             if (collider.gameObject.name.StartsWith("PUP_Collider_", StringComparison.Ordinal)) {
                                 string[] nameParts = collider.gameObject.name.Split('_');
@@ -129,8 +129,8 @@ namespace ValheimInstanceCombiner { public partial class InstanceCombinerMod : B
                             // which clamps to 3, and local x = -5 gives -1, which clamps to 0.
                             return Mathf.Clamp(Mathf.FloorToInt(local.x / 16f), 0, 3) == subX && Mathf.Clamp(Mathf.FloorToInt(local.z / 16f), 0, 3) == subZ;
                         }).ToArray();
-                        sv.Write(owned.Length);
-                        foreach (Collider collider in owned) WriteCollider(sv, root.transform, collider);
+                        subWriter.Write(owned.Length);
+                        foreach (Collider collider in owned) WriteCollider(subWriter, root.transform, collider);
                     }
                     entries.Add(new SubClusterCacheEntry { x = subX, z = subZ, name = child.gameObject.name, fileName = fileName });
                 }
@@ -176,13 +176,13 @@ namespace ValheimInstanceCombiner { public partial class InstanceCombinerMod : B
             }
             try {
                 var subRecords = new List<SubClusterCacheEntry>();
-                ulong currentFingerprint;
+                ulong manifestFingerprint;
                 using (var reader = new BinaryReader(File.OpenRead(path))) {
                     // Any header mismatch returns false with no recovery step and no cleanup.
                     if (reader.ReadString() != "PUP_CLUSTER_MANIFEST_2" || reader.ReadString() != cacheId || reader.ReadInt32() != cell.x || reader.ReadInt32() != cell.y) return false;
                     // From here on the stored fingerprint is used, so the GPU cache is checked
                     // against the value saved alongside this manifest.
-                    int expectedCount = reader.ReadInt32(); ulong storedFingerprint = reader.ReadUInt64(); currentFingerprint = storedFingerprint;
+                    int expectedCount = reader.ReadInt32(); ulong storedFingerprint = reader.ReadUInt64(); manifestFingerprint = storedFingerprint;
                     if (expectedCount != vanillaRecords.Count) return false;
                     ulong expectedFingerprint = GetCellFingerprint(vanillaRecords);
                     // A fingerprint that differs from the live records is still accepted if the
@@ -193,7 +193,7 @@ namespace ValheimInstanceCombiner { public partial class InstanceCombinerMod : B
                 }
                 // Fast visual mode is used only in single player, and only when the GPU cache
                 // matches the id and fingerprint and has at least one group.
-                bool fastVisual = ZNet.instance != null && ZNet.IsSinglePlayer && HasFullGpuVisualCache(GetGpuCachePath(cell), cacheId, currentFingerprint);
+                bool fastVisual = ZNet.instance != null && ZNet.IsSinglePlayer && HasFullGpuVisualCache(GetGpuCachePath(cell), cacheId, manifestFingerprint);
                 if (fastVisual) singlePlayerFullGpuCells.Add(cell);
                 LoadSupportColliders(cell);
                 GameObject root = new GameObject($"PUP_SafeCluster_{cell.x}_{cell.y}");
@@ -239,7 +239,7 @@ namespace ValheimInstanceCombiner { public partial class InstanceCombinerMod : B
                 }
                 // Extends the support guard and never shortens it.
                 supportGuardUntil = Mathf.Max(supportGuardUntil, Time.time + SupportGuardGraceSeconds);
-                loadingCells.Add(cell); StartCoroutine(FinishClusterLoadStreaming(cell, path, root, meshes, subRecords, currentFingerprint));
+                loadingCells.Add(cell); StartCoroutine(FinishClusterLoadStreaming(cell, path, root, meshes, subRecords, manifestFingerprint));
                 return true;
             }
             catch (Exception e) { Logger.LogWarning($"[PUP-CACHE-IO] cell={cell}; stage=manifest read; error={e.GetType().Name}: {e.Message}"); DestroyCluster(cell); return false; }
@@ -268,7 +268,7 @@ namespace ValheimInstanceCombiner { public partial class InstanceCombinerMod : B
                         int chunkCount = Math.Min(1023, transformCount - offset); Matrix4x4[] chunk = new Matrix4x4[chunkCount];
                         // The 16 floats fill the matrix by Matrix4x4 index order, which is
                         // column-major.
-                        for (int i2 = 0; i2 < chunkCount; i2++) { Matrix4x4 matrix = default; for (int element = 0; element < 16; element++) matrix[element] = reader.ReadSingle(); chunk[i2] = matrix; }
+                        for (int j = 0; j < chunkCount; j++) { Matrix4x4 matrix = default; for (int element = 0; element < 16; element++) matrix[element] = reader.ReadSingle(); chunk[j] = matrix; }
                         group.chunks.Add(chunk);
                     }
                     cache.groups.Add(group);

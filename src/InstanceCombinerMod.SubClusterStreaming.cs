@@ -17,7 +17,7 @@ public partial class InstanceCombinerMod : BaseUnityPlugin {
     string gpuPath = GetGpuCachePath(cell);
     // The record list is copied here, so recovery and shadow rebuilding work from a snapshot taken
     // at load start. Later edits to records for this cell do not reach this load.
-    List<BakedRecord> rList; List<BakedRecord> recoveryRecords = records.TryGetValue(cell, out rList) ? rList.ToList() : new List<BakedRecord>();
+    List<BakedRecord> cellRecords; List<BakedRecord> recoveryRecords = records.TryGetValue(cell, out cellRecords) ? cellRecords.ToList() : new List<BakedRecord>();
     if (!cacheIds.TryGetValue(cell, out string cacheId) || string.IsNullOrEmpty(cacheId)) {
       HandleGpuCacheLoadFailure(cell, recoveryRecords, "GPU cache ID missing");
       yield break;
@@ -96,7 +96,7 @@ public partial class InstanceCombinerMod : BaseUnityPlugin {
       group.chunks.AddRange(rawGroup.chunks);
       loaded.Add(group);
       // Group creation yields once it has used 2 ms of real time since the last yield.
-      if ((Time.realtimeSinceStartup - started) * 1000f >= 2f) {
+      if ((Time.realtimeSinceStartup - started) * 1000f >= MainThreadLoadBudgetMs) {
         yield return null;
         started = Time.realtimeSinceStartup;
       }
@@ -194,7 +194,7 @@ public partial class InstanceCombinerMod : BaseUnityPlugin {
     // 2.5 MB over 4 entries gives 3 batches of about 0.84 MB each. Zero entries give zero batches.
     int batchCount = preparedEntries.Count == 0
         ? 0
-        : Mathf.Clamp((int)((totalBytes + (long)(1024 * 1024) - 1) / (1024 * 1024)),
+        : Mathf.Clamp((int)((totalBytes + 1024 * 1024 - 1) / (1024 * 1024)),
             1, Mathf.Min(10, preparedEntries.Count));
     long bytesPerBatch = batchCount == 0
         ? 0L
@@ -333,8 +333,8 @@ public partial class InstanceCombinerMod : BaseUnityPlugin {
     if (includeVisualMesh) raw.mesh = ReadRawMesh(reader); else SkipRawMesh(reader);
     int matCount = reader.ReadInt32(); raw.materialNames = new string[matCount];
     for (int i = 0; i < matCount; i++) raw.materialNames[i] = NormalizeMaterialName(reader.ReadString());
-    int colliders = reader.ReadInt32();
-    for (int i = 0; i < colliders; i++) raw.colliders.Add(ReadColliderDataRaw(reader, embedded));
+    int colliderCount = reader.ReadInt32();
+    for (int i = 0; i < colliderCount; i++) raw.colliders.Add(ReadColliderDataRaw(reader, embedded));
     return raw;
   }
   static void SkipRawMesh(BinaryReader reader) {
@@ -359,21 +359,21 @@ public partial class InstanceCombinerMod : BaseUnityPlugin {
     reader.BaseStream.Seek(bytes, SeekOrigin.Current);
   }
   static CachedColliderData ReadColliderDataRaw(BinaryReader reader, bool embeddedColliderMeshes) {
-    CachedColliderData c = new CachedColliderData {
+    CachedColliderData data = new CachedColliderData {
       type = reader.ReadByte(), layer = reader.ReadInt32(), position = ReadVector3(reader),
       rotation = ReadQuaternion(reader), scale = ReadVector3(reader), trigger = reader.ReadBoolean()
     };
     // Type 1 stores centre and size. Type 2 stores centre and radius. Type 3 adds height and
     // direction to those. Type 4 stores convexity and mesh name, plus an optional embedded mesh
     // behind a flag.
-    if (c.type == 1) { c.center = ReadVector3(reader); c.size = ReadVector3(reader); }
-    else if (c.type == 2) { c.center = ReadVector3(reader); c.radius = reader.ReadSingle(); }
-    else if (c.type == 3) { c.center = ReadVector3(reader); c.radius = reader.ReadSingle(); c.height = reader.ReadSingle(); c.direction = reader.ReadInt32(); }
-    else if (c.type == 4) {
-      c.convex = reader.ReadBoolean(); c.meshName = NormalizeMeshName(reader.ReadString());
-      if (embeddedColliderMeshes && reader.ReadBoolean()) c.rawMesh = ReadRawMesh(reader);
+    if (data.type == 1) { data.center = ReadVector3(reader); data.size = ReadVector3(reader); }
+    else if (data.type == 2) { data.center = ReadVector3(reader); data.radius = reader.ReadSingle(); }
+    else if (data.type == 3) { data.center = ReadVector3(reader); data.radius = reader.ReadSingle(); data.height = reader.ReadSingle(); data.direction = reader.ReadInt32(); }
+    else if (data.type == 4) {
+      data.convex = reader.ReadBoolean(); data.meshName = NormalizeMeshName(reader.ReadString());
+      if (embeddedColliderMeshes && reader.ReadBoolean()) data.rawMesh = ReadRawMesh(reader);
     }
-    return c;
+    return data;
   }
   // Mesh uploads spend a small fixed slice of each frame so the game keeps
   // updating while larger meshes are built.
@@ -383,7 +383,7 @@ public partial class InstanceCombinerMod : BaseUnityPlugin {
       meshStreamingBudgetFrame = Time.frameCount;
       meshStreamingBudgetStarted = Time.realtimeSinceStartup;
     }
-    return (Time.realtimeSinceStartup - meshStreamingBudgetStarted) * 1000f >= 2f;
+    return (Time.realtimeSinceStartup - meshStreamingBudgetStarted) * 1000f >= MainThreadLoadBudgetMs;
   }
   IEnumerator CreateMeshStreaming(RawMeshData raw, Action<Mesh> completed) {
     // Allow a fresh mesh upload to start in the remaining part of the current

@@ -17,12 +17,12 @@ namespace ValheimInstanceCombiner
             // The header check relies on short-circuit order. The id and coordinates are read only
             // when the magic matches and the cell has a cache id. Any mismatch throws, so the
             // caller gets no partial cluster.
-            bool gpu = reader.ReadString() == "PUP_SUBCLUSTER_SOLBEFEN_3";
+            bool embedded = reader.ReadString() == "PUP_SUBCLUSTER_SOLBEFEN_3";
             Vector2Int cell = GetCell(root.transform.position);
             string expectedId;
             // The sub-cluster coordinates written in the file must equal entry.x and entry.z. This
             // stops one sub-cluster's data from being attached to another.
-            if (!gpu || !cacheIds.TryGetValue(cell, out expectedId) || reader.ReadString() != expectedId
+            if (!embedded || !cacheIds.TryGetValue(cell, out expectedId) || reader.ReadString() != expectedId
                 || reader.ReadInt32() != entry.x || reader.ReadInt32() != entry.z)
                 throw new InvalidDataException("Subcluster header mismatch");
 
@@ -46,7 +46,7 @@ namespace ValheimInstanceCombiner
             {
                 // Colliders are read before any GameObject is built. A malformed collider record
                 // therefore fails before the scene is touched.
-                CachedColliderData data = ReadColliderData(reader, gpu, owned);
+                CachedColliderData data = ReadColliderData(reader, embedded, owned);
                 data.subX = entry.x;
                 data.subZ = entry.z;
                 // subX, subZ and colliderIndex give the created collider a name that is unique per
@@ -163,12 +163,12 @@ namespace ValheimInstanceCombiner
                 using (BinaryReader reader = new BinaryReader(File.OpenRead(path)))
                 {
                     string magic = reader.ReadString();
-                    bool gpu = magic == "PUP_CLUSTER_SOLBEFEN_4";
+                    bool embedded = magic == "PUP_CLUSTER_SOLBEFEN_4";
                     // Both the current magic and the older one are accepted. Only the current
-                    // format holds embedded collider meshes, and the gpu flag records which format
+                    // format holds embedded collider meshes, and the embedded flag records which format
                     // was read. The record count and fingerprint make the cache invalid whenever
                     // the cell's source objects change.
-                    if ((!gpu && magic != "PUP_CLUSTER_SOLBEFEN_3") || reader.ReadInt32() != cell.x || reader.ReadInt32() != cell.y ||
+                    if ((!embedded && magic != "PUP_CLUSTER_SOLBEFEN_3") || reader.ReadInt32() != cell.x || reader.ReadInt32() != cell.y ||
                         reader.ReadInt32() != cellRecords.Count || reader.ReadUInt64() != GetCellFingerprint(cellRecords)) return false;
                     root = new GameObject(string.Format("PUP_SafeCluster_{0}_{1}", cell.x, cell.y));
                     root.transform.position = new Vector3(cell.x * CellSize, 0f, cell.y * CellSize);
@@ -192,7 +192,7 @@ namespace ValheimInstanceCombiner
 
                     int colliderCount = reader.ReadInt32(); List<CachedColliderData> loaded = new List<CachedColliderData>(colliderCount);
                     for (int i = 0; i < colliderCount; i++)
-                        loaded.Add(ReadColliderData(reader, gpu, owned));
+                        loaded.Add(ReadColliderData(reader, embedded, owned));
 
                     // When the player stands in this cell, mesh colliders within 16 units are
                     // built at once. This keeps ground under the player from being missing while

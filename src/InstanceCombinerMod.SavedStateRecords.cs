@@ -234,49 +234,49 @@ namespace ValheimInstanceCombiner
                 // Four headers are accepted. The older stream layout has 16 fields per line; the
                 // others have 17, 18 (adding a wear state) or 19 (adding a fracture state). Lines
                 // with any other field count are skipped silently.
-                bool valheim51StreamState = allLines.Length != 0 && allLines[0] == LegacyStateHeader;
-                bool header161 = allLines.Length != 0 && allLines[0] == PriorStateHeader;
-                if (allLines.Length == 0 || (allLines[0] != StateHeader && allLines[0] != WearStateHeader && !header161 && !valheim51StreamState))
+                bool legacyStreamState = allLines.Length != 0 && allLines[0] == LegacyStateHeader;
+                bool priorHeader = allLines.Length != 0 && allLines[0] == PriorStateHeader;
+                if (allLines.Length == 0 || (allLines[0] != StateHeader && allLines[0] != WearStateHeader && !priorHeader && !legacyStreamState))
                 {
                     ShowMessage("State file is incompatible; automatic loading disabled");
                     return;
                 }
                 foreach (string line in allLines.Skip(1))
                 {
-                    string[] p = line.Split('|');
-                    if (!valheim51StreamState && p.Length != 17 && p.Length != 18 && p.Length != 19) continue;
-                    if (valheim51StreamState && p.Length != 16) continue;
-                    if (!int.TryParse(p[0], out int x) || !int.TryParse(p[1], out int z) || !long.TryParse(p[2], out long userId) || !uint.TryParse(p[3], out uint id) || !int.TryParse(p[4], out int prefab)) continue;
+                    string[] fields = line.Split('|');
+                    if (!legacyStreamState && fields.Length != 17 && fields.Length != 18 && fields.Length != 19) continue;
+                    if (legacyStreamState && fields.Length != 16) continue;
+                    if (!int.TryParse(fields[0], out int x) || !int.TryParse(fields[1], out int z) || !long.TryParse(fields[2], out long userId) || !uint.TryParse(fields[3], out uint id) || !int.TryParse(fields[4], out int prefab)) continue;
                     float[] values = new float[10];
                     bool valid = true;
-                    int numericOffset = valheim51StreamState ? 6 : 7;
+                    int numericOffset = legacyStreamState ? 6 : 7;
                     // Each line holds ten floats: position x,y,z, rotation x,y,z,w and scale
                     // x,y,z. The older stream layout has no cache-ID column, so the floats start
                     // at field 6 instead of 7.
-                    for (int i = 0; i < values.Length; i++) valid &= float.TryParse(p[i + numericOffset], NumberStyles.Float, CultureInfo.InvariantCulture, out values[i]);
+                    for (int i = 0; i < values.Length; i++) valid &= float.TryParse(fields[i + numericOffset], NumberStyles.Float, CultureInfo.InvariantCulture, out values[i]);
                     byte wearState = 0;
                     long fractureState = 0L;
-                    if (p.Length == 19 && !long.TryParse(p[18], NumberStyles.Integer, CultureInfo.InvariantCulture, out fractureState))
+                    if (fields.Length == 19 && !long.TryParse(fields[18], NumberStyles.Integer, CultureInfo.InvariantCulture, out fractureState))
                     {
                         valid = false;
                     }
                     // A wear state outside 0..3 rejects the whole line, so a corrupt value never
                     // reaches a record.
-                    if (p.Length >= 18 && (!byte.TryParse(p[17], out wearState) || wearState > 3)) valid = false;
+                    if (fields.Length >= 18 && (!byte.TryParse(fields[17], out wearState) || wearState > 3)) valid = false;
                     if (!valid) continue;
                     var position = new Vector3(values[0], values[1], values[2]);
                     var cell = new Vector2Int(x, z);
                     if (!records.ContainsKey(cell)) records[cell] = new List<BakedRecord>();
-                    if (!valheim51StreamState && !string.IsNullOrEmpty(p[6]))
+                    if (!legacyStreamState && !string.IsNullOrEmpty(fields[6]))
                     {
                         // If lines in one cell carry different cache IDs, the cell's ID is
                         // blanked, so no single stale cache is trusted for a mixed cell.
-                        if (cacheIds.TryGetValue(cell, out string existingCacheId) && existingCacheId != p[6]) cacheIds[cell] = "";
-                        else cacheIds[cell] = p[6];
+                        if (cacheIds.TryGetValue(cell, out string existingCacheId) && existingCacheId != fields[6]) cacheIds[cell] = "";
+                        else cacheIds[cell] = fields[6];
                     }
                     records[cell].Add(new BakedRecord
                     {
-                        customId = p[5],
+                        customId = fields[5],
                         userId = userId,
                         id = id,
                         prefabHash = prefab,
@@ -349,7 +349,7 @@ namespace ValheimInstanceCombiner
             // Records may be discarded only when the host owns the world save, the cell is marked
             // restore-pending, and the world has ZDOs. If the ZDO list is empty because it has not
             // loaded yet, every record would look absent.
-            bool singlePlayerSave =
+            bool discardAllowed =
                 ZNet.instance != null &&
                 (ZNet.IsSinglePlayer || ZNet.instance.IsServer()) &&
                 pendingWorldSaveRestores.Contains(cell) &&
@@ -373,7 +373,7 @@ namespace ValheimInstanceCombiner
                         new SimulationDistance(1, 0, false),
                         candidates);
                     zdo = FindUniqueReturnedPendingRecord(candidates, record, targetUids);
-                    if (zdo == null && singlePlayerSave &&
+                    if (zdo == null && discardAllowed &&
                         CanDiscardAbsentPendingRecord(record, stableIndex, candidates))
                     {
                         // Only a record with no matching object anywhere may

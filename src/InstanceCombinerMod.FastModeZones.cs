@@ -355,13 +355,13 @@ namespace ValheimInstanceCombiner
                             continue;
                         if (loadingCells.Contains(c))
                             loading = true;
-                        else if (multiplayerRemoteCells.TryGetValue(c, out RemoteCellManifest m))
+                        else if (multiplayerRemoteCells.TryGetValue(c, out RemoteCellManifest manifest))
                             loading = !multiplayerPendingVanillaRestore.Contains(c) &&
                                       (!multiplayerRemotePhysicsReady.Contains(c) ||
-                                       !HasCurrentRemoteReplacement(c, m.cacheId));
+                                       !HasCurrentRemoteReplacement(c, manifest.cacheId));
                         else if (records.ContainsKey(c) && !ZNet.instance.IsDedicated())
-                            loading = !(clusters.TryGetValue(c, out GameObject row) &&
-                                        row != null && row.activeInHierarchy);
+                            loading = !(clusters.TryGetValue(c, out GameObject cluster) &&
+                                        cluster != null && cluster.activeInHierarchy);
                     }
                 wearLoadingReadiness[center] = loading;
             }
@@ -694,13 +694,13 @@ namespace ValheimInstanceCombiner
                                  out FastColliderCellState fastState))
                     {
                         if (fastState.root == null || !fastState.root.activeInHierarchy ||
-                            !cacheIds.TryGetValue(cell, out string currentFast) ||
-                            fastState.cacheId != currentFast ||
+                            !cacheIds.TryGetValue(cell, out string currentCacheId) ||
+                            fastState.cacheId != currentCacheId ||
                             !fastLoadedSubclusters.TryGetValue(cell,
-                                out HashSet<string> loadedRows))
+                                out HashSet<string> loadedSubclusters))
                             return false;
                         foreach (string required in fastState.required)
-                            if (!loadedRows.Contains(required))
+                            if (!loadedSubclusters.Contains(required))
                                 return false;
                     }
                     else if (!clusters.TryGetValue(cell, out GameObject singleCluster) ||

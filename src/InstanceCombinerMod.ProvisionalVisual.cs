@@ -78,17 +78,17 @@ namespace ValheimInstanceCombiner
             }
 
             var finalGroups = new List<GpuDrawGroup>();
-            foreach (var g in groups.Values)
+            foreach (var group in groups.Values)
             {
                 // The material is copied so enabling instancing does not change the shared asset;
                 // the copies are destroyed if the build is abandoned later.
-                var material = UnityEngine.Object.Instantiate(g.Material);
+                var material = UnityEngine.Object.Instantiate(group.Material);
                 material.enableInstancing = true;
-                var draw = new GpuDrawGroup { mesh = g.Mesh, subMesh = g.SubMesh, material = material, usesTessellation = material.IsKeywordEnabled("TESSELATION_ON"), tessellationEnabled = true };
+                var draw = new GpuDrawGroup { mesh = group.Mesh, subMesh = group.SubMesh, material = material, usesTessellation = material.IsKeywordEnabled("TESSELATION_ON"), tessellationEnabled = true };
                 // Splits matrices into chunks of at most 1023, the per-call instance cap; 2500
                 // matrices give chunks of 1023, 1023 and 454.
-                for (int i = 0; i < g.Matrices.Count; i += 1023) draw.chunks.Add(g.Matrices.Skip(i).Take(1023).ToArray());
-                draw.stableIds.UnionWith(g.StableIds);
+                for (int i = 0; i < group.Matrices.Count; i += 1023) draw.chunks.Add(group.Matrices.Skip(i).Take(1023).ToArray());
+                draw.stableIds.UnionWith(group.StableIds);
                 finalGroups.Add(draw);
             }
             yield return BuildCachedShadowProxies(cellRoot, cellRecords);

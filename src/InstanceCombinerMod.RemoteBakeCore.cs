@@ -13,7 +13,7 @@ namespace ValheimInstanceCombiner
 {
     public partial class InstanceCombinerMod : BaseUnityPlugin
     {
-        // The guest's remote-build core: what BuildRemoteGpuCellLocallyCore (21.cs) calls.
+        // The guest's remote-build core: what BuildRemoteGpuCellLocallyCore calls.
         private const string LocalBakeBackendName = "PUP_FPS background bake";
         private const int MaximumCompleteVisualSources = 50000;
         private const int MaximumLocalHardPhysicsColliderBytes = 256 * 1024 * 1024;
@@ -508,7 +508,7 @@ namespace ValheimInstanceCombiner
             foreach (BakeJob job in jobs)
                 foreach (BakedArtifactCache.Descriptor descriptor in job.Descriptors)
                     if (descriptor.Mesh != null)
-                        bytes += descriptor.Matrices.Count * (descriptor.Mesh.vertexCount * 12L + (long)descriptor.Mesh.GetIndexCount(descriptor.SubMesh) * 4L);
+                        bytes += descriptor.Matrices.Count * (descriptor.Mesh.vertexCount * 12L + descriptor.Mesh.GetIndexCount(descriptor.SubMesh) * 4L);
             return (int)Math.Min(int.MaxValue, bytes);
         }
 

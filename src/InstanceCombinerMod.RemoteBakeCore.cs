@@ -104,11 +104,11 @@ namespace ValheimInstanceCombiner
             }
         }
 
-        private static class FallbackBakeExpert
+        private static class CpuFallbackBake
         {
             // The same grouping as the background bake, on the calling thread. It has no complete
             // artifact, so it is never mistaken for one.
-            public static BakeOutput CreateDeprecated(List<RenderCandidate> candidates, List<ReferenceRoot> references, Bounds guardBounds)
+            public static BakeOutput Create(List<RenderCandidate> candidates, List<ReferenceRoot> references, Bounds guardBounds)
             {
                 return new BakeOutput(candidates, guardBounds);
             }
@@ -488,7 +488,7 @@ namespace ValheimInstanceCombiner
             return hashes;
         }
 
-        private static CellPhysicsType GetCellMaterialType(List<BakedRecord> cellRecords)
+        private static CellPhysicsType GetCellPhysicsType(List<BakedRecord> cellRecords)
         {
             return BuildExpectedHardPhysicsHashes(cellRecords).Count > 0 ? CellPhysicsType.StaticSolid : CellPhysicsType.NonSolid;
         }

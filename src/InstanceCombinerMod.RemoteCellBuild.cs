@@ -379,7 +379,7 @@ namespace ValheimInstanceCombiner
                 // before a physics reset is never used.
                 if (!task.IsCompleted || task.IsFaulted || task.IsCanceled || task.Result == null || string.IsNullOrEmpty(task.Result.CompleteArtifactPath) || task.Result.Generation != localBakeWorkGeneration || task.Result.GuardBounds != guardBounds)
                 {
-                    output = FallbackBakeExpert.CreateDeprecated(candidates, new List<ReferenceRoot>(), guardBounds);
+                    output = CpuFallbackBake.Create(candidates, new List<ReferenceRoot>(), guardBounds);
                     baked = output != null;
                 }
                 else
@@ -392,7 +392,7 @@ namespace ValheimInstanceCombiner
                     materialCount = output.Materials.Count;
                     // Collider jobs are created only for static-solid cells. With jobs left null
                     // the physics loop is skipped.
-                    if (GetCellMaterialType(cellRecords) == CellPhysicsType.StaticSolid)
+                    if (GetCellPhysicsType(cellRecords) == CellPhysicsType.StaticSolid)
                         jobs = new List<BakeJob> { output };
                     bakeResult = new RemoteClusterHandle(
                         this,

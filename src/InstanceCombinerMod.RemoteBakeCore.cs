@@ -23,7 +23,7 @@ namespace ValheimInstanceCombiner
         private readonly SHA256 sha = SHA256.Create();
         private readonly CancellationTokenSource bakeCts = new CancellationTokenSource();
         private readonly BakedArtifactCache bakedArtifactCache = new BakedArtifactCache();
-        private readonly Dictionary<Vector2Int, int> made = new Dictionary<Vector2Int, int>();
+        private readonly Dictionary<Vector2Int, int> replacedRecordCounts = new Dictionary<Vector2Int, int>();
         private readonly HashSet<Vector2Int> multiplayerBakedCells = new HashSet<Vector2Int>();
         private readonly Dictionary<Vector2Int, ReplacementEvidence> multiplayerRemoteBakeEvidence = new Dictionary<Vector2Int, ReplacementEvidence>();
 
@@ -31,7 +31,7 @@ namespace ValheimInstanceCombiner
         private int localBakeWorkGeneration => multiplayerBuildSession;
 
         // Records replaced in cells whose cluster is live.
-        private int totalActiveWorldSources => made.Where(entry => clusters.ContainsKey(entry.Key)).Sum(entry => entry.Value);
+        private int totalActiveWorldSources => replacedRecordCounts.Where(entry => clusters.ContainsKey(entry.Key)).Sum(entry => entry.Value);
 
         private enum CellPhysicsType
         {

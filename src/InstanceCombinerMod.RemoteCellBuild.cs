@@ -516,7 +516,7 @@ namespace ValheimInstanceCombiner
             if (bakedArtifactCache.TryGetReady(remote.cacheId, out string existingGeneratedHash) && NormalizeHash(existingGeneratedHash) != generatedHash)
                 bakedArtifactCache.Remove(remote.cacheId);
             bakedArtifactCache.Add(remote.cacheId, generatedHash, new List<BakedArtifactCache.Descriptor>());
-            made[remote.cell] = cellRecords.Count;
+            replacedRecordCounts[remote.cell] = cellRecords.Count;
             if (built)
             {
                 int ownerCount = hardRoot != null ? hardRoot.ExpectedOwnerCount : 0;
@@ -530,7 +530,7 @@ namespace ValheimInstanceCombiner
                     cellRecords.Count);
                 StartCoroutine(EnsureRemoteLateOriginalsHidden(remote, cellRecords, buildGeneration));
             }
-            // A failed build undoes the cluster, the made count, the artifact, the cache id and
+            // A failed build undoes the cluster, the replaced record count, the artifact, the cache id and
             // the baked-cell mark. The retry is cleared only when the manifest still matches these
             // exact records.
             if (clusterRoot != null && !built)
@@ -543,7 +543,7 @@ namespace ValheimInstanceCombiner
                     hardRoot.Dispose();
                     hardRoot = null;
                 }
-                made.Remove(remote.cell);
+                replacedRecordCounts.Remove(remote.cell);
                 bakedArtifactCache.Remove(remote.cacheId);
                 cacheIds.Remove(remote.cell);
                 multiplayerBakedCells.Remove(remote.cell);

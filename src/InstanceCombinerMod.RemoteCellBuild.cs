@@ -222,7 +222,7 @@ namespace ValheimInstanceCombiner
 
         RemoteCellManifest SelectRemoteCellToRequest(Vector3 player)
         {
-            float radiusSquared = 192f * 192f;
+            float radiusSquared = MultiplayerRequestRadius * MultiplayerRequestRadius;
             Vector2Int playerCell = GetCell(player);
             Vector3 forward = GetHorizontalViewForward();
             RemoteCellManifest selected = null;
@@ -736,11 +736,9 @@ namespace ValheimInstanceCombiner
                     BakedRecord matchedRecord = null;
                     if (liveZdo != null)
                     {
-                        BakedRecord exactRecord;
                         // An exact ZDO id match is preferred. Failing that, the fallback matches
                         // on prefab and a position within 0.1 units (0.01 squared).
-                        recordById.TryGetValue(liveZdo.m_uid, out exactRecord);
-                        matchedRecord = exactRecord;
+                        recordById.TryGetValue(liveZdo.m_uid, out matchedRecord);
                     }
                     if (matchedRecord == null)
                     {

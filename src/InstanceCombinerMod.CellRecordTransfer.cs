@@ -157,12 +157,11 @@ namespace ValheimInstanceCombiner
                 var sourcePrefab = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab(record.prefabHash) : null;
                 if (sourcePrefab == null) { failures++; continue; }
                 var world = Matrix4x4.TRS(record.position, record.rotation, record.scale);
-                _ = sourcePrefab.transform.worldToLocalMatrix;
                 // The piece's offset within its CellSize cell, bucketed into 16-unit squares, so
                 // box colliders merge per sub-square; e.g. x = -10 with CellSize 64 gives -10 -
                 // (-64) = 54, bucket 3.
-                int cellX = Mathf.FloorToInt((record.position.x - Mathf.Floor(record.position.x / CellSize) * CellSize) / 16f);
-                int cellZ = Mathf.FloorToInt((record.position.z - Mathf.Floor(record.position.z / CellSize) * CellSize) / 16f);
+                int squareX = Mathf.FloorToInt((record.position.x - Mathf.Floor(record.position.x / CellSize) * CellSize) / 16f);
+                int squareZ = Mathf.FloorToInt((record.position.z - Mathf.Floor(record.position.z / CellSize) * CellSize) / 16f);
                 foreach (var collider in ReplacementCollidersSnapshot(sourcePrefab, record.wearState, record.fractureState))
                 {
                     if (collider == null || !collider.enabled) continue;
@@ -170,7 +169,7 @@ namespace ValheimInstanceCombiner
                     var box = collider as BoxCollider;
                     if (box != null && !collider.isTrigger)
                     {
-                        var key = (cellX, cellZ, collider.gameObject.layer, collider.sharedMaterial);
+                        var key = (squareX, squareZ, collider.gameObject.layer, collider.sharedMaterial);
                         if (!boxes.TryGetValue(key, out var list)) boxes[key] = list = new List<Matrix4x4>();
                         // Each box is stored as a unit cube matrix relative to the root, so the
                         // mesh builder only needs the eight corners of a unit cube.

@@ -223,8 +223,7 @@ namespace ValheimInstanceCombiner
             }
             // A file announced with zero length counts as complete without any chunk; it reached
             // the cache when announced.
-            bool complete=transfer.files.Values.All(value=>value.received==value.length);
-            if(complete)
+            if(transfer.files.Values.All(value=>value.received==value.length))
             {
                 // Clearing the outstanding request and adding a one second delay paces the next
                 // cell request; the cell is then queued for loading on a later frame.
@@ -278,9 +277,9 @@ namespace ValheimInstanceCombiner
         private List<BakedRecord> RebuildRemoteRecords(Vector2Int cell)
         {
             List<BakedRecord> cellRecords=new List<BakedRecord>();
-            foreach(ZDO z in EnumerateAllWorldZdos())
-                if(z!=null&&z.GetBool(BakedKey,false)&&z.GetInt(CellXKey,int.MinValue)==cell.x&&z.GetInt(CellZKey,int.MinValue)==cell.y)
-                    cellRecords.Add(new BakedRecord{customId=z.GetString(CustomIdKey,""),userId=z.m_uid.UserID,id=z.m_uid.ID,prefabHash=z.GetPrefab(),position=z.GetVec3(PositionKey,z.GetPosition()),rotation=z.GetQuaternion(RotationKey,Quaternion.identity),scale=z.GetVec3(ScaleKey,Vector3.one),fractureState=CaptureFractureState(ZNetScene.instance.GetPrefab(z.GetPrefab()),z),wearState=CaptureWearState(ZNetScene.instance.GetPrefab(z.GetPrefab()),z)});
+            foreach(ZDO zdo in EnumerateAllWorldZdos())
+                if(zdo!=null&&zdo.GetBool(BakedKey,false)&&zdo.GetInt(CellXKey,int.MinValue)==cell.x&&zdo.GetInt(CellZKey,int.MinValue)==cell.y)
+                    cellRecords.Add(new BakedRecord{customId=zdo.GetString(CustomIdKey,""),userId=zdo.m_uid.UserID,id=zdo.m_uid.ID,prefabHash=zdo.GetPrefab(),position=zdo.GetVec3(PositionKey,zdo.GetPosition()),rotation=zdo.GetQuaternion(RotationKey,Quaternion.identity),scale=zdo.GetVec3(ScaleKey,Vector3.one),fractureState=CaptureFractureState(ZNetScene.instance.GetPrefab(zdo.GetPrefab()),zdo),wearState=CaptureWearState(ZNetScene.instance.GetPrefab(zdo.GetPrefab()),zdo)});
             // Sorting by user id then id gives a stable order, so the fingerprint does not depend
             // on ZDO enumeration order.
             return cellRecords.OrderBy(record=>record.userId).ThenBy(record=>record.id).ToList();
@@ -303,11 +302,11 @@ namespace ValheimInstanceCombiner
                 ZDO authoritative=ZDOMan.instance.GetZDO(new ZDOID(record.userId,record.id));
                 if(authoritative!=null&&authoritative.GetPrefab()==record.prefabHash)
                 {
-                    Vector3 p=authoritative.GetVec3(PositionKey,authoritative.GetPosition()); string cid=authoritative.GetString(CustomIdKey,"");
+                    Vector3 position=authoritative.GetVec3(PositionKey,authoritative.GetPosition()); string customId=authoritative.GetString(CustomIdKey,"");
                     // The ZDO found by id is only accepted if its prefab matches, its custom id is
                     // empty or equal, and it lies within 0.1 units of the record; otherwise the
                     // stable index is searched.
-                    if((string.IsNullOrEmpty(cid)||cid==record.customId)&&(p-record.position).sqrMagnitude<=0.01f) return authoritative;
+                    if((string.IsNullOrEmpty(customId)||customId==record.customId)&&(position-record.position).sqrMagnitude<=0.01f) return authoritative;
                 }
             }
             return ResolveRecordZdo(record,cell,stableIndex,false);

@@ -148,7 +148,7 @@ namespace ValheimInstanceCombiner
             // Publishes only a root that passed validation and whose proven cache id still matches
             // the current manifest. A stale handoff for a replaced or deleted cell is refused here
             // with false, and destroying it stays with the caller.
-            if (root == null || groups == null || groups.Count == 0 || !validatedReplacementRoots.Contains(root) || !validatedReplacementCacheIds.TryGetValue(root, out string provenCacheId) || !multiplayerRemoteCells.TryGetValue(cell, out RemoteCellManifest currentRoot) || currentRoot.cacheId != provenCacheId) return false;
+            if (root == null || groups == null || groups.Count == 0 || !validatedReplacementRoots.Contains(root) || !validatedReplacementCacheIds.TryGetValue(root, out string provenCacheId) || !multiplayerRemoteCells.TryGetValue(cell, out RemoteCellManifest currentManifest) || currentManifest.cacheId != provenCacheId) return false;
             replacementRetryAt.Remove(cell);
             verifiedRemoteReplacements.Add(cell);
             multiplayerProvisionalVisualCells.Remove(cell);
@@ -374,12 +374,12 @@ namespace ValheimInstanceCombiner
             collisionCoverageRevision++;
         }
 
-        private bool PlantSupportCellCurrent(Vector2Int cell, PlantSupportCell value)
+        private bool PlantSupportCellCurrent(Vector2Int cell, PlantSupportCell support)
         {
             // A support cell stays valid only while it refers to the same record list object with
             // the same count and the same cache id, and no restore is pending for the cell.
-            return records.TryGetValue(cell, out var rows) && ReferenceEquals(rows, value.rows) && rows.Count == value.count &&
-                   cacheIds.TryGetValue(cell, out string cacheId) && cacheId == value.cacheId &&
+            return records.TryGetValue(cell, out var rows) && ReferenceEquals(rows, support.rows) && rows.Count == support.count &&
+                   cacheIds.TryGetValue(cell, out string cacheId) && cacheId == support.cacheId &&
                    !pendingWorldSaveRestores.Contains(cell) && !multiplayerPendingVanillaRestore.Contains(cell);
         }
 
@@ -427,21 +427,21 @@ namespace ValheimInstanceCombiner
 
         private PlantSupportCell GetPlantSupportCell(Vector2Int cell)
         {
-            if (plantSupports.TryGetValue(cell, out var have))
+            if (plantSupports.TryGetValue(cell, out var existing))
             {
                 // An incomplete cell is reused until its 5-second retry time passes, then rebuilt,
                 // so missing prefabs are retried without rebuilding every call.
-                if (PlantSupportCellCurrent(cell, have) && (!have.incomplete || Time.unscaledTime < have.retry)) return have;
+                if (PlantSupportCellCurrent(cell, existing) && (!existing.incomplete || Time.unscaledTime < existing.retry)) return existing;
                 ReleasePlantSupportCell(cell);
             }
             if (!records.TryGetValue(cell, out var rows) || rows.Count == 0 || !cacheIds.TryGetValue(cell, out var cacheId) || pendingWorldSaveRestores.Contains(cell) || multiplayerPendingVanillaRestore.Contains(cell) || ZNetScene.instance == null) return null;
             // The record list and count are captured so PlantSupportCellCurrent can detect when
             // the cell is rebaked.
-            PlantSupportCell value = new PlantSupportCell { cellId = cell, rows = rows, count = rows.Count, cacheId = cacheId, retry = Time.unscaledTime + 5f };
-            value.root = new GameObject($"PUP_PlantSupport_{cell.x}_{cell.y}");
+            PlantSupportCell support = new PlantSupportCell { cellId = cell, rows = rows, count = rows.Count, cacheId = cacheId, retry = Time.unscaledTime + 5f };
+            support.root = new GameObject($"PUP_PlantSupport_{cell.x}_{cell.y}");
             // The cell is registered before shapes are built, so it stays tracked and released
             // together with its root.
-            plantSupports[cell] = value;
+            plantSupports[cell] = support;
             // Colliders are resolved once for each prefab, wear state and fracture state
             // combination, because cells often repeat the same piece.
             var prefabCache = new Dictionary<(int, byte, long), (GameObject prefab, Piece component, Collider[] colliders)>();
@@ -457,7 +457,7 @@ namespace ValheimInstanceCombiner
                 Piece piece = entry.component;
                 // A prefab that is missing from the scene marks the cell incomplete so it is
                 // retried later, and the rest of the cell still builds.
-                if (prefab == null) { value.incomplete = true; InvalidateWearDataReadiness(); continue; }
+                if (prefab == null) { support.incomplete = true; InvalidateWearDataReadiness(); continue; }
                 Matrix4x4 matrix = Matrix4x4.TRS(row.position, row.rotation, row.scale);
                 foreach (Collider col in entry.colliders)
                 {
@@ -465,9 +465,9 @@ namespace ValheimInstanceCombiner
                     Bounds local;
                     if (col is BoxCollider box) local = new Bounds(box.center, box.size);
                     else if (col is SphereCollider sphere) local = new Bounds(sphere.center, Vector3.one * sphere.radius * 2f);
-                    else if (col is CapsuleCollider cap) { Vector3 cs = Vector3.one * cap.radius * 2f; cs[cap.direction] = Mathf.Max(cap.height, cs[cap.direction]); local = new Bounds(cap.center, cs); }
+                    else if (col is CapsuleCollider capsule) { Vector3 size = Vector3.one * capsule.radius * 2f; size[capsule.direction] = Mathf.Max(capsule.height, size[capsule.direction]); local = new Bounds(capsule.center, size); }
                     else if (col is MeshCollider mesh && mesh.sharedMesh != null) local = mesh.sharedMesh.bounds;
-                    else { value.incomplete = true; InvalidateWearDataReadiness(); continue; }
+                    else { support.incomplete = true; InvalidateWearDataReadiness(); continue; }
                     // A shape without a Piece component is treated as not accepting vines.
                     PlantSupportShape shape = new PlantSupportShape { source = col, matrix = matrix * RecordRelativeMatrix(col.transform, prefab, row.position), noVines = piece == null || piece.m_noVines, prefab = row.prefabHash };
                     shape.bounds = TransformSupportBounds(local, shape.matrix);
@@ -476,17 +476,17 @@ namespace ValheimInstanceCombiner
                     // huge collider cannot fill thousands of tiles.
                     int minX = Mathf.FloorToInt(shape.bounds.min.x / 8f), maxX = Mathf.FloorToInt(shape.bounds.max.x / 8f);
                     int minZ = Mathf.FloorToInt(shape.bounds.min.z / 8f), maxZ = Mathf.FloorToInt(shape.bounds.max.z / 8f);
-                    if (maxX - minX > 128 || maxZ - minZ > 128) { value.incomplete = true; InvalidateWearDataReadiness(); continue; }
+                    if (maxX - minX > 128 || maxZ - minZ > 128) { support.incomplete = true; InvalidateWearDataReadiness(); continue; }
                     for (int x = minX; x <= maxX; x++)
                         for (int z = minZ; z <= maxZ; z++)
                         {
                             Vector2Int tile = new Vector2Int(x, z);
-                            if (!value.tiles.TryGetValue(tile, out var shapes)) value.tiles[tile] = shapes = new List<PlantSupportShape>();
+                            if (!support.tiles.TryGetValue(tile, out var shapes)) support.tiles[tile] = shapes = new List<PlantSupportShape>();
                             shapes.Add(shape);
                         }
                 }
             }
-            return value;
+            return support;
         }
 
         /// <summary>

@@ -335,8 +335,7 @@ namespace ValheimInstanceCombiner
             {
                 return;
             }
-            string message = package.ReadString();
-            ShowMessage(message);
+            ShowMessage(package.ReadString());
         }
 
         private void SendServerAdminHighlight(long peer, bool allowed, bool toggle)
@@ -561,8 +560,7 @@ namespace ValheimInstanceCombiner
                 return;
             }
             multiplayerRejected = true;
-            string reason = package.ReadString();
-            ShowMessage(reason);
+            ShowMessage(package.ReadString());
             ZRpc serverRpc = ZNet.instance.GetServerRPC();
             if (serverRpc != null && serverRpc.IsConnected())
             {

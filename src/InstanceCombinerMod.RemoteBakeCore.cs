@@ -13,7 +13,7 @@ namespace ValheimInstanceCombiner
 {
     public partial class InstanceCombinerMod : BaseUnityPlugin
     {
-        // The guest's remote-build core: what BuildRemoteGpuCellLocallyCore (21.cs) calls.
+        // The guest's remote-build core: what BuildRemoteGpuCellLocallyCore calls.
         private const string LocalBakeBackendName = "PUP_FPS background bake";
         private const int MaximumCompleteVisualSources = 50000;
         private const int MaximumLocalHardPhysicsColliderBytes = 256 * 1024 * 1024;
@@ -23,7 +23,7 @@ namespace ValheimInstanceCombiner
         private readonly SHA256 sha = SHA256.Create();
         private readonly CancellationTokenSource bakeCts = new CancellationTokenSource();
         private readonly BakedArtifactCache bakedArtifactCache = new BakedArtifactCache();
-        private readonly Dictionary<Vector2Int, int> made = new Dictionary<Vector2Int, int>();
+        private readonly Dictionary<Vector2Int, int> replacedRecordCounts = new Dictionary<Vector2Int, int>();
         private readonly HashSet<Vector2Int> multiplayerBakedCells = new HashSet<Vector2Int>();
         private readonly Dictionary<Vector2Int, ReplacementEvidence> multiplayerRemoteBakeEvidence = new Dictionary<Vector2Int, ReplacementEvidence>();
 
@@ -31,7 +31,7 @@ namespace ValheimInstanceCombiner
         private int localBakeWorkGeneration => multiplayerBuildSession;
 
         // Records replaced in cells whose cluster is live.
-        private int totalActiveWorldSources => made.Where(entry => clusters.ContainsKey(entry.Key)).Sum(entry => entry.Value);
+        private int totalActiveWorldSources => replacedRecordCounts.Where(entry => clusters.ContainsKey(entry.Key)).Sum(entry => entry.Value);
 
         private enum CellPhysicsType
         {
@@ -104,11 +104,11 @@ namespace ValheimInstanceCombiner
             }
         }
 
-        private static class FallbackBakeExpert
+        private static class CpuFallbackBake
         {
             // The same grouping as the background bake, on the calling thread. It has no complete
             // artifact, so it is never mistaken for one.
-            public static BakeOutput CreateDeprecated(List<RenderCandidate> candidates, List<ReferenceRoot> references, Bounds guardBounds)
+            public static BakeOutput Create(List<RenderCandidate> candidates, List<ReferenceRoot> references, Bounds guardBounds)
             {
                 return new BakeOutput(candidates, guardBounds);
             }
@@ -488,7 +488,7 @@ namespace ValheimInstanceCombiner
             return hashes;
         }
 
-        private static CellPhysicsType GetCellMaterialType(List<BakedRecord> cellRecords)
+        private static CellPhysicsType GetCellPhysicsType(List<BakedRecord> cellRecords)
         {
             return BuildExpectedHardPhysicsHashes(cellRecords).Count > 0 ? CellPhysicsType.StaticSolid : CellPhysicsType.NonSolid;
         }
@@ -508,7 +508,7 @@ namespace ValheimInstanceCombiner
             foreach (BakeJob job in jobs)
                 foreach (BakedArtifactCache.Descriptor descriptor in job.Descriptors)
                     if (descriptor.Mesh != null)
-                        bytes += descriptor.Matrices.Count * (descriptor.Mesh.vertexCount * 12L + (long)descriptor.Mesh.GetIndexCount(descriptor.SubMesh) * 4L);
+                        bytes += descriptor.Matrices.Count * (descriptor.Mesh.vertexCount * 12L + descriptor.Mesh.GetIndexCount(descriptor.SubMesh) * 4L);
             return (int)Math.Min(int.MaxValue, bytes);
         }
 

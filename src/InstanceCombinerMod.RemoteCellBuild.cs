@@ -222,7 +222,7 @@ namespace ValheimInstanceCombiner
 
         RemoteCellManifest SelectRemoteCellToRequest(Vector3 player)
         {
-            float radiusSquared = 192f * 192f;
+            float radiusSquared = MultiplayerRequestRadius * MultiplayerRequestRadius;
             Vector2Int playerCell = GetCell(player);
             Vector3 forward = GetHorizontalViewForward();
             RemoteCellManifest selected = null;
@@ -379,7 +379,7 @@ namespace ValheimInstanceCombiner
                 // before a physics reset is never used.
                 if (!task.IsCompleted || task.IsFaulted || task.IsCanceled || task.Result == null || string.IsNullOrEmpty(task.Result.CompleteArtifactPath) || task.Result.Generation != localBakeWorkGeneration || task.Result.GuardBounds != guardBounds)
                 {
-                    output = FallbackBakeExpert.CreateDeprecated(candidates, new List<ReferenceRoot>(), guardBounds);
+                    output = CpuFallbackBake.Create(candidates, new List<ReferenceRoot>(), guardBounds);
                     baked = output != null;
                 }
                 else
@@ -392,7 +392,7 @@ namespace ValheimInstanceCombiner
                     materialCount = output.Materials.Count;
                     // Collider jobs are created only for static-solid cells. With jobs left null
                     // the physics loop is skipped.
-                    if (GetCellMaterialType(cellRecords) == CellPhysicsType.StaticSolid)
+                    if (GetCellPhysicsType(cellRecords) == CellPhysicsType.StaticSolid)
                         jobs = new List<BakeJob> { output };
                     bakeResult = new RemoteClusterHandle(
                         this,
@@ -516,7 +516,7 @@ namespace ValheimInstanceCombiner
             if (bakedArtifactCache.TryGetReady(remote.cacheId, out string existingGeneratedHash) && NormalizeHash(existingGeneratedHash) != generatedHash)
                 bakedArtifactCache.Remove(remote.cacheId);
             bakedArtifactCache.Add(remote.cacheId, generatedHash, new List<BakedArtifactCache.Descriptor>());
-            made[remote.cell] = cellRecords.Count;
+            replacedRecordCounts[remote.cell] = cellRecords.Count;
             if (built)
             {
                 int ownerCount = hardRoot != null ? hardRoot.ExpectedOwnerCount : 0;
@@ -530,7 +530,7 @@ namespace ValheimInstanceCombiner
                     cellRecords.Count);
                 StartCoroutine(EnsureRemoteLateOriginalsHidden(remote, cellRecords, buildGeneration));
             }
-            // A failed build undoes the cluster, the made count, the artifact, the cache id and
+            // A failed build undoes the cluster, the replaced record count, the artifact, the cache id and
             // the baked-cell mark. The retry is cleared only when the manifest still matches these
             // exact records.
             if (clusterRoot != null && !built)
@@ -543,7 +543,7 @@ namespace ValheimInstanceCombiner
                     hardRoot.Dispose();
                     hardRoot = null;
                 }
-                made.Remove(remote.cell);
+                replacedRecordCounts.Remove(remote.cell);
                 bakedArtifactCache.Remove(remote.cacheId);
                 cacheIds.Remove(remote.cell);
                 multiplayerBakedCells.Remove(remote.cell);
@@ -736,11 +736,9 @@ namespace ValheimInstanceCombiner
                     BakedRecord matchedRecord = null;
                     if (liveZdo != null)
                     {
-                        BakedRecord exactRecord;
                         // An exact ZDO id match is preferred. Failing that, the fallback matches
                         // on prefab and a position within 0.1 units (0.01 squared).
-                        recordById.TryGetValue(liveZdo.m_uid, out exactRecord);
-                        matchedRecord = exactRecord;
+                        recordById.TryGetValue(liveZdo.m_uid, out matchedRecord);
                     }
                     if (matchedRecord == null)
                     {

@@ -37,8 +37,8 @@ internal sealed class CrystalBoundsIndex {
         Vector3 c = bounds.center;
         // Cells are 32 units wide and keyed by the floor of the center, so a center x of -0.5
         // falls in cell -1 and 40 falls in cell 1.
-        Vector3Int key = new Vector3Int((int)Mathf.FloorToInt(c.x / 32f), (int)Mathf.FloorToInt(c.y / 32f),
-            (int)Mathf.FloorToInt(c.z / 32f));
+        Vector3Int key = new Vector3Int(Mathf.FloorToInt(c.x / 32f), Mathf.FloorToInt(c.y / 32f),
+            Mathf.FloorToInt(c.z / 32f));
         Vector3Int previous;
         // A moved object leaves its old cell first; the old cell's envelope is not shrunk, so
         // envelopes only grow until the cell empties and is removed.

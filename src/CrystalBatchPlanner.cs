@@ -231,8 +231,8 @@ namespace ValheimInstanceCombiner
                     float e = Key(outside.center, position, direction, axis);
                     // The batch is drawn at its threshold, so a pane on one side of an external
                     // object must have its batch's threshold on the same side too.
-                    bool owner = key > e, observed = threshold[batch] > e;
-                    if (owner != observed) return false;
+                    bool paneFarther = key > e, observed = threshold[batch] > e;
+                    if (paneFarther != observed) return false;
                 }
                 for (int j = 0; j < count; j++)
                 {
@@ -307,7 +307,7 @@ namespace ValheimInstanceCombiner
                 if (i >= cachedLights.Count) return false;
                 Lamp c = cachedLights[i++];
                 float range = l.range;
-                if (!c.position.Equals(l.transform.position) || c.radius2 != range * range || c.mode != l.renderMode) return false;
+                if (!c.position.Equals(l.transform.position) || c.radiusSquared != range * range || c.mode != l.renderMode) return false;
             }
             return i == cachedLights.Count;
         }
@@ -381,7 +381,7 @@ namespace ValheimInstanceCombiner
         /// </summary>
         public void AddExternal(Camera camera, IEnumerable<Bounds> bounds, CrystalExternalBarriers target, object owner)
         {
-            Vector3 camera_position = camera.transform.position;
+            Vector3 cameraPosition = camera.transform.position;
             TransparencySortMode mode = camera.transparencySortMode;
             bool axis = camera.orthographic || mode == TransparencySortMode.Orthographic || mode == TransparencySortMode.CustomAxis;
             Vector3 direction = mode == TransparencySortMode.CustomAxis
@@ -394,13 +394,13 @@ namespace ValheimInstanceCombiner
             {
                 Rect rect;
                 if (!VisibleBounds(box) || !Project(clip, view, near, far, box, out rect)) continue;
-                target.Add(rect.xMin, rect.xMax, rect.yMin, rect.yMax, Key(box.center, camera_position, direction, axis), owner);
+                target.Add(rect.xMin, rect.xMax, rect.yMin, rect.yMax, Key(box.center, cameraPosition, direction, axis), owner);
             }
         }
         struct Lamp
         {
             public Vector3 position;
-            public float radius2, range, coordinateError;
+            public float radiusSquared, range, coordinateError;
             public LightRenderMode mode;
         }
         Bounds[] indexedBounds;
@@ -680,22 +680,22 @@ namespace ValheimInstanceCombiner
             // The tolerance grows with coordinate size and light range, so far-from-origin or
             // large lights are tested more loosely.
             float coordinateError = CrystalLightTest.CoordinateError(c) + CrystalLightTest.CoordinateError(e);
-            int pixel = 0; bool monitorable = false;
+            int pixel = 0; bool anyAutoLight = false;
             foreach (Lamp l in lights)
-                if (CrystalLightTest.Intersects(box, c, e, l.position, l.radius2, (coordinateError + l.coordinateError) * (l.range + 1f)))
+                if (CrystalLightTest.Intersects(box, c, e, l.position, l.radiusSquared, (coordinateError + l.coordinateError) * (l.range + 1f)))
                 {
                     if (l.mode == LightRenderMode.ForceVertex) return true; pixel++;
-                    monitorable |= l.mode == LightRenderMode.Auto;
-                    if (monitorable && pixel > limit) return true;
+                    anyAutoLight |= l.mode == LightRenderMode.Auto;
+                    if (anyAutoLight && pixel > limit) return true;
                 }
-            return monitorable && pixel > limit;
+            return anyAutoLight && pixel > limit;
         }
         bool AnyLocalLight(Bounds box, List<Lamp> lights)
         {
             Vector3 c = box.center, e = box.extents;
             float coordinateError = CrystalLightTest.CoordinateError(c) + CrystalLightTest.CoordinateError(e);
             foreach (Lamp l in lights)
-                if (CrystalLightTest.Intersects(box, c, e, l.position, l.radius2, (coordinateError + l.coordinateError) * (l.range + 1f))) return true;
+                if (CrystalLightTest.Intersects(box, c, e, l.position, l.radiusSquared, (coordinateError + l.coordinateError) * (l.range + 1f))) return true;
             return false;
         }
         bool LayoutAcceptsLights(List<Lamp> lights, int limit)
@@ -711,7 +711,7 @@ namespace ValheimInstanceCombiner
             if (lights != null) foreach (Light l in lights)
             {
                 if (l == null || !l.isActiveAndEnabled || l.type != LightType.Point && l.type != LightType.Spot) continue;
-                float r = l.range; current.Add(new Lamp { position=l.transform.position, radius2=r*r, range=r, coordinateError=CrystalLightTest.CoordinateError(l.transform.position), mode=l.renderMode });
+                float r = l.range; current.Add(new Lamp { position=l.transform.position, radiusSquared=r*r, range=r, coordinateError=CrystalLightTest.CoordinateError(l.transform.position), mode=l.renderMode });
             }
             return current;
         }

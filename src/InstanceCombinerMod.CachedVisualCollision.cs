@@ -29,9 +29,9 @@ namespace ValheimInstanceCombiner
                 if (root == null) yield break;
                 // Collider templates are cached per prefab, wear and fracture state, so each
                 // combination is snapshotted once however many rows share it.
-                if (!templates.TryGetValue((row.prefabHash, row.wearState, row.fractureState), out var cells))
+                if (!templates.TryGetValue((row.prefabHash, row.wearState, row.fractureState), out var templateBoxes))
                 {
-                    cells = new List<Matrix4x4>(); templates[(row.prefabHash, row.wearState, row.fractureState)] = cells;
+                    templateBoxes = new List<Matrix4x4>(); templates[(row.prefabHash, row.wearState, row.fractureState)] = templateBoxes;
                     var prefab = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab(row.prefabHash) : null;
                     // A prefab without a Piece keeps an empty template entry, so later rows with
                     // the same key skip it without looking the prefab up again.
@@ -39,19 +39,19 @@ namespace ValheimInstanceCombiner
                     if (prefab != null)
                     {
                         foreach (var collider in ReplacementCollidersSnapshot(prefab, row.wearState, row.fractureState).OfType<BoxCollider>())
-                            if (!collider.isTrigger) cells.Add(prefab.transform.worldToLocalMatrix * collider.transform.localToWorldMatrix * Matrix4x4.TRS(collider.center, Quaternion.identity, collider.size));
+                            if (!collider.isTrigger) templateBoxes.Add(prefab.transform.worldToLocalMatrix * collider.transform.localToWorldMatrix * Matrix4x4.TRS(collider.center, Quaternion.identity, collider.size));
                         // The first material found is reused for every proxy; it only needs to
                         // render depth because the proxies are shadow-only.
                         if (shadowMaterial == null)
                         {
                             var visual = PrefabVisualRoot(prefab);
-                            var mesh = visual != null ? GetRemoteGpuVisualMeshFiltersSnapshot(visual, row.wearState, row.fractureState).FirstOrDefault() : null;
-                            if (mesh != null) shadowMaterial = mesh.GetComponent<MeshRenderer>()?.sharedMaterial;
+                            var filter = visual != null ? GetRemoteGpuVisualMeshFiltersSnapshot(visual, row.wearState, row.fractureState).FirstOrDefault() : null;
+                            if (filter != null) shadowMaterial = filter.GetComponent<MeshRenderer>()?.sharedMaterial;
                         }
                     }
                 }
                 var world = Matrix4x4.TRS(row.position, row.rotation, row.scale);
-                foreach (var local in cells)
+                foreach (var local in templateBoxes)
                 {
                     // The determinant of a TRS-derived box matrix is the product of its three
                     // scaled axes, so below 0.2 the box is too thin or small to cast a visible
@@ -107,9 +107,9 @@ namespace ValheimInstanceCombiner
                 foreach (var filter in GetRemoteGpuVisualMeshFiltersSnapshot(visual, row.wearState, row.fractureState))
                 {
                     var mesh = filter != null ? filter.sharedMesh : null;
-                    var mr = filter != null ? filter.GetComponent<MeshRenderer>() : null;
-                    if (mesh == null || mr == null) continue;
-                    var materials = mr.sharedMaterials;
+                    var renderer = filter != null ? filter.GetComponent<MeshRenderer>() : null;
+                    if (mesh == null || renderer == null) continue;
+                    var materials = renderer.sharedMaterials;
                     // Renderers whose materials are all the crystal window LOD are skipped; one
                     // such material mixed with others keeps the renderer.
                     if (materials.Length != 0 && materials.All(m => m != null && NormalizeMaterialName(m.name).Equals("crystal_window_lod", StringComparison.OrdinalIgnoreCase))) continue;
@@ -201,7 +201,7 @@ namespace ValheimInstanceCombiner
             if (material == null) return;
             foreach (var collider in root.GetComponentsInChildren<Collider>(true))
                 AttachColliderPrecipitationMask(cell, collider.gameObject, collider, material);
-            if (precipitationRenderers.TryGetValue(cell, out var offenders)) offenders.RemoveAll(m => m == null);
+            if (precipitationRenderers.TryGetValue(cell, out var renderers)) renderers.RemoveAll(m => m == null);
         }
         /// <summary>
         /// The server waits until its own data was loaded for the current session; a guest waits
@@ -247,16 +247,16 @@ namespace ValheimInstanceCombiner
             repairingStructuralSupport = true;
             try
             {
-                bool checked_any = false;
+                bool checkedAny = false;
                 // Install exact collision data around each directly supported
                 // collider before vanilla support evaluates it.
                 foreach (var collider in wear.GetComponentsInChildren<Collider>(true))
                 {
                     // Returns at the first collider whose surroundings are not ready, leaving
                     // support untouched until all are.
-                    if (collider == null || collider.isTrigger || !collider.enabled) continue; if (collider is BoxCollider localBox) checked_any = PrepareExactCollision((TransformSupportBounds(new Bounds(localBox.center, localBox.size), localBox.transform.localToWorldMatrix)).center, (TransformSupportBounds(new Bounds(localBox.center, localBox.size), localBox.transform.localToWorldMatrix)).extents.magnitude + .1f); else { var localBounds = collider.bounds; checked_any = PrepareExactCollision(localBounds.center, localBounds.extents.magnitude + .1f); } if (!checked_any) return;
+                    if (collider == null || collider.isTrigger || !collider.enabled) continue; if (collider is BoxCollider localBox) checkedAny = PrepareExactCollision((TransformSupportBounds(new Bounds(localBox.center, localBox.size), localBox.transform.localToWorldMatrix)).center, (TransformSupportBounds(new Bounds(localBox.center, localBox.size), localBox.transform.localToWorldMatrix)).extents.magnitude + .1f); else { var bounds = collider.bounds; checkedAny = PrepareExactCollision(bounds.center, bounds.extents.magnitude + .1f); } if (!checkedAny) return;
                 }
-                if (!checked_any) return;
+                if (!checkedAny) return;
                 // Support is cleared before the update so the evaluation uses the freshly prepared
                 // collision rather than a cached result.
                 NativeClearSupport(wear); NativeUpdateSupport(wear);
@@ -265,7 +265,7 @@ namespace ValheimInstanceCombiner
                     int supplemented = 0;
                     foreach (var collider in wear.GetComponentsInChildren<Collider>(true))
                     {
-                        if (collider == null || collider.isTrigger || !collider.enabled) continue; var bounds = collider is BoxCollider world ? TransformSupportBounds(new Bounds(world.center, world.size), world.transform.localToWorldMatrix) : collider.bounds;
+                        if (collider == null || collider.isTrigger || !collider.enabled) continue; var bounds = collider is BoxCollider box ? TransformSupportBounds(new Bounds(box.center, box.size), box.transform.localToWorldMatrix) : collider.bounds;
                         supplemented += PreparePlantSupport(bounds.center, bounds.extents.magnitude + .1f, false, false, null);
                     }
                     // Support is reevaluated only when extra plant support was actually added.
@@ -284,7 +284,7 @@ namespace ValheimInstanceCombiner
             foreach (var collider in wear.GetComponentsInChildren<Collider>(true))
             {
                 if (collider == null || collider.isTrigger || !collider.enabled) continue;
-                var bounds = collider is BoxCollider world ? TransformSupportBounds(new Bounds(world.center, world.size), world.transform.localToWorldMatrix) : collider.bounds;
+                var bounds = collider is BoxCollider box ? TransformSupportBounds(new Bounds(box.center, box.size), box.transform.localToWorldMatrix) : collider.bounds;
                 if (!PrepareExactCollision(bounds.center, bounds.extents.magnitude + 0.1f)) return true;
             }
             return false;

@@ -205,7 +205,7 @@ namespace ValheimInstanceCombiner
                 // and the reflection block used for the draw.
                 first = crystalUnifiedDrawSources[batch.compatibility];
                 RenderParams parameters = new RenderParams(first.singlePassMaterial) { camera = camera, worldBounds = batch.bounds, matProps = PrepareCrystalFastBlock(crystalUnifiedBlocks[batch.compatibility], batch.matrices.Count, batch.bounds), shadowCastingMode = ShadowCastingMode.Off, receiveShadows = true, lightProbeUsage = LightProbeUsage.CustomProvided, reflectionProbeUsage = ReflectionProbeUsage.BlendProbes };
-                Graphics.RenderMeshInstanced(ref parameters, first.source.mesh, 0, batch.Instances, batch.matrices.Count, 0);
+                Graphics.RenderMeshInstanced(in parameters, first.source.mesh, 0, batch.Instances, batch.matrices.Count, 0);
             }
             crystalFrameSubmitMs += (Time.realtimeSinceStartupAsDouble - start) * 1000.0;
             return true;

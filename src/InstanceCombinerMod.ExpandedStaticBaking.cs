@@ -244,7 +244,7 @@ namespace ValheimInstanceCombiner
             bool hasRootBox = HasFractureRootBox(root, areas);
             // This parses as (wrong area count and no root box) or missing ZDO, and either case
             // returns the "no state" value 0.
-            if (areas.Length != SinglePlayerDormantCellLimit && !hasRootBox || zdo == null) return 0;
+            if (areas.Length != 20 && !hasRootBox || zdo == null) return 0;
             // The marker bit keeps a captured state non-zero even when every area is destroyed.
             long state = FractureStateMarker | (hasRootBox ? FractureRootBoxMarker : 0);
             for (int i = 0; i < areas.Length; i++)
@@ -279,7 +279,7 @@ namespace ValheimInstanceCombiner
             // A state captured without the root box is read against the areas after it, so bit
             // indices still line up.
             if (!hasRootBox && HasFractureRootBox(root, areas)) areas = areas.Skip(1).ToArray();
-            int bits = hasRootBox ? 21 : SinglePlayerDormantCellLimit;
+            int bits = hasRootBox ? 21 : 20;
             // For 21 bits the mask is 0x1FFFFF. Any set bit outside the mask and the two markers
             // rejects the state.
             long valid = (1L << bits) - 1; if (areas.Length != bits || (state & ~(FractureStateMarker | FractureRootBoxMarker | valid)) != 0) return false;

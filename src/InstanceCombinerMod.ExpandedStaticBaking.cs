@@ -153,7 +153,7 @@ namespace ValheimInstanceCombiner
             // Every child this method creates starts with "PUP_StaticShadow_", so a second call on
             // the same root does nothing.
             if (root == null || rows == null || root.transform.Cast<Transform>().Any(t => t.name.StartsWith("PUP_StaticShadow_"))) return;
-            var bySubmesh = new Dictionary<Material, List<CombineInstance>>();
+            var byMaterial = new Dictionary<Material, List<CombineInstance>>();
             foreach (var row in rows)
             {
                 var prefab = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab(row.prefabHash) : null;
@@ -173,16 +173,16 @@ namespace ValheimInstanceCombiner
                     {
                         // Using childCount in the name keeps names distinct, and the prefix makes
                         // the guard at the top of this method see it.
-                        var shadowRenderer = new GameObject("PUP_StaticShadow_GPU_" + root.transform.childCount).transform;
-                        shadowRenderer.SetParent(root.transform, false);
+                        var shadowTransform = new GameObject("PUP_StaticShadow_GPU_" + root.transform.childCount).transform;
+                        shadowTransform.SetParent(root.transform, false);
                         var shadowWorld = Matrix4x4.TRS(row.position, row.rotation, row.scale) * RecordRelativeMatrix(filter.transform, prefab, row.position);
                         // A mirrored matrix cannot be split into position, rotation and positive
                         // scale, so the full matrix is applied instead.
-                        if (mirrored) ApplyWorldMatrix(shadowRenderer, shadowWorld);
-                        else { shadowRenderer.position = shadowWorld.GetColumn(3); shadowRenderer.rotation = shadowWorld.rotation; shadowRenderer.localScale = shadowWorld.lossyScale; }
-                        shadowRenderer.gameObject.AddComponent<MeshFilter>().sharedMesh = filter.sharedMesh;
-                        var shadowMesh = (Renderer)shadowRenderer.gameObject.AddComponent<MeshRenderer>();
-                        shadowMesh.sharedMaterials = renderer.sharedMaterials; shadowMesh.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.ShadowsOnly; shadowMesh.receiveShadows = false;
+                        if (mirrored) ApplyWorldMatrix(shadowTransform, shadowWorld);
+                        else { shadowTransform.position = shadowWorld.GetColumn(3); shadowTransform.rotation = shadowWorld.rotation; shadowTransform.localScale = shadowWorld.lossyScale; }
+                        shadowTransform.gameObject.AddComponent<MeshFilter>().sharedMesh = filter.sharedMesh;
+                        var shadowRenderer = shadowTransform.gameObject.AddComponent<MeshRenderer>();
+                        shadowRenderer.sharedMaterials = renderer.sharedMaterials; shadowRenderer.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.ShadowsOnly; shadowRenderer.receiveShadows = false;
                         continue;
                     }
                     for (int i = 0; i < filter.sharedMesh.subMeshCount && i < renderer.sharedMaterials.Length; i++)
@@ -190,12 +190,12 @@ namespace ValheimInstanceCombiner
                         // One merged list is built per material, so every submesh that shares a
                         // material lands in the same shadow batch. A submesh without a material
                         // casts no shadow.
-                        var material = renderer.sharedMaterials[i]; if (material == null) continue; List<CombineInstance> combines; if (!bySubmesh.TryGetValue(material, out combines)) bySubmesh[material] = combines = new List<CombineInstance>();
+                        var material = renderer.sharedMaterials[i]; if (material == null) continue; List<CombineInstance> combines; if (!byMaterial.TryGetValue(material, out combines)) byMaterial[material] = combines = new List<CombineInstance>();
                         combines.Add(new CombineInstance { mesh = filter.sharedMesh, subMeshIndex = i, transform = rootMatrix * RecordRelativeMatrix(filter.transform, prefab, row.position) });
                     }
                 }
             }
-            foreach (var group in bySubmesh)
+            foreach (var group in byMaterial)
             {
                 int offset = 0; while (offset < group.Value.Count)
                 {
@@ -214,7 +214,7 @@ namespace ValheimInstanceCombiner
                     // within one material.
                     var shadowRoot = new GameObject("PUP_StaticShadow_" + offset + "_" + group.Key.GetInstanceID()); shadowRoot.transform.SetParent(root.transform, false);
                     shadowRoot.AddComponent<MeshFilter>().sharedMesh = mesh;
-                    var renderer = (Renderer)shadowRoot.AddComponent<MeshRenderer>(); renderer.sharedMaterial = group.Key; renderer.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.ShadowsOnly; renderer.receiveShadows = false;
+                    var renderer = shadowRoot.AddComponent<MeshRenderer>(); renderer.sharedMaterial = group.Key; renderer.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.ShadowsOnly; renderer.receiveShadows = false;
                 }
             }
         }

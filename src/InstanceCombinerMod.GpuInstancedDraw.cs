@@ -29,7 +29,7 @@ namespace ValheimInstanceCombiner
             Vector3 playerPosition = Player.m_localPlayer.transform.position;
             // The radius is compared as a squared value to match CellDistanceSquared, which avoids
             // taking a square root. 192 squared is 36864.
-            const float requestRadiusSquared = 192f * 192f;
+            const float requestRadiusSquared = MultiplayerRequestRadius * MultiplayerRequestRadius;
             if (!multiplayerStartupProgressCaptured)
             {
                 multiplayerStartupProgressCells.Clear();

@@ -74,12 +74,12 @@ namespace ValheimInstanceCombiner {
                     if (filter == null || filter.sharedMesh == null) continue;
                     var sourceRenderer = filter.GetComponent<MeshRenderer>();
                     if (sourceRenderer == null || sourceRenderer.sharedMaterials.Length == 0) continue;
-                    var world = inverse * filter.transform.localToWorldMatrix;
+                    var local = inverse * filter.transform.localToWorldMatrix;
                     var child = new GameObject("PUP_AshwoodDepth") { layer = 10 };
                     child.transform.SetParent(root.transform, false);
-                    child.transform.localPosition = world.GetColumn(3);
-                    child.transform.localRotation = world.rotation;
-                    child.transform.localScale = world.lossyScale;
+                    child.transform.localPosition = local.GetColumn(3);
+                    child.transform.localRotation = local.rotation;
+                    child.transform.localScale = local.lossyScale;
                     child.AddComponent<MeshFilter>().sharedMesh = filter.sharedMesh;
                     var renderer = child.AddComponent<MeshRenderer>();
                     renderer.sharedMaterials = sourceRenderer.sharedMaterials;
@@ -168,13 +168,13 @@ namespace ValheimInstanceCombiner {
             }
             if (loadingCells.Count != 0 || pendingSubClusterLoads != 0 || queuedColliderCount != 0 || activeColliderLoads != 0 || (ZNet.IsSinglePlayer && singlePlayerInitialVisualPipelineRunning)) return;
             Vector2Int? next = null;
-            var bestDistance = float.MaxValue;
+            var bestPriority = float.MaxValue;
             foreach (var cell in records.Keys) {
                 if (IsMultiplayerRemoteCell(cell) || pendingWorldSaveRestores.Contains(cell) || clusters.ContainsKey(cell) || loadingCells.Contains(cell) || failedCacheCells.Contains(cell) || !CellOverlapsValheimArea(cell, zone, activeArea)) continue;
-                var distance = GetForwardZonePriority(cell, playerCell, playerPosition, viewForward);
+                var priority = GetForwardZonePriority(cell, playerCell, playerPosition, viewForward);
                 // A strict less-than keeps the first cell found when priorities tie.
-                if (distance >= bestDistance) continue;
-                bestDistance = distance;
+                if (priority >= bestPriority) continue;
+                bestPriority = priority;
                 next = cell;
             }
             if (!next.HasValue) {

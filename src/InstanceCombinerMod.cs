@@ -378,7 +378,7 @@ namespace ValheimInstanceCombiner {
         /// </summary>
         private void ConfigureBakeFilters(ConfigFile config) {
             bool marble = config.Bind("BakingMaterials", "Marble", true, (ConfigDescription)null).Value;
-            bool monsterMetal = config.Bind("BakingMaterials", "Metal", true, (ConfigDescription)null).Value;
+            bool metal = config.Bind("BakingMaterials", "Metal", true, (ConfigDescription)null).Value;
             // One entry per enum value, indexed by its numeric value, so BakeMaterial must stay
             // contiguous from 0.
             bakeMaterials = new ConfigEntry<bool>[Enum.GetValues(typeof(BakeMaterial)).Length];
@@ -387,7 +387,7 @@ namespace ValheimInstanceCombiner {
                 bool defaultValue = true;
                 if (material == BakeMaterial.Marble) defaultValue = marble;
                 else if (material == BakeMaterial.Iron ||
-                         material == BakeMaterial.Copper || material == BakeMaterial.Flametal) defaultValue = monsterMetal;
+                         material == BakeMaterial.Copper || material == BakeMaterial.Flametal) defaultValue = metal;
                 else if (material == BakeMaterial.CoreWood || material == BakeMaterial.DarkWood ||
                          material == BakeMaterial.DarkWoodRoofs || material == BakeMaterial.AshWood ||
                          material == BakeMaterial.Thatch || material == BakeMaterial.Timberwood ||

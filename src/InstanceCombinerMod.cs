@@ -391,8 +391,8 @@ namespace ValheimInstanceCombiner {
                 else if (material == BakeMaterial.CoreWood || material == BakeMaterial.DarkWood ||
                          material == BakeMaterial.DarkWoodRoofs || material == BakeMaterial.AshWood ||
                          material == BakeMaterial.Thatch || material == BakeMaterial.Timberwood ||
-                         material == BakeMaterial.Finewood) defaultValue = bakeMaterials[0].Value;
-                else if (material == BakeMaterial.Crystal || material == BakeMaterial.Ice) defaultValue = bakeMaterials[5].Value;
+                         material == BakeMaterial.Finewood) defaultValue = bakeMaterials[(int)BakeMaterial.Wood].Value;
+                else if (material == BakeMaterial.Crystal || material == BakeMaterial.Ice) defaultValue = bakeMaterials[(int)BakeMaterial.Other].Value;
                 bakeMaterials[i] = config.Bind("BakingMaterials", BakeMaterialNames[i], defaultValue,
                     BakeMaterialRussianNames[i] +
                     ". Allow NEW baking of this material group. False excludes the whole piece, including damaged " +

@@ -234,10 +234,10 @@ namespace ValheimInstanceCombiner
                 // cm boundary from its ZDO is still found, for example x 0.0199 in bucket 0 and x
                 // 0.0201 in bucket 1.
                 for (int xOffset = -1; xOffset <= 1; xOffset++)
-                    for (int zOffset = -1; zOffset <= 1; zOffset++)
-                        for (int yOffset = -1; yOffset <= 1; yOffset++)
+                    for (int yOffset = -1; yOffset <= 1; yOffset++)
+                        for (int zOffset = -1; zOffset <= 1; zOffset++)
                             if (positions.TryGetValue(
-                                (record.prefabHash, bucket + new Vector3Int(xOffset, zOffset, yOffset)),
+                                (record.prefabHash, bucket + new Vector3Int(xOffset, yOffset, zOffset)),
                                 out var candidates)) positionMatches.AddRange(candidates);
                 // The stable-id match is tried first. The unique position match only replaces it
                 // when the id result is neither a returned nor an already-restored identity for

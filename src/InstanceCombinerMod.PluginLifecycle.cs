@@ -194,10 +194,10 @@ namespace ValheimInstanceCombiner
                 ZDO zdo = snapshot[index];
                 if (zdo != null && owner.GetZDO(zdo.m_uid) == zdo)
                 {
-                    string value = zdo.GetString(CustomIdKey, "");
-                    if (wanted.Contains(value))
+                    string customId = zdo.GetString(CustomIdKey, "");
+                    if (wanted.Contains(customId))
                     {
-                        if (!stable.TryGetValue(value, out var row)) stable[value] = row = new List<ZDO>();
+                        if (!stable.TryGetValue(customId, out var row)) stable[customId] = row = new List<ZDO>();
                         row.Add(zdo);
                     }
                     int prefab = zdo.GetPrefab();

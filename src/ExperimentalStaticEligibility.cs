@@ -82,7 +82,7 @@ internal static class ExperimentalStaticEligibility
             : root.name;
         // Only these two statue horns in world-building mode may carry a mirrored transform, so
         // reflection is allowed for them in the matrix checks further on.
-        var canRetainStationaryFallImpact =
+        var allowReflection =
             worldBuilding
             && (logicalName == "Morkhalla_StatuePieceHorn2"
                 || logicalName == "Morkhalla_StatuePieceHorn2_big");
@@ -191,7 +191,7 @@ internal static class ExperimentalStaticEligibility
                     return Reject(parts, "custom-physics-material", out reason);
                 }
                 if (!Orthogonal(collider.transform.localToWorldMatrix,
-                    canRetainStationaryFallImpact))
+                    allowReflection))
                 {
                     return Reject(parts, "sheared-collider", out reason);
                 }
@@ -264,19 +264,19 @@ internal static class ExperimentalStaticEligibility
             // two horns compare its absolute value, so for them a mirror with determinant -1
             // passes.
             if (!Finite(worldMatrix)
-                || (worldBuilding && canRetainStationaryFallImpact
+                || (worldBuilding && allowReflection
                     ? Mathf.Abs(worldMatrix.determinant)
                     : worldMatrix.determinant) <= 0.000001f)
             {
                 return Reject(parts, "unsupported-transform", out reason);
             }
-            if (canRetainStationaryFallImpact && !Orthogonal(worldMatrix, true))
+            if (allowReflection && !Orthogonal(worldMatrix, true))
             {
                 return Reject(parts, "sheared-gpu-shadow", out reason);
             }
             // Unreadable meshes still need an unsheared transform, while readable meshes of
             // ordinary pieces may be sheared.
-            if (!mesh.isReadable && !Orthogonal(worldMatrix, canRetainStationaryFallImpact))
+            if (!mesh.isReadable && !Orthogonal(worldMatrix, allowReflection))
             {
                 return Reject(parts, "sheared-gpu-shadow", out reason);
             }

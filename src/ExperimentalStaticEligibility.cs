@@ -13,8 +13,8 @@ internal static class ExperimentalStaticEligibility
     /// </summary>
     internal static bool IsEmptyStairCollider(GameObject root, Collider collider)
     {
-        var mesh = collider as MeshCollider;
-        if (mesh == null || mesh.sharedMesh != null || collider.isTrigger)
+        var meshCollider = collider as MeshCollider;
+        if (meshCollider == null || meshCollider.sharedMesh != null || collider.isTrigger)
         {
             return false;
         }
@@ -197,9 +197,9 @@ internal static class ExperimentalStaticEligibility
                 }
                 // A collider without a mesh is always rejected; an unreadable mesh is allowed only
                 // for world buildings.
-                if (collider is MeshCollider mesh
-                    && (mesh.sharedMesh == null
-                        || (!worldBuilding && !mesh.sharedMesh.isReadable)))
+                if (collider is MeshCollider meshCollider
+                    && (meshCollider.sharedMesh == null
+                        || (!worldBuilding && !meshCollider.sharedMesh.isReadable)))
                 {
                     return Reject(parts, "unreadable-collision", out reason);
                 }

@@ -204,7 +204,7 @@ namespace ValheimInstanceCombiner
             Bounds secondBounds = second == null ? new Bounds(Vector3.zero, Vector3.one) : second.bounds;
             if (first != null) firstBounds.Encapsulate(paneBounds);
             if (second != null) secondBounds.Encapsulate(paneBounds);
-            CrystalReflectionKey key = new CrystalReflectionKey { first = first == null ? 0 : first.GetInstanceID(), second = second == null ? 0 : second.GetInstanceID(), weight = weight, a = firstBounds, b = secondBounds };
+            CrystalReflectionKey key = new CrystalReflectionKey { first = first == null ? 0 : first.GetInstanceID(), second = second == null ? 0 : second.GetInstanceID(), weight = weight, firstBounds = firstBounds, secondBounds = secondBounds };
             if (!state.reflectionGroups.TryGetValue(key, out int index))
             {
                 index = bindingCount++;
@@ -216,8 +216,8 @@ namespace ValheimInstanceCombiner
                 CrystalReflectionBinding binding = state.bindings[index];
                 binding.first = first;
                 binding.second = second;
-                binding.a = firstBounds;
-                binding.b = secondBounds;
+                binding.firstBounds = firstBounds;
+                binding.secondBounds = secondBounds;
                 binding.weight = weight;
                 state.blocks.Add(state.reflectionNames[index], binding.block);
             }
@@ -253,8 +253,8 @@ namespace ValheimInstanceCombiner
             binding.first = probe;
             binding.second = null;
             binding.weight = 1f;
-            binding.a = probe == null ? new Bounds(Vector3.zero, Vector3.one) : probe.bounds;
-            binding.b = new Bounds(Vector3.zero, Vector3.one);
+            binding.firstBounds = probe == null ? new Bounds(Vector3.zero, Vector3.one) : probe.bounds;
+            binding.secondBounds = new Bounds(Vector3.zero, Vector3.one);
             state.probeRevision = crystalProbeRevision;
             state.payloadRevision = -1;
             RefreshCrystalReflectionPayload(state);
@@ -329,7 +329,7 @@ namespace ValheimInstanceCombiner
                 for (int slot = 0; slot < 2; slot++)
                 {
                     ReflectionProbe probe = slot == 0 ? binding.first : binding.second;
-                    Bounds box = slot == 0 ? binding.a : binding.b;
+                    Bounds box = slot == 0 ? binding.firstBounds : binding.secondBounds;
                     string prefix = "unity_SpecCube" + slot.ToString();
                     Texture texture = probe == null ? ReflectionProbe.defaultTexture : probe.texture;
                     // A null texture is not set, so the block keeps whatever texture it held

@@ -145,7 +145,7 @@ namespace ValheimInstanceCombiner
             {
                 foreach (var binding in state.bindings)
                 {
-                    CrystalUnifiedBindingKey key = new CrystalUnifiedBindingKey { kind = crystalUnifiedKinds[state], reflection = new CrystalReflectionKey { first = binding.first == null ? 0 : binding.first.GetInstanceID(), second = binding.second == null ? 0 : binding.second.GetInstanceID(), weight = binding.weight, a = binding.a, b = binding.b } };
+                    CrystalUnifiedBindingKey key = new CrystalUnifiedBindingKey { kind = crystalUnifiedKinds[state], reflection = new CrystalReflectionKey { first = binding.first == null ? 0 : binding.first.GetInstanceID(), second = binding.second == null ? 0 : binding.second.GetInstanceID(), weight = binding.weight, firstBounds = binding.firstBounds, secondBounds = binding.secondBounds } };
                     string name;
                     if (!crystalUnifiedReflections.TryGetValue(key, out name))
                     {

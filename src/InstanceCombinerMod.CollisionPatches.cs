@@ -358,8 +358,8 @@ namespace ValheimInstanceCombiner
         {
             public ReflectionProbe first;
             public ReflectionProbe second;
-            public Bounds a;
-            public Bounds b;
+            public Bounds firstBounds;
+            public Bounds secondBounds;
             public float weight;
             public MaterialPropertyBlock block;
         }
@@ -369,15 +369,15 @@ namespace ValheimInstanceCombiner
             public int first;
             public int second;
             public float weight;
-            public Bounds a;
-            public Bounds b;
+            public Bounds firstBounds;
+            public Bounds secondBounds;
 
             public bool Equals(CrystalReflectionKey other)
             {
                 // Weight and both bounds take part in equality so two bindings share a key only
                 // when probes, blend and regions all match exactly.
                 return first == other.first && second == other.second && weight.Equals(other.weight) &&
-                       a.Equals(other.a) && b.Equals(other.b);
+                       firstBounds.Equals(other.firstBounds) && secondBounds.Equals(other.secondBounds);
             }
 
             public override bool Equals(object other)
@@ -389,8 +389,8 @@ namespace ValheimInstanceCombiner
             {
                 // Hash combines all five fields with the multiplier 397, matching every field used
                 // by Equals.
-                return (((first * 397 ^ second) * 397 ^ weight.GetHashCode()) * 397 ^ a.GetHashCode()) * 397 ^
-                       b.GetHashCode();
+                return (((first * 397 ^ second) * 397 ^ weight.GetHashCode()) * 397 ^ firstBounds.GetHashCode()) * 397 ^
+                       secondBounds.GetHashCode();
             }
         }
 

@@ -621,16 +621,16 @@ namespace ValheimInstanceCombiner
                         return !kinematic[i];
                 return false;
             }
-            internal void Initialize(InstanceCombinerMod instance, Rigidbody[] value)
+            internal void Initialize(InstanceCombinerMod instance, Rigidbody[] guardedBodies)
             {
                 mod = instance;
-                bodies = value;
+                bodies = guardedBodies;
                 view = GetComponent<ZNetView>();
                 if (view == null)
                     view = GetComponentInParent<ZNetView>(true);
-                kinematic = new bool[value.Length];
-                velocity = new Vector3[value.Length];
-                angular = new Vector3[value.Length];
+                kinematic = new bool[guardedBodies.Length];
+                velocity = new Vector3[guardedBodies.Length];
+                angular = new Vector3[guardedBodies.Length];
                 mod.zoneBodies.Add(this);
                 // On a dedicated server, collision around the body is prepared through a queue.
                 if (ZNet.instance != null && ZNet.instance.IsDedicated())

@@ -13,8 +13,8 @@ internal static class ExperimentalStaticEligibility
     /// </summary>
     internal static bool IsEmptyStairCollider(GameObject root, Collider collider)
     {
-        var mesh = collider as MeshCollider;
-        if (mesh == null || mesh.sharedMesh != null || collider.isTrigger)
+        var meshCollider = collider as MeshCollider;
+        if (meshCollider == null || meshCollider.sharedMesh != null || collider.isTrigger)
         {
             return false;
         }
@@ -82,7 +82,7 @@ internal static class ExperimentalStaticEligibility
             : root.name;
         // Only these two statue horns in world-building mode may carry a mirrored transform, so
         // reflection is allowed for them in the matrix checks further on.
-        var canRetainStationaryFallImpact =
+        var allowReflection =
             worldBuilding
             && (logicalName == "Morkhalla_StatuePieceHorn2"
                 || logicalName == "Morkhalla_StatuePieceHorn2_big");
@@ -191,15 +191,15 @@ internal static class ExperimentalStaticEligibility
                     return Reject(parts, "custom-physics-material", out reason);
                 }
                 if (!Orthogonal(collider.transform.localToWorldMatrix,
-                    canRetainStationaryFallImpact))
+                    allowReflection))
                 {
                     return Reject(parts, "sheared-collider", out reason);
                 }
                 // A collider without a mesh is always rejected; an unreadable mesh is allowed only
                 // for world buildings.
-                if (collider is MeshCollider mesh
-                    && (mesh.sharedMesh == null
-                        || (!worldBuilding && !mesh.sharedMesh.isReadable)))
+                if (collider is MeshCollider meshCollider
+                    && (meshCollider.sharedMesh == null
+                        || (!worldBuilding && !meshCollider.sharedMesh.isReadable)))
                 {
                     return Reject(parts, "unreadable-collision", out reason);
                 }
@@ -264,19 +264,19 @@ internal static class ExperimentalStaticEligibility
             // two horns compare its absolute value, so for them a mirror with determinant -1
             // passes.
             if (!Finite(worldMatrix)
-                || (worldBuilding && canRetainStationaryFallImpact
+                || (worldBuilding && allowReflection
                     ? Mathf.Abs(worldMatrix.determinant)
                     : worldMatrix.determinant) <= 0.000001f)
             {
                 return Reject(parts, "unsupported-transform", out reason);
             }
-            if (canRetainStationaryFallImpact && !Orthogonal(worldMatrix, true))
+            if (allowReflection && !Orthogonal(worldMatrix, true))
             {
                 return Reject(parts, "sheared-gpu-shadow", out reason);
             }
             // Unreadable meshes still need an unsheared transform, while readable meshes of
             // ordinary pieces may be sheared.
-            if (!mesh.isReadable && !Orthogonal(worldMatrix, canRetainStationaryFallImpact))
+            if (!mesh.isReadable && !Orthogonal(worldMatrix, allowReflection))
             {
                 return Reject(parts, "sheared-gpu-shadow", out reason);
             }

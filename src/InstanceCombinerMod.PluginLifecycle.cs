@@ -194,10 +194,10 @@ namespace ValheimInstanceCombiner
                 ZDO zdo = snapshot[index];
                 if (zdo != null && owner.GetZDO(zdo.m_uid) == zdo)
                 {
-                    string value = zdo.GetString(CustomIdKey, "");
-                    if (wanted.Contains(value))
+                    string customId = zdo.GetString(CustomIdKey, "");
+                    if (wanted.Contains(customId))
                     {
-                        if (!stable.TryGetValue(value, out var row)) stable[value] = row = new List<ZDO>();
+                        if (!stable.TryGetValue(customId, out var row)) stable[customId] = row = new List<ZDO>();
                         row.Add(zdo);
                     }
                     int prefab = zdo.GetPrefab();
@@ -234,10 +234,10 @@ namespace ValheimInstanceCombiner
                 // cm boundary from its ZDO is still found, for example x 0.0199 in bucket 0 and x
                 // 0.0201 in bucket 1.
                 for (int xOffset = -1; xOffset <= 1; xOffset++)
-                    for (int zOffset = -1; zOffset <= 1; zOffset++)
-                        for (int yOffset = -1; yOffset <= 1; yOffset++)
+                    for (int yOffset = -1; yOffset <= 1; yOffset++)
+                        for (int zOffset = -1; zOffset <= 1; zOffset++)
                             if (positions.TryGetValue(
-                                (record.prefabHash, bucket + new Vector3Int(xOffset, zOffset, yOffset)),
+                                (record.prefabHash, bucket + new Vector3Int(xOffset, yOffset, zOffset)),
                                 out var candidates)) positionMatches.AddRange(candidates);
                 // The stable-id match is tried first. The unique position match only replaces it
                 // when the id result is neither a returned nor an already-restored identity for

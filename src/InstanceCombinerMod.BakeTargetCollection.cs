@@ -12,7 +12,7 @@ public partial class InstanceCombinerMod : BaseUnityPlugin
     private bool TryForgetConfirmedRestoredCell(Vector2Int cell, List<BakedRecord> cellRecords, out string message, bool deferStateRemoval = false, RestoreLookup restoreLookup = null, Action<int, int> result = null)
     {
         message = "";
-        if (cellRecords == null || cellRecords.Count == 0 || (object)ZDOMan.instance == null)
+        if (cellRecords == null || cellRecords.Count == 0 || ZDOMan.instance == null)
             return false;
         Dictionary<string, ZDO> restoredById = new Dictionary<string, ZDO>(StringComparer.Ordinal);
         Dictionary<string, List<ZDO>> byPosition = (restoreLookup != null ? restoreLookup.positions : null) ?? new Dictionary<string, List<ZDO>>(StringComparer.Ordinal);
@@ -23,7 +23,7 @@ public partial class InstanceCombinerMod : BaseUnityPlugin
         IEnumerable<ZDO> worldZdos = ((restoreLookup != null) ? Array.Empty<ZDO>() : EnumerateAllWorldZdos());
         foreach (ZDO zdo in worldZdos)
         {
-            if ((object)zdo == null)
+            if (zdo == null)
             {
                 continue;
             }
@@ -59,7 +59,7 @@ public partial class InstanceCombinerMod : BaseUnityPlugin
             // A record counts as parked-or-owned when its stable-id ZDO still belongs to this
             // cell, or sits unbaked near ParkingCoordinate on both x and z. The prefab must match
             // as well. Such ZDOs are moved back to their stored pose further down.
-            bool ownedOrParked = (object)foundZdo != null
+            bool ownedOrParked = foundZdo != null
                         && (IsZdoOwnedByCell(foundZdo, cell)
                             || (!foundZdo.GetBool(BakedKey, false)
                                 && Mathf.Abs(foundZdo.GetPosition().x - ParkingCoordinate) < 1024f
@@ -86,7 +86,7 @@ public partial class InstanceCombinerMod : BaseUnityPlugin
             }
             // When ownedOrParked is true, foundZdo is non-null, so this branch only fires for
             // records with no match at all.
-            if (!ownedOrParked && (object)foundZdo == null)
+            if (!ownedOrParked && foundZdo == null)
             {
                 message = $"missing safe parked/restored match {verified + 1}/{cellRecords.Count}";
                 unresolved++;
@@ -118,14 +118,14 @@ public partial class InstanceCombinerMod : BaseUnityPlugin
             ClearBakedMetadata(zdo);
             // Only the server pushes the ZDO at once, so clients receive the returned pose without
             // waiting for the normal sync.
-            if ((UnityEngine.Object)ZNet.instance != null && ZNet.instance.IsServer() && (object)ZDOMan.instance != null)
+            if (ZNet.instance != null && ZNet.instance.IsServer() && ZDOMan.instance != null)
             {
                 ZDOMan.instance.ForceSendZDO(zdo.m_uid);
             }
             // When the object is already instantiated, its transform is moved here too, because
             // the ZDO change alone does not move a live instance.
-            ZNetView zNetView = (((UnityEngine.Object)ZNetScene.instance != null) ? ZNetScene.instance.FindInstance(zdo) : null);
-            if ((UnityEngine.Object)zNetView != null)
+            ZNetView zNetView = ZNetScene.instance != null ? ZNetScene.instance.FindInstance(zdo) : null;
+            if (zNetView != null)
             {
                 zNetView.transform.position = position;
                 zNetView.transform.rotation = rotation;
@@ -192,7 +192,7 @@ public partial class InstanceCombinerMod : BaseUnityPlugin
     /// </summary>
     private static bool IsReturnedRecordIdentity(ZDO zdo, BakedRecord record)
     {
-        return (object)zdo != null
+        return zdo != null
                && record != null
                && !string.IsNullOrEmpty(record.customId)
                && zdo.GetString(CustomIdKey, "") == record.customId
@@ -208,7 +208,7 @@ public partial class InstanceCombinerMod : BaseUnityPlugin
     /// </summary>
     private static bool MatchesRestoredRecord(ZDO zdo, BakedRecord record)
     {
-        if ((object)zdo == null || record == null || zdo.GetBool(BakedKey, false) || zdo.GetPrefab() != record.prefabHash) return false;
+        if (zdo == null || record == null || zdo.GetBool(BakedKey, false) || zdo.GetPrefab() != record.prefabHash) return false;
         Vector3 position = zdo.GetPosition();
         // A ZDO in the parking x band never counts as restored, even if the record position
         // happens to lie there.
@@ -254,7 +254,7 @@ public partial class InstanceCombinerMod : BaseUnityPlugin
         List<(ZNetView, Piece)> targets = new List<(ZNetView, Piece)>();
         foreach (ZNetView view in UnityEngine.Object.FindObjectsByType<ZNetView>(FindObjectsSortMode.None))
         {
-            if ((UnityEngine.Object)view == null || !view.IsValid() || view.GetZDO() == null || !ZNetScene.instance.HasPrefab(view.GetZDO().GetPrefab())) continue;
+            if (view == null || !view.IsValid() || view.GetZDO() == null || !ZNetScene.instance.HasPrefab(view.GetZDO().GetPrefab())) continue;
             Piece piece = view.GetComponent<Piece>();
             if (IsExpandedStaticRoot(view.gameObject))
             {
@@ -266,11 +266,11 @@ public partial class InstanceCombinerMod : BaseUnityPlugin
                 }
                 continue;
             }
-            if (!piece.gameObject.activeInHierarchy || GetCell(GetPieceCenter(piece)) != cell || (UnityEngine.Object)piece.GetComponent<WearNTear>() == null || IsExcludedDamagePrefab(view)) continue;
+            if (!piece.gameObject.activeInHierarchy || GetCell(GetPieceCenter(piece)) != cell || piece.GetComponent<WearNTear>() == null || IsExcludedDamagePrefab(view)) continue;
             bool hasPrimaryGroup = HasMaterialGroup(piece, 1);
             bool targetedUnreadable = IsTargetedUnreadablePiece(view);
             GameObject piecePrefab = ZNetScene.instance.GetPrefab(view.GetZDO().GetPrefab());
-            bool auditedEmptyLod = (UnityEngine.Object)piecePrefab != null && HasAuditedEmptyLod(piecePrefab.name);
+            bool auditedEmptyLod = piecePrefab != null && HasAuditedEmptyLod(piecePrefab.name);
             bool safeStatic = IsSafeStaticPiece(piece, targetedUnreadable, auditedEmptyLod);
             bool supportedRenderer = HasSupportedRenderer(piece);
             bool explicitSupported = IsExplicitSupportedPrefab(view);
@@ -329,7 +329,7 @@ public partial class InstanceCombinerMod : BaseUnityPlugin
             }
             Piece checkPiece = view.GetComponent<Piece>();
             WearNTear damageTarget = view.GetComponent<WearNTear>();
-            if ((UnityEngine.Object)checkPiece == null && (UnityEngine.Object)damageTarget == null)
+            if (checkPiece == null && damageTarget == null)
             {
                 continue;
             }
@@ -412,7 +412,7 @@ public partial class InstanceCombinerMod : BaseUnityPlugin
         List<(ZNetView, Piece)> list = new List<(ZNetView, Piece)>();
         foreach (ZNetView view in UnityEngine.Object.FindObjectsByType<ZNetView>(FindObjectsSortMode.None))
         {
-            if ((UnityEngine.Object)view == null || !view.IsValid() || view.GetZDO() == null)
+            if (view == null || !view.IsValid() || view.GetZDO() == null)
             {
                 continue;
             }
@@ -455,7 +455,7 @@ public partial class InstanceCombinerMod : BaseUnityPlugin
     /// </summary>
     private static int GetMaterialGroup(Material material)
     {
-        if ((UnityEngine.Object)material == null)
+        if (material == null)
         {
             return 0;
         }

@@ -26,14 +26,14 @@ namespace ValheimInstanceCombiner
 
             foreach ((ZNetView view, Piece piece) in targets)
             {
-                if ((UnityEngine.Object)piece == (UnityEngine.Object)null)
+                if (piece == null)
                     continue;
 
                 // Static shadow proxies use the piece box collider footprint only.
                 BoxCollider[] colliders = piece.GetComponentsInChildren<BoxCollider>(false);
                 foreach (BoxCollider collider in colliders)
                 {
-                    if ((UnityEngine.Object)collider == (UnityEngine.Object)null || !collider.enabled || collider.isTrigger)
+                    if (collider == null || !collider.enabled || collider.isTrigger)
                         continue;
 
                     Vector3 size = Vector3.Scale(collider.size, collider.transform.lossyScale);
@@ -64,18 +64,18 @@ namespace ValheimInstanceCombiner
 
                     // The first visible renderer's material is used for every proxy; it only
                     // matters for shadow casting, because the proxies render shadows only.
-                    if (skyColor == (UnityEngine.Object)null)
+                    if (skyColor == null)
                     {
                         var targetView = TargetRoot(view, piece);
                         MeshRenderer shadowRenderer = targetView.GetComponentInChildren<MeshRenderer>(false);
-                        if ((UnityEngine.Object)shadowRenderer != (UnityEngine.Object)null)
+                        if (shadowRenderer != null)
                             skyColor = shadowRenderer.sharedMaterial;
                     }
                 }
             }
 
             // With no material found, no proxies are made at all, even when boxes were collected.
-            if (skyColor == (UnityEngine.Object)null)
+            if (skyColor == null)
                 return;
 
             foreach (KeyValuePair<Vector2Int, List<CombineInstance>> entry in byCell)

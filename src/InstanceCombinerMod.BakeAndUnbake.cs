@@ -203,7 +203,7 @@ namespace ValheimInstanceCombiner
 
             // Send the manifest before parking anything, wait with a bounded timeout for nearby
             // verified peers to confirm, then park the ZDOs in one final batch.
-            float requestRadiusSquared = 192f * 192f;
+            float requestRadiusSquared = MultiplayerRequestRadius * MultiplayerRequestRadius;
             // Only verified peers whose reference position is within 192 units of the cell are
             // waited on; peers outside that radius never delay the bake.
             HashSet<long> waitingPeers = new HashSet<long>(

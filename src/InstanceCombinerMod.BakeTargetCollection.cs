@@ -105,7 +105,7 @@ public partial class InstanceCombinerMod : BaseUnityPlugin
         }
         // Extends the support guard to at least 10 seconds from now, covering the moment parked
         // pieces reappear under physics.
-        supportGuardUntil = Mathf.Max(supportGuardUntil, Time.time + 10f);
+        supportGuardUntil = Mathf.Max(supportGuardUntil, Time.time + SupportGuardGraceSeconds);
         foreach (var (parkedRecord, zdo) in parked)
         {
             // Stored pose values take priority; the record's own pose is only the fallback when

@@ -66,12 +66,12 @@ namespace ValheimInstanceCombiner { public partial class InstanceCombinerMod : B
         }
         /// <summary>
         /// 64-bit FNV-1a over one text line per record. Sorting by customId makes the hash
-        /// independent of record order, and float fields go through V for a stable text form.
+        /// independent of record order, and float fields go through FormatFloat for a stable text form.
         /// </summary>
         private static ulong GetCellFingerprint(IEnumerable<BakedRecord> cellRecords) {
             ulong hash = 1469598103934665603UL;
             foreach (BakedRecord record in cellRecords.OrderBy(value => value.customId, StringComparer.Ordinal)) {
-                string line = record.customId + "|" + V(record.position.x) + "|" + V(record.position.y) + "|" + V(record.position.z) + "|" + V(record.rotation.x) + "|" + V(record.rotation.y) + "|" + V(record.rotation.z) + "|" + V(record.rotation.w) + "|" + V(record.scale.x) + "|" + V(record.scale.y) + "|" + V(record.scale.z) + "|" + record.prefabHash.ToString(CultureInfo.InvariantCulture);
+                string line = record.customId + "|" + FormatFloat(record.position.x) + "|" + FormatFloat(record.position.y) + "|" + FormatFloat(record.position.z) + "|" + FormatFloat(record.rotation.x) + "|" + FormatFloat(record.rotation.y) + "|" + FormatFloat(record.rotation.z) + "|" + FormatFloat(record.rotation.w) + "|" + FormatFloat(record.scale.x) + "|" + FormatFloat(record.scale.y) + "|" + FormatFloat(record.scale.z) + "|" + record.prefabHash.ToString(CultureInfo.InvariantCulture);
                 // The fracture and wear fields are added only when they are nonzero, so records
                 // without them hash the same as a line that lacks those fields.
                 if (record.fractureState != 0L) line += "|fracture=" + record.fractureState.ToString(CultureInfo.InvariantCulture);

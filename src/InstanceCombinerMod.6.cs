@@ -294,9 +294,9 @@ namespace ValheimInstanceCombiner
                         record.userId.ToString(System.Globalization.CultureInfo.InvariantCulture),
                         record.id.ToString(System.Globalization.CultureInfo.InvariantCulture),
                         record.prefabHash.ToString(System.Globalization.CultureInfo.InvariantCulture),
-                        record.customId ?? "", cause ?? "", V(record.position.x), V(record.position.y),
-                        V(record.position.z), V(record.rotation.x), V(record.rotation.y),
-                        V(record.rotation.z), V(record.rotation.w), V(record.scale.x), V(record.scale.y), V(record.scale.z) });
+                        record.customId ?? "", cause ?? "", FormatFloat(record.position.x), FormatFloat(record.position.y),
+                        FormatFloat(record.position.z), FormatFloat(record.rotation.x), FormatFloat(record.rotation.y),
+                        FormatFloat(record.rotation.z), FormatFloat(record.rotation.w), FormatFloat(record.scale.x), FormatFloat(record.scale.y), FormatFloat(record.scale.z) });
                     if (!lines.Contains(line)) lines.Add(line);
                 }
                 // The file is written to a temp path, verified, then swapped in. The existing file

@@ -325,9 +325,9 @@ namespace ValheimInstanceCombiner
                 cached.fracture = row.fractureState;
                 cached.suffix = "|" + string.Join("|", new string[]
                 {
-                    V(row.position.x), V(row.position.y), V(row.position.z),
-                    V(row.rotation.x), V(row.rotation.y), V(row.rotation.z), V(row.rotation.w),
-                    V(row.scale.x), V(row.scale.y), V(row.scale.z),
+                    FormatFloat(row.position.x), FormatFloat(row.position.y), FormatFloat(row.position.z),
+                    FormatFloat(row.rotation.x), FormatFloat(row.rotation.y), FormatFloat(row.rotation.z), FormatFloat(row.rotation.w),
+                    FormatFloat(row.scale.x), FormatFloat(row.scale.y), FormatFloat(row.scale.z),
                     row.wearState.ToString(CultureInfo.InvariantCulture),
                     row.fractureState.ToString(CultureInfo.InvariantCulture)
                 });

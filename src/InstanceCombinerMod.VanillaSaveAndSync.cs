@@ -46,7 +46,7 @@ namespace ValheimInstanceCombiner
         /// Round-trip format with invariant culture, so the text parses back to the same float on
         /// any locale.
         /// </summary>
-        static string V(float value)
+        static string FormatFloat(float value)
         {
             return value.ToString("R", CultureInfo.InvariantCulture);
         }

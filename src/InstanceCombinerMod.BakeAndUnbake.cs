@@ -477,10 +477,10 @@ namespace ValheimInstanceCombiner
 
         private IEnumerator UnbakeCell(Vector2Int cell)
         {
-            return UnbakeCellDiagnosticCore(cell);
+            return UnbakeCellCore(cell);
         }
 
-        private IEnumerator UnbakeCellDiagnosticCore(Vector2Int cell)
+        private IEnumerator UnbakeCellCore(Vector2Int cell)
         {
             // Only cells that can be restored by hand go further; all others stop here before the
             // processing flag is set.

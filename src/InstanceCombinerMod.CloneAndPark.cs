@@ -467,10 +467,10 @@ namespace ValheimInstanceCombiner
 
         private IEnumerator RestoreAllParked()
         {
-            return RestoreAllParkedDiagnosticCore();
+            return RestoreAllParkedCore();
         }
 
-        private IEnumerator RestoreAllParkedDiagnosticCore()
+        private IEnumerator RestoreAllParkedCore()
         {
             processing = true;
             if (ZNet.IsSinglePlayer && highlightEnabled)

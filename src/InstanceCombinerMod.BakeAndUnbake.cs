@@ -28,11 +28,11 @@ namespace ValheimInstanceCombiner
             }
             // A cell waiting on a world-save restore may be baked again even though it still has
             // records.
-            bool world_save_grace = pendingWorldSaveRestores.Contains(cell);
+            bool worldSaveGrace = pendingWorldSaveRestores.Contains(cell);
             if (clusters.ContainsKey(cell)) { ShowMessage("This cell is already baked"); processing = false; yield break; }
             // A cell that has records but no cluster is only reloaded from its cache, not baked
             // again.
-            if (records.ContainsKey(cell) && !world_save_grace)
+            if (records.ContainsKey(cell) && !worldSaveGrace)
             {
                 if (!TryLoadClusterCache(cell)) ShowMessage("Baked cell cache is missing or corrupted");
                 processing = false; yield break;

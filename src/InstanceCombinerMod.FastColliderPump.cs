@@ -273,10 +273,10 @@ namespace ValheimInstanceCombiner
                             || !colliderCellActive.TryGetValue(key, out active)
                             || active || pendingWorldSaveRestores.Contains(key)
                             || multiplayerPendingVanillaRestore.Contains(key)
-                            || !clusters.TryGetValue(key, out GameObject active_instance)
-                            || active_instance == null
-                            || active_instance != index.root
-                            || !active_instance.activeInHierarchy)
+                            || !clusters.TryGetValue(key, out GameObject cluster)
+                            || cluster == null
+                            || cluster != index.root
+                            || !cluster.activeInHierarchy)
                             continue;
                         List<RoofQueryShape> shapes;
                         if (index.bins.TryGetValue(localBin, out shapes))

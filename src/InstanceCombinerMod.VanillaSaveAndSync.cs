@@ -146,12 +146,12 @@ namespace ValheimInstanceCombiner
                 {
                     uint id = zdo.m_uid.ID;
                     Vector3 original = zdo.GetVec3(PositionKey, record.position);
-                    Vector3 parked_position = new Vector3(ParkingCoordinate + (id % 200u) * 0.05f, original.y, ParkingCoordinate + ((id / 200u) % 200u) * 0.05f);
-                    zdo.SetPosition(parked_position);
+                    Vector3 parkedPosition = new Vector3(ParkingCoordinate + (id % 200u) * 0.05f, original.y, ParkingCoordinate + ((id / 200u) % 200u) * 0.05f);
+                    zdo.SetPosition(parkedPosition);
                     ZNetView view = ZNetScene.instance != null ? ZNetScene.instance.FindInstance(zdo) : null;
                     if (view != null)
                     {
-                        view.transform.position = parked_position;
+                        view.transform.position = parkedPosition;
                         HideOriginalRenderers(view);
                     }
                     parked++;

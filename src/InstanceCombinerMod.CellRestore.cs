@@ -42,14 +42,14 @@ namespace ValheimInstanceCombiner
             var yieldFrameStart = Time.realtimeSinceStartup;
             foreach (var record in cellRecords)
             {
-                var computedParked = ResolveRecordZdo(record, cell, stableIndex, true);
-                if (computedParked == null || !computedParked.GetBool(BakedKey, false) || computedParked.GetPrefab() != record.prefabHash)
+                var resolvedZdo = ResolveRecordZdo(record, cell, stableIndex, true);
+                if (resolvedZdo == null || !resolvedZdo.GetBool(BakedKey, false) || resolvedZdo.GetPrefab() != record.prefabHash)
                 {
                     missing++;
                 }
                 else
                 {
-                    parked.Add(computedParked);
+                    parked.Add(resolvedZdo);
                 }
                 if (ZNet.IsSinglePlayer && (Time.realtimeSinceStartup - yieldFrameStart) * 1000.0 >= 2.0)
                 {
@@ -150,18 +150,18 @@ namespace ValheimInstanceCombiner
                     yieldFrameStart = Time.realtimeSinceStartup;
                     foreach (var record in cellRecords)
                     {
-                        var id = ResolveRecordZdo(record, cell, stableIndex, true);
-                        var candidate = id != null ? id.m_uid : new ZDOID(record.userId, record.id);
+                        var zdo = ResolveRecordZdo(record, cell, stableIndex, true);
+                        var candidate = zdo != null ? zdo.m_uid : new ZDOID(record.userId, record.id);
                         if (loaded.Contains(candidate))
                         {
                             continue;
                         }
-                        var netView = id != null && ZNetScene.instance != null ? ZNetScene.instance.FindInstance(id) : null;
+                        var netView = zdo != null && ZNetScene.instance != null ? ZNetScene.instance.FindInstance(zdo) : null;
                         if (netView != null)
                         {
-                            var position = id.GetVec3(PositionKey, record.position);
-                            var rotation = id.GetQuaternion(RotationKey, record.rotation);
-                            var scale = id.GetVec3(ScaleKey, record.scale);
+                            var position = zdo.GetVec3(PositionKey, record.position);
+                            var rotation = zdo.GetQuaternion(RotationKey, record.rotation);
+                            var scale = zdo.GetVec3(ScaleKey, record.scale);
                             netView.transform.position = position;
                             netView.transform.rotation = rotation;
                             netView.transform.localScale = scale;
@@ -340,11 +340,11 @@ namespace ValheimInstanceCombiner
                 }
                 yield break;
             }
-            var frameRenderersToHide = new List<ZNetView>();
+            var viewsToShow = new List<ZNetView>();
             if (restoredCluster != null &&
                 pendingRestoredInstances.TryGetValue(cell, out var frameRestoredIds))
             {
-                frameRenderersToHide.Clear();
+                viewsToShow.Clear();
                 foreach (var frameRestoredId in frameRestoredIds)
                 {
                     var frameRestoredZdo = ZDOMan.instance != null ? ZDOMan.instance.GetZDO(frameRestoredId) : null;
@@ -352,13 +352,13 @@ namespace ValheimInstanceCombiner
                         ? ZNetScene.instance.FindInstance(frameRestoredZdo) : null;
                     if (frameRestoredView == null) continue;
                     HideOriginalRenderers(frameRestoredView);
-                    frameRenderersToHide.Add(frameRestoredView);
+                    viewsToShow.Add(frameRestoredView);
                 }
             }
             HideClusterVisuals(restoredCluster);
-            foreach (var frameRenderer in frameRenderersToHide)
+            foreach (var viewToShow in viewsToShow)
             {
-                if (frameRenderer != null) ShowOriginalRenderers(frameRenderer);
+                if (viewToShow != null) ShowOriginalRenderers(viewToShow);
             }
             Physics.SyncTransforms();
             yield return new WaitForFixedUpdate();

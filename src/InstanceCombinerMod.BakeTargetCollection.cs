@@ -215,9 +215,9 @@ public partial class InstanceCombinerMod : BaseUnityPlugin
         if (Mathf.Abs(position.x - ParkingCoordinate) < 1024f || (position - record.position).sqrMagnitude > 0.0004f) return false;
         Quaternion rotation = zdo.GetRotation();
         if (Quaternion.Angle(rotation, record.rotation) <= 0.5f) return true;
-        Vector3 vector = record.rotation.eulerAngles;
-        Vector3 vector2 = rotation.eulerAngles;
-        return Mathf.Abs(Mathf.DeltaAngle(vector.x, vector2.x)) <= 0.501f && Mathf.Abs(Mathf.DeltaAngle(vector.y, vector2.y)) <= 0.501f && Mathf.Abs(Mathf.DeltaAngle(vector.z, vector2.z)) <= 0.501f;
+        Vector3 recordEuler = record.rotation.eulerAngles;
+        Vector3 currentEuler = rotation.eulerAngles;
+        return Mathf.Abs(Mathf.DeltaAngle(recordEuler.x, currentEuler.x)) <= 0.501f && Mathf.Abs(Mathf.DeltaAngle(recordEuler.y, currentEuler.y)) <= 0.501f && Mathf.Abs(Mathf.DeltaAngle(recordEuler.z, currentEuler.z)) <= 0.501f;
     }
 
     /// <summary>
@@ -289,10 +289,10 @@ public partial class InstanceCombinerMod : BaseUnityPlugin
     /// </summary>
     private HashSet<int> CollectProtectedSupportColliderIds(Vector2Int cell, List<(ZNetView view, Piece piece)> targets)
     {
-        HashSet<ZDOID> targetIds = new HashSet<ZDOID>(targets.Where(target => target.Item1 != null && target.Item1.GetZDO() != null).Select(target => target.Item1.GetZDO().m_uid));
+        HashSet<ZDOID> targetIds = new HashSet<ZDOID>(targets.Where(target => target.view != null && target.view.GetZDO() != null).Select(target => target.view.GetZDO().m_uid));
         HashSet<int> protectedIds = new HashSet<int>();
         Dictionary<long, List<Collider>> buckets = new Dictionary<long, List<Collider>>();
-        foreach (Collider targetCollider in targets.SelectMany(target => TargetRoot(target.Item1, target.Item2).GetComponentsInChildren<Collider>(false)))
+        foreach (Collider targetCollider in targets.SelectMany(target => TargetRoot(target.view, target.piece).GetComponentsInChildren<Collider>(false)))
         {
             if (targetCollider == null || !targetCollider.enabled || targetCollider.isTrigger)
             {
@@ -347,7 +347,7 @@ public partial class InstanceCombinerMod : BaseUnityPlugin
                 // The candidate grows by 0.12 per side and the target by 0.06 per side, so boxes
                 // within about 0.18 units still reach the precise distance test.
                 candidateBounds.Expand(0.24f);
-                HashSet<Collider> pairs = new HashSet<Collider>();
+                HashSet<Collider> nearbyTargetColliders = new HashSet<Collider>();
                 for (int bx = Mathf.FloorToInt(candidateBounds.min.x / 4f); bx <= Mathf.FloorToInt(candidateBounds.max.x / 4f); bx++)
                 {
                     for (int bz = Mathf.FloorToInt(candidateBounds.min.z / 4f); bz <= Mathf.FloorToInt(candidateBounds.max.z / 4f); bz++)
@@ -355,17 +355,17 @@ public partial class InstanceCombinerMod : BaseUnityPlugin
                         long key = ((long)bx << 32) ^ (uint)bz;
                         if (buckets.TryGetValue(key, out var list))
                         {
-                            pairs.UnionWith(list);
+                            nearbyTargetColliders.UnionWith(list);
                         }
                     }
                 }
 
                 List<(Collider target, float distance)> distances = new List<(Collider, float)>();
-                foreach (Collider targetCollider in pairs)
+                foreach (Collider targetCollider in nearbyTargetColliders)
                 {
-                    Bounds intersection = targetCollider.bounds;
-                    intersection.Expand(0.12f);
-                    if (!intersection.Intersects(candidateBounds))
+                    Bounds targetBounds = targetCollider.bounds;
+                    targetBounds.Expand(0.12f);
+                    if (!targetBounds.Intersects(candidateBounds))
                     {
                         continue;
                     }
@@ -460,136 +460,136 @@ public partial class InstanceCombinerMod : BaseUnityPlugin
             return 0;
         }
 
-        string value = NormalizeMaterialName(material.name);
-        if (value.Equals("Scaledwall_mat", StringComparison.OrdinalIgnoreCase) ||
-            value.Equals("Scaledwall_broken_mat", StringComparison.OrdinalIgnoreCase) ||
-            value.Equals("woodwall_67_mat", StringComparison.OrdinalIgnoreCase) ||
-            value.Equals("woodwall_67_worn_mat", StringComparison.OrdinalIgnoreCase))
+        string materialName = NormalizeMaterialName(material.name);
+        if (materialName.Equals("Scaledwall_mat", StringComparison.OrdinalIgnoreCase) ||
+            materialName.Equals("Scaledwall_broken_mat", StringComparison.OrdinalIgnoreCase) ||
+            materialName.Equals("woodwall_67_mat", StringComparison.OrdinalIgnoreCase) ||
+            materialName.Equals("woodwall_67_worn_mat", StringComparison.OrdinalIgnoreCase))
         {
             return 2;
         }
 
-        if (value.Equals("ice", StringComparison.OrdinalIgnoreCase) ||
-            value.Equals("stonefence_mat", StringComparison.OrdinalIgnoreCase))
+        if (materialName.Equals("ice", StringComparison.OrdinalIgnoreCase) ||
+            materialName.Equals("stonefence_mat", StringComparison.OrdinalIgnoreCase))
         {
             return 7;
         }
 
-        if (value.StartsWith("Grausten_mat", StringComparison.OrdinalIgnoreCase) ||
-            value.StartsWith("Grausten_Broken_mat", StringComparison.OrdinalIgnoreCase) ||
-            value.Equals("Grausten_RoofSlab_mat", StringComparison.OrdinalIgnoreCase))
+        if (materialName.StartsWith("Grausten_mat", StringComparison.OrdinalIgnoreCase) ||
+            materialName.StartsWith("Grausten_Broken_mat", StringComparison.OrdinalIgnoreCase) ||
+            materialName.Equals("Grausten_RoofSlab_mat", StringComparison.OrdinalIgnoreCase))
         {
             return 1;
         }
 
-        if (value.Equals("itemstand", StringComparison.OrdinalIgnoreCase) ||
-            value.Equals("woodpole", StringComparison.OrdinalIgnoreCase) ||
-            value.Equals("woodpole2", StringComparison.OrdinalIgnoreCase) ||
-            value.Equals("woodpole2_worn", StringComparison.OrdinalIgnoreCase) ||
-            value.Equals("woodpole_worn", StringComparison.OrdinalIgnoreCase) ||
-            value.Equals("woodwall", StringComparison.OrdinalIgnoreCase) ||
-            value.Equals("woodwall_lowlod", StringComparison.OrdinalIgnoreCase) ||
-            value.Equals("woodwall_worn", StringComparison.OrdinalIgnoreCase) ||
-            value.Equals("woodwall_worn_lowlod", StringComparison.OrdinalIgnoreCase) ||
-            value.Equals("stake", StringComparison.OrdinalIgnoreCase) ||
-            value.Equals("stake_old", StringComparison.OrdinalIgnoreCase))
+        if (materialName.Equals("itemstand", StringComparison.OrdinalIgnoreCase) ||
+            materialName.Equals("woodpole", StringComparison.OrdinalIgnoreCase) ||
+            materialName.Equals("woodpole2", StringComparison.OrdinalIgnoreCase) ||
+            materialName.Equals("woodpole2_worn", StringComparison.OrdinalIgnoreCase) ||
+            materialName.Equals("woodpole_worn", StringComparison.OrdinalIgnoreCase) ||
+            materialName.Equals("woodwall", StringComparison.OrdinalIgnoreCase) ||
+            materialName.Equals("woodwall_lowlod", StringComparison.OrdinalIgnoreCase) ||
+            materialName.Equals("woodwall_worn", StringComparison.OrdinalIgnoreCase) ||
+            materialName.Equals("woodwall_worn_lowlod", StringComparison.OrdinalIgnoreCase) ||
+            materialName.Equals("stake", StringComparison.OrdinalIgnoreCase) ||
+            materialName.Equals("stake_old", StringComparison.OrdinalIgnoreCase))
         {
             return 2;
         }
 
-        if (value.StartsWith("DarkWood_", StringComparison.OrdinalIgnoreCase) ||
-            value.Equals("DarkWood_mat", StringComparison.OrdinalIgnoreCase) ||
-            value.Equals("RoofShingles", StringComparison.OrdinalIgnoreCase) ||
-            value.Equals("RoofShingles_worn", StringComparison.OrdinalIgnoreCase))
+        if (materialName.StartsWith("DarkWood_", StringComparison.OrdinalIgnoreCase) ||
+            materialName.Equals("DarkWood_mat", StringComparison.OrdinalIgnoreCase) ||
+            materialName.Equals("RoofShingles", StringComparison.OrdinalIgnoreCase) ||
+            materialName.Equals("RoofShingles_worn", StringComparison.OrdinalIgnoreCase))
         {
             // DarkWood and roof names containing "door" or "gate" drop out of group 3 and continue
             // to the later tests. Most of them end up at 0.
-            if (value.IndexOf("door", StringComparison.OrdinalIgnoreCase) < 0 &&
-                value.IndexOf("gate", StringComparison.OrdinalIgnoreCase) < 0)
+            if (materialName.IndexOf("door", StringComparison.OrdinalIgnoreCase) < 0 &&
+                materialName.IndexOf("gate", StringComparison.OrdinalIgnoreCase) < 0)
             {
                 return 3;
             }
         }
 
-        if (value.StartsWith("AshWood_", StringComparison.OrdinalIgnoreCase) ||
-            value.Equals("BlackWood_Worn_mat", StringComparison.OrdinalIgnoreCase))
+        if (materialName.StartsWith("AshWood_", StringComparison.OrdinalIgnoreCase) ||
+            materialName.Equals("BlackWood_Worn_mat", StringComparison.OrdinalIgnoreCase))
         {
             // The same door and gate exclusion applies to the AshWood group.
-            if (value.IndexOf("door", StringComparison.OrdinalIgnoreCase) < 0 &&
-                value.IndexOf("gate", StringComparison.OrdinalIgnoreCase) < 0)
+            if (materialName.IndexOf("door", StringComparison.OrdinalIgnoreCase) < 0 &&
+                materialName.IndexOf("gate", StringComparison.OrdinalIgnoreCase) < 0)
             {
                 return 4;
             }
         }
 
-        if (value.Equals("logwall", StringComparison.OrdinalIgnoreCase) ||
-            value.Equals("logwall_broken", StringComparison.OrdinalIgnoreCase) ||
-            value.Equals("logwall_worn", StringComparison.OrdinalIgnoreCase) ||
-            value.Equals("finewood_log", StringComparison.OrdinalIgnoreCase) ||
-            value.Equals("roundlog_new", StringComparison.OrdinalIgnoreCase) ||
-            value.Equals("roundlog", StringComparison.OrdinalIgnoreCase) ||
-            value.Equals("roundlog_worn", StringComparison.OrdinalIgnoreCase) ||
-            value.Equals("roundlog_broken", StringComparison.OrdinalIgnoreCase) ||
-            value.Equals("finewood_log_worn", StringComparison.OrdinalIgnoreCase) ||
-            value.Equals("finewood_log_broken", StringComparison.OrdinalIgnoreCase) ||
-            value.Equals("logwall_67_mat", StringComparison.OrdinalIgnoreCase) ||
-            value.Equals("logwall_67_worn_mat", StringComparison.OrdinalIgnoreCase) ||
-            value.Equals("logwall_67_broken_mat", StringComparison.OrdinalIgnoreCase))
+        if (materialName.Equals("logwall", StringComparison.OrdinalIgnoreCase) ||
+            materialName.Equals("logwall_broken", StringComparison.OrdinalIgnoreCase) ||
+            materialName.Equals("logwall_worn", StringComparison.OrdinalIgnoreCase) ||
+            materialName.Equals("finewood_log", StringComparison.OrdinalIgnoreCase) ||
+            materialName.Equals("roundlog_new", StringComparison.OrdinalIgnoreCase) ||
+            materialName.Equals("roundlog", StringComparison.OrdinalIgnoreCase) ||
+            materialName.Equals("roundlog_worn", StringComparison.OrdinalIgnoreCase) ||
+            materialName.Equals("roundlog_broken", StringComparison.OrdinalIgnoreCase) ||
+            materialName.Equals("finewood_log_worn", StringComparison.OrdinalIgnoreCase) ||
+            materialName.Equals("finewood_log_broken", StringComparison.OrdinalIgnoreCase) ||
+            materialName.Equals("logwall_67_mat", StringComparison.OrdinalIgnoreCase) ||
+            materialName.Equals("logwall_67_worn_mat", StringComparison.OrdinalIgnoreCase) ||
+            materialName.Equals("logwall_67_broken_mat", StringComparison.OrdinalIgnoreCase))
         {
             return 5;
         }
 
-        if (value.Equals("straw_roof", StringComparison.OrdinalIgnoreCase) ||
-            value.Equals("straw_roof_alpha", StringComparison.OrdinalIgnoreCase) ||
-            value.Equals("straw_roof_corner_alpha", StringComparison.OrdinalIgnoreCase) ||
-            value.Equals("straw_roof_worn", StringComparison.OrdinalIgnoreCase) ||
-            value.Equals("straw_roof_worn_alpha", StringComparison.OrdinalIgnoreCase))
+        if (materialName.Equals("straw_roof", StringComparison.OrdinalIgnoreCase) ||
+            materialName.Equals("straw_roof_alpha", StringComparison.OrdinalIgnoreCase) ||
+            materialName.Equals("straw_roof_corner_alpha", StringComparison.OrdinalIgnoreCase) ||
+            materialName.Equals("straw_roof_worn", StringComparison.OrdinalIgnoreCase) ||
+            materialName.Equals("straw_roof_worn_alpha", StringComparison.OrdinalIgnoreCase))
         {
             return 6;
         }
 
-        if (value.Equals("stone_mat", StringComparison.OrdinalIgnoreCase) ||
-            value.Equals("stone_mat_worn", StringComparison.OrdinalIgnoreCase) ||
-            value.Equals("stone_mat_4x2", StringComparison.OrdinalIgnoreCase) ||
-            value.Equals("stonefloor", StringComparison.OrdinalIgnoreCase) ||
-            value.Equals("stonefloor_worn", StringComparison.OrdinalIgnoreCase) ||
-            value.Equals("stonefloor_2x2", StringComparison.OrdinalIgnoreCase) ||
-            value.Equals("stonefloor_2x2_worn", StringComparison.OrdinalIgnoreCase) ||
-            value.Equals("stone_stairs", StringComparison.OrdinalIgnoreCase) ||
-            value.Equals("stone_stairs_worn", StringComparison.OrdinalIgnoreCase) ||
-            value.Equals("stone", StringComparison.OrdinalIgnoreCase) ||
-            value.Equals("metalwall", StringComparison.OrdinalIgnoreCase) ||
-            value.Equals("metalwall_worn", StringComparison.OrdinalIgnoreCase) ||
-            value.Equals("Ironbeam_mat", StringComparison.OrdinalIgnoreCase) ||
-            value.Equals("Ironbeam_Worn_mat", StringComparison.OrdinalIgnoreCase) ||
-            value.Equals("dvergr_metal_furnmiture", StringComparison.OrdinalIgnoreCase) ||
-            value.Equals("dvergr_metal_furnmiture_worn", StringComparison.OrdinalIgnoreCase) ||
-            value.Equals("DvergrTownPieces_Mat", StringComparison.OrdinalIgnoreCase) ||
-            value.Equals("DvergrTownPiecesWorn_Mat", StringComparison.OrdinalIgnoreCase) ||
-            value.Equals("DvergrTownPiecesWornCreep_Mat", StringComparison.OrdinalIgnoreCase))
+        if (materialName.Equals("stone_mat", StringComparison.OrdinalIgnoreCase) ||
+            materialName.Equals("stone_mat_worn", StringComparison.OrdinalIgnoreCase) ||
+            materialName.Equals("stone_mat_4x2", StringComparison.OrdinalIgnoreCase) ||
+            materialName.Equals("stonefloor", StringComparison.OrdinalIgnoreCase) ||
+            materialName.Equals("stonefloor_worn", StringComparison.OrdinalIgnoreCase) ||
+            materialName.Equals("stonefloor_2x2", StringComparison.OrdinalIgnoreCase) ||
+            materialName.Equals("stonefloor_2x2_worn", StringComparison.OrdinalIgnoreCase) ||
+            materialName.Equals("stone_stairs", StringComparison.OrdinalIgnoreCase) ||
+            materialName.Equals("stone_stairs_worn", StringComparison.OrdinalIgnoreCase) ||
+            materialName.Equals("stone", StringComparison.OrdinalIgnoreCase) ||
+            materialName.Equals("metalwall", StringComparison.OrdinalIgnoreCase) ||
+            materialName.Equals("metalwall_worn", StringComparison.OrdinalIgnoreCase) ||
+            materialName.Equals("Ironbeam_mat", StringComparison.OrdinalIgnoreCase) ||
+            materialName.Equals("Ironbeam_Worn_mat", StringComparison.OrdinalIgnoreCase) ||
+            materialName.Equals("dvergr_metal_furnmiture", StringComparison.OrdinalIgnoreCase) ||
+            materialName.Equals("dvergr_metal_furnmiture_worn", StringComparison.OrdinalIgnoreCase) ||
+            materialName.Equals("DvergrTownPieces_Mat", StringComparison.OrdinalIgnoreCase) ||
+            materialName.Equals("DvergrTownPiecesWorn_Mat", StringComparison.OrdinalIgnoreCase) ||
+            materialName.Equals("DvergrTownPiecesWornCreep_Mat", StringComparison.OrdinalIgnoreCase))
         {
             return 7;
         }
 
-        if (value.Equals("blackmarble", StringComparison.OrdinalIgnoreCase) ||
-            value.Equals("blackmarble_worn", StringComparison.OrdinalIgnoreCase) ||
-            value.Equals("blackmarble_creep", StringComparison.OrdinalIgnoreCase))
+        if (materialName.Equals("blackmarble", StringComparison.OrdinalIgnoreCase) ||
+            materialName.Equals("blackmarble_worn", StringComparison.OrdinalIgnoreCase) ||
+            materialName.Equals("blackmarble_creep", StringComparison.OrdinalIgnoreCase))
         {
             return 8;
         }
 
-        if (value.Equals("dvergr_copper", StringComparison.OrdinalIgnoreCase))
+        if (materialName.Equals("dvergr_copper", StringComparison.OrdinalIgnoreCase))
         {
             return 9;
         }
 
-        if (value.Equals("flametalbeam_mat", StringComparison.OrdinalIgnoreCase))
+        if (materialName.Equals("flametalbeam_mat", StringComparison.OrdinalIgnoreCase))
         {
             return 10;
         }
 
-        if (value.Equals("crystal_window", StringComparison.OrdinalIgnoreCase) ||
-            value.Equals("crystal_window_lod", StringComparison.OrdinalIgnoreCase))
+        if (materialName.Equals("crystal_window", StringComparison.OrdinalIgnoreCase) ||
+            materialName.Equals("crystal_window_lod", StringComparison.OrdinalIgnoreCase))
         {
             return 11;
         }

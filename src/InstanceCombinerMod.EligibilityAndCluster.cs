@@ -328,7 +328,7 @@ namespace ValheimInstanceCombiner
 
         private List<BakedRecord> CreateRecords(List<(ZNetView view, Piece piece)> targets)
         {
-            List<BakedRecord> records = new List<BakedRecord>();
+            List<BakedRecord> results = new List<BakedRecord>();
             HashSet<string> seen = new HashSet<string>(StringComparer.Ordinal);
             // The index is built once before the loop; counts are taken from it, so ids assigned
             // inside the loop are tracked by the seen set instead.
@@ -340,23 +340,23 @@ namespace ValheimInstanceCombiner
             foreach ((ZNetView view, Piece piece) in targets)
             {
                 ZDO zdo = view.GetZDO();
-                string value = zdo.GetString(CustomIdKey, "");
+                string id = zdo.GetString(CustomIdKey, "");
                 // An id held by more than one stored object is treated as unusable, as is an id
                 // already used earlier in this batch, so every record ends up with an id that is
                 // unique at bake time.
-                bool duplicate = !String.IsNullOrEmpty(value)
-                    && idCounts.TryGetValue(value, out int count) && count > 1;
-                if (String.IsNullOrEmpty(value) || duplicate || !seen.Add(value))
+                bool duplicate = !String.IsNullOrEmpty(id)
+                    && idCounts.TryGetValue(id, out int count) && count > 1;
+                if (String.IsNullOrEmpty(id) || duplicate || !seen.Add(id))
                 {
                     // A fresh id is written back to the object and registered at once, so the
                     // restore index can find the piece by it and later bakes see it as taken.
-                    value = "TELSATRO_GRAUSTEN_" + Guid.NewGuid().ToString("N");
-                    zdo.Set(CustomIdKey, value);
+                    id = "TELSATRO_GRAUSTEN_" + Guid.NewGuid().ToString("N");
+                    zdo.Set(CustomIdKey, id);
                     RegisterRestoreStableIdentity(zdo);
-                    seen.Add(value);
+                    seen.Add(id);
                 }
-                records.Add(new BakedRecord {
-                    customId = value, userId = zdo.m_uid.UserID, id = zdo.m_uid.ID,
+                results.Add(new BakedRecord {
+                    customId = id, userId = zdo.m_uid.UserID, id = zdo.m_uid.ID,
                     prefabHash = zdo.GetPrefab(), position = TargetRoot(view, piece).transform.position,
                     rotation = TargetRoot(view, piece).transform.rotation,
                     scale = TargetRoot(view, piece).transform.localScale,
@@ -364,7 +364,7 @@ namespace ValheimInstanceCombiner
                     wearState = CaptureWearState(view.gameObject, zdo)
                 });
             }
-            return records;
+            return results;
         }
 
         private GameObject BuildCluster(Vector2Int cell,

@@ -22,7 +22,7 @@ namespace ValheimInstanceCombiner
 
             Dictionary<Vector2Int, List<CombineInstance>> byCell = new Dictionary<Vector2Int, List<CombineInstance>>();
             Matrix4x4 worldToRoot = root.transform.worldToLocalMatrix;
-            Material skyColor = null;
+            Material proxyMaterial = null;
 
             foreach ((ZNetView view, Piece piece) in targets)
             {
@@ -64,18 +64,18 @@ namespace ValheimInstanceCombiner
 
                     // The first visible renderer's material is used for every proxy; it only
                     // matters for shadow casting, because the proxies render shadows only.
-                    if (skyColor == null)
+                    if (proxyMaterial == null)
                     {
                         var targetView = TargetRoot(view, piece);
                         MeshRenderer shadowRenderer = targetView.GetComponentInChildren<MeshRenderer>(false);
                         if (shadowRenderer != null)
-                            skyColor = shadowRenderer.sharedMaterial;
+                            proxyMaterial = shadowRenderer.sharedMaterial;
                     }
                 }
             }
 
             // With no material found, no proxies are made at all, even when boxes were collected.
-            if (skyColor == null)
+            if (proxyMaterial == null)
                 return;
 
             foreach (KeyValuePair<Vector2Int, List<CombineInstance>> entry in byCell)
@@ -96,7 +96,7 @@ namespace ValheimInstanceCombiner
                 proxy.transform.SetParent(root.transform, false);
                 proxy.AddComponent<MeshFilter>().sharedMesh = proxyMesh;
                 Renderer proxyRenderer = proxy.AddComponent<MeshRenderer>();
-                proxyRenderer.sharedMaterial = skyColor;
+                proxyRenderer.sharedMaterial = proxyMaterial;
                 proxyRenderer.shadowCastingMode = ShadowCastingMode.ShadowsOnly;
                 proxyRenderer.receiveShadows = false;
             }
@@ -195,22 +195,22 @@ namespace ValheimInstanceCombiner
             for (int index = 0; index < boxes.Count; index++)
             {
                 BoxCollider box = boxes[index];
-                Vector3 h = box.size * 0.5f;
-                Vector3 c = box.center;
+                Vector3 half = box.size * 0.5f;
+                Vector3 center = box.center;
                 Vector3[] local = {
-                    c + new Vector3(-h.x,-h.y,-h.z), c + new Vector3(h.x,-h.y,-h.z),
-                    c + new Vector3(h.x,h.y,-h.z), c + new Vector3(-h.x,h.y,-h.z),
-                    c + new Vector3(-h.x,-h.y,h.z), c + new Vector3(h.x,-h.y,h.z),
-                    c + new Vector3(h.x,h.y,h.z), c + new Vector3(-h.x,h.y,h.z) };
+                    center + new Vector3(-half.x,-half.y,-half.z), center + new Vector3(half.x,-half.y,-half.z),
+                    center + new Vector3(half.x,half.y,-half.z), center + new Vector3(-half.x,half.y,-half.z),
+                    center + new Vector3(-half.x,-half.y,half.z), center + new Vector3(half.x,-half.y,half.z),
+                    center + new Vector3(half.x,half.y,half.z), center + new Vector3(-half.x,half.y,half.z) };
                 // Corners are taken in the box's local space and carried through its world matrix
                 // into root space, so rotation, scale and nested parents all end up in the
                 // vertices.
                 Matrix4x4 toRoot = worldToRoot * box.transform.localToWorldMatrix;
-                int v = index * 8;
-                for (int i = 0; i < 8; i++) vertices[v + i] = toRoot.MultiplyPoint3x4(local[i]);
-                int t = index * 36;
+                int firstVertex = index * 8;
+                for (int i = 0; i < 8; i++) vertices[firstVertex + i] = toRoot.MultiplyPoint3x4(local[i]);
+                int firstIndex = index * 36;
                 for (int i = 0; i < faceIndices.Length; i++)
-                    triangles[t + i] = v + (toRoot.determinant < 0f && i % 3 != 0 ? faceIndices[i + (i % 3 == 1 ? 1 : -1)] : faceIndices[i]);
+                    triangles[firstIndex + i] = firstVertex + (toRoot.determinant < 0f && i % 3 != 0 ? faceIndices[i + (i % 3 == 1 ? 1 : -1)] : faceIndices[i]);
             }
             Mesh mesh = new Mesh { name = $"PUP_MergedBoxCollider_{boxes.Count}" };
             // Eight vertices per box, so 16-bit indices hold up to 8191 boxes; more than that

@@ -195,20 +195,20 @@ namespace ValheimInstanceCombiner
                 collider = collider,
                 bounds = bounds
             };
-            Vector2Int a = RoofQueryBin(bounds.min);
-            Vector2Int b = RoofQueryBin(bounds.max);
+            Vector2Int minBin = RoofQueryBin(bounds.min);
+            Vector2Int maxBin = RoofQueryBin(bounds.max);
             // long arithmetic keeps the bin-count product from overflowing on huge bounds.
             // Example: bounds spanning bins 0..8 by 0..7 give 9*8 = 72 > 64, so the shape goes to
             // the large list instead of 72 bins.
-            long area = ((long)b.x - a.x + 1) *
-                        ((long)b.y - a.y + 1);
+            long area = ((long)maxBin.x - minBin.x + 1) *
+                        ((long)maxBin.y - minBin.y + 1);
             if (area > 64L)
             {
                 index.large.Add(shape);
                 return;
             }
-            for (int x = a.x; x <= b.x; ++x)
-                for (int z = a.y; z <= b.y; ++z)
+            for (int x = minBin.x; x <= maxBin.x; ++x)
+                for (int z = minBin.y; z <= maxBin.y; ++z)
                 {
                     Vector2Int key = new Vector2Int(x, z);
                     List<RoofQueryShape> cellShapes;
@@ -303,11 +303,11 @@ namespace ValheimInstanceCombiner
         private static bool IsRotatedRuinRoot(GameObject root)
         {
             ZNetView view = root.GetComponent<ZNetView>();
-            ZDO owner = view != null ? view.GetZDO() : null;
+            ZDO zdo = view != null ? view.GetZDO() : null;
             // A networked root is resolved to its prefab by ZDO, so a renamed clone still matches
             // a ruin name. Without a ZDO or scene, the root's own name is used.
-            GameObject sourcePrefab = owner != null && ZNetScene.instance != null
-                ? ZNetScene.instance.GetPrefab(owner.GetPrefab())
+            GameObject sourcePrefab = zdo != null && ZNetScene.instance != null
+                ? ZNetScene.instance.GetPrefab(zdo.GetPrefab())
                 : root;
             return sourcePrefab != null &&
                    RotatedRuinNames.Contains(sourcePrefab.name);
@@ -522,11 +522,11 @@ namespace ValheimInstanceCombiner
             selectedState = null;
             selectedEntry = null;
             if (Player.m_localPlayer == null) return false;
-            Vector3 view = Player.m_localPlayer.transform.position;
-            Vector3 movement = GetPredictedPlayerPosition();
-            Vector2Int playerCell = GetCell(view);
-            float localX = view.x - playerCell.x * CellSize;
-            float localZ = view.z - playerCell.y * CellSize;
+            Vector3 playerPosition = Player.m_localPlayer.transform.position;
+            Vector3 predictedPosition = GetPredictedPlayerPosition();
+            Vector2Int playerCell = GetCell(playerPosition);
+            float localX = playerPosition.x - playerCell.x * CellSize;
+            float localZ = playerPosition.z - playerCell.y * CellSize;
             // Clamping to 0..3 assumes 4x4 subclusters of 16 units per cell, so edge positions map
             // to a valid subcluster.
             int focusX = Mathf.Clamp(Mathf.FloorToInt(localX / 16.0f), 0, 3);
@@ -554,13 +554,13 @@ namespace ValheimInstanceCombiner
                             playerCell.x * 4 + focusX,
                             playerCell.y * 4 + focusZ)) continue;
                     Vector3 sample = pair.Value.root.transform.position +
-                        new Vector3(candidate.x * 16f + 8f, view.y,
+                        new Vector3(candidate.x * 16f + 8f, playerPosition.y,
                                     candidate.z * 16f + 8f);
                     // Distance is the nearer of the current and predicted positions, or a retained
                     // focus point if one exists.
                     float distanceSquared = Mathf.Min(
-                        (sample - view).sqrMagnitude,
-                        (sample - movement).sqrMagnitude);
+                        (sample - playerPosition).sqrMagnitude,
+                        (sample - predictedPosition).sqrMagnitude);
                     Vector3 retainedSample;
                     if (singlePlayerFastFocus.TryGetValue(pair.Key, out retainedSample))
                         distanceSquared = Mathf.Min(distanceSquared,
@@ -584,7 +584,7 @@ namespace ValheimInstanceCombiner
                     // Three score bands: the player's cell or anything within 20 units comes
                     // first, then support subclusters, then plain distance. The large offsets keep
                     // the bands from overlapping at normal distances.
-                    float score = pair.Key == GetCell(view) || distanceSquared <= 20.0f * 20.0f
+                    float score = pair.Key == GetCell(playerPosition) || distanceSquared <= 20.0f * 20.0f
                         ? distanceSquared - 200000000.0f :
                         (support ? distanceSquared - 100000000.0f :
                         distanceSquared);
@@ -725,19 +725,19 @@ namespace ValheimInstanceCombiner
             // Fail closed: without player state, parking is delayed.
             if (Player.m_localPlayer == null) return true;
             Vector3 player = Player.m_localPlayer.transform.position;
-            Vector2Int center = GetCell(player);
+            Vector2Int playerCell = GetCell(player);
             // The player's current square is never parked early.
-            if (cell == center) return true;
-            Vector3 center3 = new Vector3(
+            if (cell == playerCell) return true;
+            Vector3 toCellCenter = new Vector3(
                 (cell.x + 0.5f) * CellSize, player.y,
                 (cell.y + 0.5f) * CellSize) - player;
-            center3.y = 0f;
+            toCellCenter.y = 0f;
             // Cells whose centres are more than 256 units away horizontally are never delayed.
-            if (center3.sqrMagnitude > 256.0f * 256.0f) return false;
+            if (toCellCenter.sqrMagnitude > 256.0f * 256.0f) return false;
             Vector3 toForward = GetHorizontalViewForward();
             // Delay only cells that are not behind the player.
-            return center3.sqrMagnitude < 0.01f ||
-                Vector3.Dot(center3.normalized, toForward) >= -0.15f;
+            return toCellCenter.sqrMagnitude < 0.01f ||
+                Vector3.Dot(toCellCenter.normalized, toForward) >= -0.15f;
         }
     }
 }

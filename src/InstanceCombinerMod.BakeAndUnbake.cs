@@ -45,9 +45,7 @@ namespace ValheimInstanceCombiner
             List<BakedRecord> cellRecords = CreateRecords(targets);
             records[cell] = cellRecords;
             cacheIds[cell] = Guid.NewGuid().ToString("N");
-            GameObject cluster;
-            HashSet<string> protectedSupportCollidersForCell;
-            cluster = BuildCluster(cell, targets, cellRecords, protectedSupportColliderIds, out protectedSupportCollidersForCell);
+            GameObject cluster = BuildCluster(cell, targets, cellRecords, protectedSupportColliderIds, out HashSet<string> protectedSupportCollidersForCell);
             // Each failure step below undoes only what was set up so far, so a failed bake leaves
             // no records, cache id or cluster behind.
             if (cluster == null)
@@ -271,8 +269,7 @@ namespace ValheimInstanceCombiner
                 GameObject prefab = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab(zdo.GetPrefab()) : null;
                 if (IsExpandedStaticRoot(prefab))
                 {
-                    string rejection;
-                    if (!CanBakeExpandedStatic(prefab, zdo, null, out rejection)) continue;
+                    if (!CanBakeExpandedStatic(prefab, zdo, null, out string _)) continue;
                     // Expanded static roots are also checked to lie in the requested cell.
                     if (GetCell(zdo.GetPosition()) != cell) continue;
                 }

@@ -30,8 +30,7 @@ namespace ValheimInstanceCombiner
                     continue;
 
                 // Static shadow proxies use the piece box collider footprint only.
-                BoxCollider[] colliders = piece.GetComponentsInChildren<BoxCollider>(false);
-                foreach (BoxCollider collider in colliders)
+                foreach (BoxCollider collider in piece.GetComponentsInChildren<BoxCollider>(false))
                 {
                     if (collider == null || !collider.enabled || collider.isTrigger)
                         continue;
@@ -66,8 +65,7 @@ namespace ValheimInstanceCombiner
                     // matters for shadow casting, because the proxies render shadows only.
                     if (proxyMaterial == null)
                     {
-                        var targetView = TargetRoot(view, piece);
-                        MeshRenderer shadowRenderer = targetView.GetComponentInChildren<MeshRenderer>(false);
+                        MeshRenderer shadowRenderer = TargetRoot(view, piece).GetComponentInChildren<MeshRenderer>(false);
                         if (shadowRenderer != null)
                             proxyMaterial = shadowRenderer.sharedMaterial;
                     }
@@ -114,8 +112,7 @@ namespace ValheimInstanceCombiner
 
             foreach ((ZNetView view, Piece piece) in targets)
             {
-                Collider[] colliders = TargetRoot(view, piece).GetComponentsInChildren<Collider>(false);
-                foreach (Collider source in colliders)
+                foreach (Collider source in TargetRoot(view, piece).GetComponentsInChildren<Collider>(false))
                 {
                     if (source == null || !source.enabled || ExperimentalStaticEligibility.IsEmptyStairCollider(TargetRoot(view, piece).gameObject, source))
                         continue;

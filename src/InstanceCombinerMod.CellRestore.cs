@@ -344,7 +344,6 @@ namespace ValheimInstanceCombiner
             if (restoredCluster != null &&
                 pendingRestoredInstances.TryGetValue(cell, out var frameRestoredIds))
             {
-                viewsToShow.Clear();
                 foreach (var frameRestoredId in frameRestoredIds)
                 {
                     var frameRestoredZdo = ZDOMan.instance != null ? ZDOMan.instance.GetZDO(frameRestoredId) : null;

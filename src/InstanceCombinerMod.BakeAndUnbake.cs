@@ -138,12 +138,10 @@ namespace ValheimInstanceCombiner
         private IEnumerator BakeDedicatedAdminCell(Vector2Int cell, List<DedicatedBakeTarget> requestedTargets, long requestingPeer)
         {
             processing = true;
-            int baked = 0;
             string result = "Dedicated bake failed";
             // A null request list is passed on as empty.
             yield return BakeDedicatedCell(cell, requestedTargets ?? new List<DedicatedBakeTarget>(), (count, message) =>
             {
-                baked = count;
                 result = message;
             });
             processing = false;

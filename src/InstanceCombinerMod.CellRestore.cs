@@ -674,7 +674,6 @@ namespace ValheimInstanceCombiner
             if (restoredCluster != null &&
                 pendingRestoredInstances.TryGetValue(cell, out var restoredIds))
             {
-                var revealedCount = 0;
                 foreach (var id in restoredIds)
                 {
                     var zdo = ZDOMan.instance != null ? ZDOMan.instance.GetZDO(id) : null;
@@ -686,7 +685,6 @@ namespace ValheimInstanceCombiner
                         continue;
                     }
                     ShowOriginalRenderers(netView);
-                    revealedCount++;
                 }
             }
             HideClusterVisuals(restoredCluster);

@@ -594,7 +594,6 @@ namespace ValheimInstanceCombiner
         {
             ClearHighlightOverlay();
             if (!highlightEnabled) return;
-            int dedicatedFallback = 0;
             foreach (KeyValuePair<Vector2Int, GameObject> item in clusters)
             {
                 if (item.Value == null || !ShouldDrawCellHighlight(item.Key))
@@ -604,7 +603,7 @@ namespace ValheimInstanceCombiner
                 if (ZNet.IsSinglePlayer || !HasCompleteGpuVisual(item.Key))
                     AddMaterialHighlights(item.Value);
                 else if (IsMultiplayerGuest())
-                    dedicatedFallback += AddDedicatedFallbackHighlights(item.Value);
+                    AddDedicatedFallbackHighlights(item.Value);
             }
         }
     }

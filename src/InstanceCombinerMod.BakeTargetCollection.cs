@@ -20,7 +20,7 @@ public partial class InstanceCombinerMod : BaseUnityPlugin
         // With a prebuilt lookup the world scan is skipped, so the caller's position and stable-id
         // maps must already be filled. restoredById then stays empty, which leaves the custom-id
         // fallback below unable to match anything.
-        IEnumerable<ZDO> worldZdos = ((restoreLookup != null) ? Array.Empty<ZDO>() : EnumerateAllWorldZdos());
+        IEnumerable<ZDO> worldZdos = restoreLookup != null ? Array.Empty<ZDO>() : EnumerateAllWorldZdos();
         foreach (ZDO zdo in worldZdos)
         {
             if (zdo == null)
@@ -75,7 +75,7 @@ public partial class InstanceCombinerMod : BaseUnityPlugin
             if (!ownedOrParked && !returnedIdentity && !MatchesRestoredRecord(foundZdo, record) && !string.IsNullOrEmpty(record.customId))
             {
                 restoredById.TryGetValue(record.customId, out ZDO byId);
-                foundZdo = (MatchesRestoredRecord(byId, record) ? byId : null);
+                foundZdo = MatchesRestoredRecord(byId, record) ? byId : null;
             }
             if (!ownedOrParked && !returnedIdentity && !MatchesRestoredRecord(foundZdo, record))
             {

@@ -543,7 +543,6 @@ namespace ValheimInstanceCombiner
 
         private Vector2Int? FindNearestBakedCell(Vector3 position, float maxDistance)
         {
-            // Only the cell under the given position is considered.
             Vector2Int cell = GetCell(position);
             // maxDistance is not used; only the cell under the position is checked.
             return IsManuallyRestorableCell(cell) ? cell : (Vector2Int?)null;

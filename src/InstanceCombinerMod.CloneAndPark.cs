@@ -22,18 +22,17 @@ namespace ValheimInstanceCombiner
 
             Dictionary<Vector2Int, List<CombineInstance>> byCell = new Dictionary<Vector2Int, List<CombineInstance>>();
             Matrix4x4 worldToRoot = root.transform.worldToLocalMatrix;
-            Material skyColor = null;
+            Material proxyMaterial = null;
 
             foreach ((ZNetView view, Piece piece) in targets)
             {
-                if ((UnityEngine.Object)piece == (UnityEngine.Object)null)
+                if (piece == null)
                     continue;
 
                 // Static shadow proxies use the piece box collider footprint only.
-                BoxCollider[] colliders = piece.GetComponentsInChildren<BoxCollider>(false);
-                foreach (BoxCollider collider in colliders)
+                foreach (BoxCollider collider in piece.GetComponentsInChildren<BoxCollider>(false))
                 {
-                    if ((UnityEngine.Object)collider == (UnityEngine.Object)null || !collider.enabled || collider.isTrigger)
+                    if (collider == null || !collider.enabled || collider.isTrigger)
                         continue;
 
                     Vector3 size = Vector3.Scale(collider.size, collider.transform.lossyScale);
@@ -64,18 +63,17 @@ namespace ValheimInstanceCombiner
 
                     // The first visible renderer's material is used for every proxy; it only
                     // matters for shadow casting, because the proxies render shadows only.
-                    if (skyColor == (UnityEngine.Object)null)
+                    if (proxyMaterial == null)
                     {
-                        var targetView = TargetRoot(view, piece);
-                        MeshRenderer shadowRenderer = targetView.GetComponentInChildren<MeshRenderer>(false);
-                        if ((UnityEngine.Object)shadowRenderer != (UnityEngine.Object)null)
-                            skyColor = shadowRenderer.sharedMaterial;
+                        MeshRenderer shadowRenderer = TargetRoot(view, piece).GetComponentInChildren<MeshRenderer>(false);
+                        if (shadowRenderer != null)
+                            proxyMaterial = shadowRenderer.sharedMaterial;
                     }
                 }
             }
 
             // With no material found, no proxies are made at all, even when boxes were collected.
-            if (skyColor == (UnityEngine.Object)null)
+            if (proxyMaterial == null)
                 return;
 
             foreach (KeyValuePair<Vector2Int, List<CombineInstance>> entry in byCell)
@@ -96,7 +94,7 @@ namespace ValheimInstanceCombiner
                 proxy.transform.SetParent(root.transform, false);
                 proxy.AddComponent<MeshFilter>().sharedMesh = proxyMesh;
                 Renderer proxyRenderer = proxy.AddComponent<MeshRenderer>();
-                proxyRenderer.sharedMaterial = skyColor;
+                proxyRenderer.sharedMaterial = proxyMaterial;
                 proxyRenderer.shadowCastingMode = ShadowCastingMode.ShadowsOnly;
                 proxyRenderer.receiveShadows = false;
             }
@@ -114,8 +112,7 @@ namespace ValheimInstanceCombiner
 
             foreach ((ZNetView view, Piece piece) in targets)
             {
-                Collider[] colliders = TargetRoot(view, piece).GetComponentsInChildren<Collider>(false);
-                foreach (Collider source in colliders)
+                foreach (Collider source in TargetRoot(view, piece).GetComponentsInChildren<Collider>(false))
                 {
                     if (source == null || !source.enabled || ExperimentalStaticEligibility.IsEmptyStairCollider(TargetRoot(view, piece).gameObject, source))
                         continue;
@@ -195,22 +192,22 @@ namespace ValheimInstanceCombiner
             for (int index = 0; index < boxes.Count; index++)
             {
                 BoxCollider box = boxes[index];
-                Vector3 h = box.size * 0.5f;
-                Vector3 c = box.center;
+                Vector3 half = box.size * 0.5f;
+                Vector3 center = box.center;
                 Vector3[] local = {
-                    c + new Vector3(-h.x,-h.y,-h.z), c + new Vector3(h.x,-h.y,-h.z),
-                    c + new Vector3(h.x,h.y,-h.z), c + new Vector3(-h.x,h.y,-h.z),
-                    c + new Vector3(-h.x,-h.y,h.z), c + new Vector3(h.x,-h.y,h.z),
-                    c + new Vector3(h.x,h.y,h.z), c + new Vector3(-h.x,h.y,h.z) };
+                    center + new Vector3(-half.x,-half.y,-half.z), center + new Vector3(half.x,-half.y,-half.z),
+                    center + new Vector3(half.x,half.y,-half.z), center + new Vector3(-half.x,half.y,-half.z),
+                    center + new Vector3(-half.x,-half.y,half.z), center + new Vector3(half.x,-half.y,half.z),
+                    center + new Vector3(half.x,half.y,half.z), center + new Vector3(-half.x,half.y,half.z) };
                 // Corners are taken in the box's local space and carried through its world matrix
                 // into root space, so rotation, scale and nested parents all end up in the
                 // vertices.
                 Matrix4x4 toRoot = worldToRoot * box.transform.localToWorldMatrix;
-                int v = index * 8;
-                for (int i = 0; i < 8; i++) vertices[v + i] = toRoot.MultiplyPoint3x4(local[i]);
-                int t = index * 36;
+                int firstVertex = index * 8;
+                for (int i = 0; i < 8; i++) vertices[firstVertex + i] = toRoot.MultiplyPoint3x4(local[i]);
+                int firstIndex = index * 36;
                 for (int i = 0; i < faceIndices.Length; i++)
-                    triangles[t + i] = v + (toRoot.determinant < 0f && i % 3 != 0 ? faceIndices[i + (i % 3 == 1 ? 1 : -1)] : faceIndices[i]);
+                    triangles[firstIndex + i] = firstVertex + (toRoot.determinant < 0f && i % 3 != 0 ? faceIndices[i + (i % 3 == 1 ? 1 : -1)] : faceIndices[i]);
             }
             Mesh mesh = new Mesh { name = $"PUP_MergedBoxCollider_{boxes.Count}" };
             // Eight vertices per box, so 16-bit indices hold up to 8191 boxes; more than that
@@ -467,10 +464,10 @@ namespace ValheimInstanceCombiner
 
         private IEnumerator RestoreAllParked()
         {
-            return RestoreAllParkedDiagnosticCore();
+            return RestoreAllParkedCore();
         }
 
-        private IEnumerator RestoreAllParkedDiagnosticCore()
+        private IEnumerator RestoreAllParkedCore()
         {
             processing = true;
             if (ZNet.IsSinglePlayer && highlightEnabled)
@@ -546,7 +543,6 @@ namespace ValheimInstanceCombiner
 
         private Vector2Int? FindNearestBakedCell(Vector3 position, float maxDistance)
         {
-            // Only the cell under the given position is considered.
             Vector2Int cell = GetCell(position);
             // maxDistance is not used; only the cell under the position is checked.
             return IsManuallyRestorableCell(cell) ? cell : (Vector2Int?)null;
@@ -597,7 +593,6 @@ namespace ValheimInstanceCombiner
         {
             ClearHighlightOverlay();
             if (!highlightEnabled) return;
-            int dedicatedFallback = 0;
             foreach (KeyValuePair<Vector2Int, GameObject> item in clusters)
             {
                 if (item.Value == null || !ShouldDrawCellHighlight(item.Key))
@@ -607,7 +602,7 @@ namespace ValheimInstanceCombiner
                 if (ZNet.IsSinglePlayer || !HasCompleteGpuVisual(item.Key))
                     AddMaterialHighlights(item.Value);
                 else if (IsMultiplayerGuest())
-                    dedicatedFallback += AddDedicatedFallbackHighlights(item.Value);
+                    AddDedicatedFallbackHighlights(item.Value);
             }
         }
     }

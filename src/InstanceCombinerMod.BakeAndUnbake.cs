@@ -28,11 +28,11 @@ namespace ValheimInstanceCombiner
             }
             // A cell waiting on a world-save restore may be baked again even though it still has
             // records.
-            bool world_save_grace = pendingWorldSaveRestores.Contains(cell);
+            bool worldSaveGrace = pendingWorldSaveRestores.Contains(cell);
             if (clusters.ContainsKey(cell)) { ShowMessage("This cell is already baked"); processing = false; yield break; }
             // A cell that has records but no cluster is only reloaded from its cache, not baked
             // again.
-            if (records.ContainsKey(cell) && !world_save_grace)
+            if (records.ContainsKey(cell) && !worldSaveGrace)
             {
                 if (!TryLoadClusterCache(cell)) ShowMessage("Baked cell cache is missing or corrupted");
                 processing = false; yield break;
@@ -45,9 +45,7 @@ namespace ValheimInstanceCombiner
             List<BakedRecord> cellRecords = CreateRecords(targets);
             records[cell] = cellRecords;
             cacheIds[cell] = Guid.NewGuid().ToString("N");
-            GameObject cluster;
-            HashSet<string> protectedSupportCollidersForCell;
-            cluster = BuildCluster(cell, targets, cellRecords, protectedSupportColliderIds, out protectedSupportCollidersForCell);
+            GameObject cluster = BuildCluster(cell, targets, cellRecords, protectedSupportColliderIds, out HashSet<string> protectedSupportCollidersForCell);
             // Each failure step below undoes only what was set up so far, so a failed bake leaves
             // no records, cache id or cluster behind.
             if (cluster == null)
@@ -140,12 +138,10 @@ namespace ValheimInstanceCombiner
         private IEnumerator BakeDedicatedAdminCell(Vector2Int cell, List<DedicatedBakeTarget> requestedTargets, long requestingPeer)
         {
             processing = true;
-            int baked = 0;
             string result = "Dedicated bake failed";
             // A null request list is passed on as empty.
             yield return BakeDedicatedCell(cell, requestedTargets ?? new List<DedicatedBakeTarget>(), (count, message) =>
             {
-                baked = count;
                 result = message;
             });
             processing = false;
@@ -203,7 +199,7 @@ namespace ValheimInstanceCombiner
 
             // Send the manifest before parking anything, wait with a bounded timeout for nearby
             // verified peers to confirm, then park the ZDOs in one final batch.
-            float requestRadiusSquared = 192f * 192f;
+            float requestRadiusSquared = MultiplayerRequestRadius * MultiplayerRequestRadius;
             // Only verified peers whose reference position is within 192 units of the cell are
             // waited on; peers outside that radius never delay the bake.
             HashSet<long> waitingPeers = new HashSet<long>(
@@ -271,8 +267,7 @@ namespace ValheimInstanceCombiner
                 GameObject prefab = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab(zdo.GetPrefab()) : null;
                 if (IsExpandedStaticRoot(prefab))
                 {
-                    string rejection;
-                    if (!CanBakeExpandedStatic(prefab, zdo, null, out rejection)) continue;
+                    if (!CanBakeExpandedStatic(prefab, zdo, null, out string _)) continue;
                     // Expanded static roots are also checked to lie in the requested cell.
                     if (GetCell(zdo.GetPosition()) != cell) continue;
                 }
@@ -477,10 +472,10 @@ namespace ValheimInstanceCombiner
 
         private IEnumerator UnbakeCell(Vector2Int cell)
         {
-            return UnbakeCellDiagnosticCore(cell);
+            return UnbakeCellCore(cell);
         }
 
-        private IEnumerator UnbakeCellDiagnosticCore(Vector2Int cell)
+        private IEnumerator UnbakeCellCore(Vector2Int cell)
         {
             // Only cells that can be restored by hand go further; all others stop here before the
             // processing flag is set.

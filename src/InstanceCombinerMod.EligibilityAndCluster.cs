@@ -340,23 +340,23 @@ namespace ValheimInstanceCombiner
             foreach ((ZNetView view, Piece piece) in targets)
             {
                 ZDO zdo = view.GetZDO();
-                string id = zdo.GetString(CustomIdKey, "");
+                string customId = zdo.GetString(CustomIdKey, "");
                 // An id held by more than one stored object is treated as unusable, as is an id
                 // already used earlier in this batch, so every record ends up with an id that is
                 // unique at bake time.
-                bool duplicate = !String.IsNullOrEmpty(id)
-                    && idCounts.TryGetValue(id, out int count) && count > 1;
-                if (String.IsNullOrEmpty(id) || duplicate || !seen.Add(id))
+                bool duplicate = !String.IsNullOrEmpty(customId)
+                    && idCounts.TryGetValue(customId, out int count) && count > 1;
+                if (String.IsNullOrEmpty(customId) || duplicate || !seen.Add(customId))
                 {
                     // A fresh id is written back to the object and registered at once, so the
                     // restore index can find the piece by it and later bakes see it as taken.
-                    id = "TELSATRO_GRAUSTEN_" + Guid.NewGuid().ToString("N");
-                    zdo.Set(CustomIdKey, id);
+                    customId = "TELSATRO_GRAUSTEN_" + Guid.NewGuid().ToString("N");
+                    zdo.Set(CustomIdKey, customId);
                     RegisterRestoreStableIdentity(zdo);
-                    seen.Add(id);
+                    seen.Add(customId);
                 }
                 results.Add(new BakedRecord {
-                    customId = id, userId = zdo.m_uid.UserID, id = zdo.m_uid.ID,
+                    customId = customId, userId = zdo.m_uid.UserID, id = zdo.m_uid.ID,
                     prefabHash = zdo.GetPrefab(), position = TargetRoot(view, piece).transform.position,
                     rotation = TargetRoot(view, piece).transform.rotation,
                     scale = TargetRoot(view, piece).transform.localScale,
